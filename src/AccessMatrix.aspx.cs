@@ -6,6 +6,7 @@ using System.Text;
 using PMPractice.Db;
 using PMPractice.Db.Meta.Model;
 using PMPractice.Db.Web.Access;
+using Rule = PMPractice.Db.Meta.Model.Rule;
 using System.Threading;
 using System.Web;
 using System.Globalization;

@@ -6,7 +6,7 @@ using PMPractice.Db.Configuration;
 using PMPractice.Db.Data;
 using PMPractice.Db.Meta;
 using PMPractice.Db.Meta.Model;
-using PMPractice.Db.MultiLanguageUtils;
+using static PMPractice.Db.MultiLanguageUtils;
 using PMPractice.Db.Web;
 
 namespace GALTARIA

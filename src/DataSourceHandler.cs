@@ -2,10 +2,10 @@ using System;
 using System.Data;
 using System.Linq;
 using System.Web;
-using TelnoTia.Db;
-using TelnoTia.Db.Meta.Model;
+using PMPractice.Db;
+using PMPractice.Db.Meta.Model;
 using System.Collections.Generic;
-using TelnoTia.Db.Web;
+using PMPractice.Db.Web;
 
 namespace GALTARIA
 {

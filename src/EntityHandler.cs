@@ -43,7 +43,7 @@ namespace GALTARIA
       if (context.Request.RequestType == "GET")
       {
         var dataAsDictionary = id == null
-                                 ? EntityHelper.NewEntityData(Session, entity, true, TelsarioUserContext)
+                                 ? EntityHelper.NewEntityData(Session, entity, true, ZimbarUserContext)
                                  : EntityHelper.GetEntityData(Session, entity, id, true);
 
         if (dataAsDictionary == null)
@@ -108,7 +108,7 @@ namespace GALTARIA
 
           // For an insert, id is passed by ref and gets the new record's key, which the checks and
           // the response use.
-          EntityHelper.SaveEntityData(Session, entity, ref id, Data, id == null, TelsarioUserContext, 0, needDontMakeMLChange);
+          EntityHelper.SaveEntityData(Session, entity, ref id, Data, id == null, ZimbarUserContext, 0, needDontMakeMLChange);
 
           var errors = CheckAfterSave(entity.Id, id.ToString());
           if (errors.Count > 0)
@@ -148,7 +148,7 @@ namespace GALTARIA
       {
         try
         {
-          var res = EntityHelper.DeleteEntity(Session, entity, id, TelsarioUserContext);
+          var res = EntityHelper.DeleteEntity(Session, entity, id, ZimbarUserContext);
           context.Response.ContentType = "application/json";
           context.Response.Write(JsonHelper.Serialize(res));
         }

@@ -29,7 +29,7 @@ namespace GALTARIA
                 throw new ModelException(Model, string.Format(errorTemplate, FormName));
             }
             // поиск обработчика
-            FormHandler handler = form.Handlers.Find(HandlerId);
+            PMPractice.Db.Meta.Model.FormHandler handler = form.Handlers.Find(HandlerId);
             if (handler == null)
             {
                 string errorTemplate = MultiLanguageUtils.Resources.NotFoundHandler;

@@ -311,7 +311,7 @@ namespace GALTARIA
 
 					Session.DAO.CopyFileStorageToVersion(User.Id, guid);
 
-					fileUrl = "/" + SPUtils.CombineUrl("/taldenia/api/file/get/", guid.ToString(), fileName);
+					fileUrl = "/" + SPUtils.CombineUrl("/asyst/api/file/get/", guid.ToString(), fileName);
 				}
 
 				var changeInfoList = new EntityHelper.ChangeInfoList();

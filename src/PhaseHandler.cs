@@ -9,6 +9,7 @@ using PMPractice.Db;
 using PMPractice.Db.Meta.Model;
 using PMPractice.Db.Web;
 using PMPractice.Db.Web.Access;
+using Rule = PMPractice.Db.Meta.Model.Rule;
 
 namespace GALTARIA
 {

@@ -15,7 +15,7 @@ using System.Data.Common;
 using PMPractice.Db.Meta;
 using PMPractice.Db.Meta.Model;
 using System.Reflection;
-using PMPractice.Db.MultiLanguageUtils;
+using static PMPractice.Db.MultiLanguageUtils;
 using PMPractice.Db.Web;
 using System.IO;
 using System.Text.RegularExpressions;

@@ -3,10 +3,10 @@ using System.IO;
 using System.Data;
 using System.Linq;
 using System.Web;
-using TelnoTia.Db;
-using TelnoTia.Db.Meta.Model;
+using PMPractice.Db;
+using PMPractice.Db.Meta.Model;
 using Newtonsoft.Json;
-using TelnoTia.Db.Meta;
+using PMPractice.Db.Meta;
 
 namespace GALTARIA
 {

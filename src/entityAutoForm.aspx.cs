@@ -18,9 +18,9 @@ namespace GALTARIA
         public string CardJS;
         public string CardCSS;
 
-        private Model.Entity entity = null;
+        private PMPractice.Db.Meta.Model.Entity entity = null;
         private bool viewMode;
-        private Model.Form form;
+        private PMPractice.Db.Meta.Model.Form form;
         private object id;
 
         protected void Page_Load(object sender, EventArgs e)

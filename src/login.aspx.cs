@@ -7,7 +7,6 @@ using System.Web.UI.HtmlControls;
 using System.Web.Security;
 using System.Diagnostics;
 using System.Data;
-using MLString;
 using PMPractice.Db.Web;
 
 namespace GALTARIA
@@ -25,13 +24,13 @@ namespace GALTARIA
         {
             if (String.IsNullOrEmpty(userName))
             {
-                Trace.WriteLine("[ValidateUser] Input validation of userName failed.");
+                System.Diagnostics.Trace.WriteLine("[ValidateUser] Input validation of userName failed.");
                 return false;
             }
 
             if (String.IsNullOrEmpty(password))
             {
-                Trace.WriteLine("[ValidateUser] Input validation of password failed.");
+                System.Diagnostics.Trace.WriteLine("[ValidateUser] Input validation of password failed.");
                 return false;
             }
             if (Properties.Settings.Default.UseHashPassword)
@@ -55,7 +54,7 @@ namespace GALTARIA
             }
             catch (Exception e)
             {
-                Trace.WriteLine("[ValidateUser] Exception " + e.Message);
+                System.Diagnostics.Trace.WriteLine("[ValidateUser] Exception " + e.Message);
             }
             finally
             {
@@ -96,7 +95,7 @@ namespace GALTARIA
             }
             catch (Exception e)
             {
-                Trace.WriteLine("[ValidateUser] Exception " + e.Message);
+                System.Diagnostics.Trace.WriteLine("[ValidateUser] Exception " + e.Message);
             }
             finally
             {

@@ -17,13 +17,13 @@ using System.Xml;
 using System.Xml.Serialization;
 using Microsoft.Reporting.WebForms;
 using System.Text.RegularExpressions;
-using TelnoTia.Db;
+using PMPractice.Db;
 using System.Configuration;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 using GALTARIA.Properties;
-using TelnoTia;
+using PMPractice;
 
 namespace GALTARIA.Reporting
 {

@@ -1,0 +1,1 @@
+<%@ Application Inherits="GALTARIA.Global" Language="C#" %>

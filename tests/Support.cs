@@ -1,0 +1,204 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.Data.SqlClient;
+using System.IO;
+using System.Security.Principal;
+using System.Text;
+using System.Web;
+using System.Web.Hosting;
+using System.Web.Routing;
+using GALTARIA;
+using GALTARIA.Properties;
+using Mono.Data.Sqlite;
+using PMPractice.Db;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace GALTARIA.Tests
+{
+    /// <summary>
+    /// The SQL Server stand-in, started once in this process on port 14331 (App.config), over a
+    /// fresh copy of the demo database for every test.
+    /// </summary>
+    public static class TestDb
+    {
+        private static readonly object Lock = new object();
+        private static string _folder, _template;
+
+        public static string Root
+        {
+            get
+            {
+                var dir = AppDomain.CurrentDomain.BaseDirectory;
+                while (!File.Exists(Path.Combine(dir, "db", "schema.sql")))
+                    dir = Path.GetDirectoryName(dir);
+                return dir;
+            }
+        }
+
+        public static string Folder { get { return _folder; } }
+
+        /// <summary>The tests' site: this folder, with its Web.config, as the application /asyst.</summary>
+        public static string SitePath { get { return AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/') + "/"; } }
+
+        /// <summary>
+        /// Reads the settings of App.config before the first HttpContext hands the configuration
+        /// over to the web configuration system, and makes this folder the application /asyst.
+        /// </summary>
+        static TestDb()
+        {
+            PMPractice.Db.Configuration.DbConfig.ConnectionString.ToString();
+            PMPractice.Db.Configuration.DbConfig.AreaConnectionString.ToString();
+            PMPractice.Db.Configuration.DbConfig.IsCloud.ToString();
+            Settings.Default.ToString();
+            AppDomain.CurrentDomain.SetData(".appPath", SitePath);
+            AppDomain.CurrentDomain.SetData(".appVPath", "/asyst");
+        }
+
+        /// <summary>Gives the next connection a new copy of the demo database.</summary>
+        public static void Reset()
+        {
+            lock (Lock)
+            {
+                if (_folder == null)
+                {
+                    _folder = Path.Combine(Path.GetTempPath(), "asyst-tests-" + Guid.NewGuid().ToString("N"));
+                    Directory.CreateDirectory(_folder);
+                    _template = Path.Combine(_folder, "template.sqlite");
+                    var root = Root;
+                    using (var connection = new SqliteConnection("Data Source=" + _template))
+                    {
+                        connection.Open();
+                        foreach (var script in new[] { "schema.sql", "demo.sql" })
+                            using (var command = new SqliteCommand(File.ReadAllText(Path.Combine(root, "db", script)), connection))
+                                command.ExecuteNonQuery();
+                    }
+                    using (var connection = new SqliteConnection("Data Source=" + Path.Combine(_folder, "areas.db")))
+                    {
+                        connection.Open();
+                        using (var command = new SqliteCommand(File.ReadAllText(Path.Combine(root, "db", "areas.sql")), connection))
+                            command.ExecuteNonQuery();
+                    }
+                    SqlServerStandIn.Program.Listen(14331, _folder, "asyst", "asyst-test");
+                }
+                SqlConnection.ClearAllPools();
+                var file = Path.Combine(_folder, "asyst.db");
+                File.Delete(file);
+                File.Copy(_template, file);
+            }
+        }
+
+        public static DbSession Open()
+        {
+            var session = new DbSession(PMPractice.Db.Configuration.DbConfig.ConnectionString);
+            session.Open();
+            return session;
+        }
+    }
+
+    /// <summary>A request to the site built on SimpleWorkerRequest: verb, headers and body.</summary>
+    public class TestRequest : SimpleWorkerRequest
+    {
+        private readonly string _verb;
+        private readonly byte[] _body;
+        private readonly NameValueCollection _headers;
+
+        public TestRequest(string page, string query, string verb, string body, NameValueCollection headers, TextWriter output)
+            : base("/asyst", TestDb.SitePath, page, query, output)
+        {
+            _verb = verb;
+            _body = body == null ? null : Encoding.UTF8.GetBytes(body);
+            _headers = headers ?? new NameValueCollection();
+            if (_body != null && _headers["Content-Type"] == null)
+                _headers["Content-Type"] = body.TrimStart().StartsWith("{") ? "application/json" : "application/x-www-form-urlencoded";
+        }
+
+        public override string GetHttpVerbName() { return _verb; }
+        public override string MapPath(string virtualPath)
+        {
+            var relative = virtualPath.StartsWith("/asyst") ? virtualPath.Substring(6) : virtualPath;
+            return Path.Combine(TestDb.SitePath, relative.TrimStart('/'));
+        }
+        public override string GetKnownRequestHeader(int index)
+        {
+            if (index == HeaderContentLength) return _body == null ? null : _body.Length.ToString();
+            return _headers[GetKnownRequestHeaderName(index)];
+        }
+        public override string GetUnknownRequestHeader(string name) { return _headers[name]; }
+        public override string[][] GetUnknownRequestHeaders()
+        {
+            var result = new List<string[]>();
+            foreach (string key in _headers)
+                if (GetKnownRequestHeaderIndex(key) < 0)
+                    result.Add(new[] { key, _headers[key] });
+            return result.ToArray();
+        }
+        public override byte[] GetPreloadedEntityBody() { return _body; }
+        public override int GetPreloadedEntityBodyLength() { return _body == null ? 0 : _body.Length; }
+        public override int GetTotalEntityBodyLength() { return GetPreloadedEntityBodyLength(); }
+        public override bool IsEntireEntityBodyIsPreloaded() { return true; }
+        public override int ReadEntityBody(byte[] buffer, int size) { return 0; }
+    }
+
+    public class Answer
+    {
+        public int Status;
+        public string Text;
+        public HttpContext Context;
+    }
+
+    public static class Web
+    {
+        /// <summary>An HttpContext for a signed-in account (null: nobody), current for the thread.</summary>
+        public static HttpContext Context(string account, string verb = "GET", string body = null, string query = "", NameValueCollection headers = null, TextWriter output = null)
+        {
+            var context = new HttpContext(new TestRequest("default.aspx", query, verb, body, headers, output ?? new StringWriter()));
+            context.User = new GenericPrincipal(new GenericIdentity(account ?? string.Empty), new string[0]);
+            HttpContext.Current = context;
+            return context;
+        }
+
+        /// <summary>
+        /// Calls the handler's Process directly, behind the licence check, as the routed request
+        /// would: route values, the request's context, the thread's language.
+        /// </summary>
+        public static Answer Process(BaseHandler handler, string account, string verb, object routeValues, string body = null, string query = "", NameValueCollection headers = null)
+        {
+            var output = new StringWriter();
+            var context = Context(account, verb, body, query, headers, output);
+            var route = new RouteData();
+            foreach (var property in (routeValues ?? new object()).GetType().GetProperties())
+                route.Values[property.Name] = property.GetValue(routeValues);
+            handler.RouteData = route;
+            handler.context = context;
+            using (var session = new Session())
+                MultiLanguageUtils.Init(context, session.Db);
+            handler.Process(context);
+            context.Response.Flush();
+            return new Answer { Status = context.Response.StatusCode, Text = output.ToString(), Context = context };
+        }
+
+        /// <summary>The full request: ProcessRequest with its licence check.</summary>
+        public static Answer ProcessRequest(BaseHandler handler, string account, string verb, object routeValues)
+        {
+            var output = new StringWriter();
+            var context = Context(account, verb, null, "", null, output);
+            var route = new RouteData();
+            foreach (var property in (routeValues ?? new object()).GetType().GetProperties())
+                route.Values[property.Name] = property.GetValue(routeValues);
+            handler.RouteData = route;
+            handler.ProcessRequest(context);
+            context.Response.Flush();
+            return new Answer { Status = context.Response.StatusCode, Text = output.ToString(), Context = context };
+        }
+    }
+
+    public sealed class Session : IDisposable
+    {
+        public Session() { Db = TestDb.Open(); }
+        public DbSession Db { get; private set; }
+        public void Dispose() { if (Db.Active) Db.Close(); }
+    }
+}
