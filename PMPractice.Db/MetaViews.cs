@@ -180,7 +180,7 @@ namespace PMPractice.Db.Meta.Model
 
         /// <summary>
         /// The view's rows: its query (or the entity's table) with @parameters from the data,
-        /// narrowed by each filter the data gives a value for (the column contains the text).
+        /// narrowed by each of its filters the data gives a value for (the column contains the text).
         /// </summary>
         public DataTable Select(DbSession session, IDictionary<string, object> data)
         {
@@ -188,9 +188,8 @@ namespace PMPractice.Db.Meta.Model
             var parameters = DbSession.ParamsFrom(query, data).ToList();
             var sql = new StringBuilder("SELECT * FROM (" + query + ") v");
             var conditions = new List<string>();
-            var filterNames = Filters.Count > 0 ? Filters.Select(f => f.Name) : Columns.Select(c => c.Name);
             int i = 0;
-            foreach (var name in filterNames)
+            foreach (var name in Filters.Select(f => f.Name))
             {
                 object value;
                 if (data != null && data.TryGetValue(name, out value) && !DbUtility.DbIsEmpty(value))

@@ -14,7 +14,7 @@ namespace GALTARIA
         {
             if(User==null || !User.Enabled)
             {
-                context.Response.WriteFile(context.Request.ApplicationPath + "/anon/logoutProcess.html");
+                context.Response.WriteFile(context.Server.MapPath(context.Request.ApplicationPath + "/anon/logoutProcess.html"));
                 return;
             }
             string pageName = Convert.ToString(base.RouteData.Values["pageName"]);

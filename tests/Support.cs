@@ -104,11 +104,13 @@ namespace GALTARIA.Tests
         private readonly string _verb;
         private readonly byte[] _body;
         private readonly NameValueCollection _headers;
+        private readonly TextWriter _output;
 
         public TestRequest(string page, string query, string verb, string body, NameValueCollection headers, TextWriter output)
             : base("/asyst", TestDb.SitePath, page, query, output)
         {
             _verb = verb;
+            _output = output;
             _body = body == null ? null : Encoding.UTF8.GetBytes(body);
             _headers = headers ?? new NameValueCollection();
             if (_body != null && _headers["Content-Type"] == null)
@@ -116,10 +118,15 @@ namespace GALTARIA.Tests
         }
 
         public override string GetHttpVerbName() { return _verb; }
+        public override void SendResponseFromFile(string filename, long offset, long length)
+        {
+            var bytes = File.ReadAllBytes(filename);
+            _output.Write(Encoding.UTF8.GetString(bytes, (int)offset, (int)(length < 0 ? bytes.Length - offset : length)));
+        }
         public override string MapPath(string virtualPath)
         {
             var relative = virtualPath.StartsWith("/asyst") ? virtualPath.Substring(6) : virtualPath;
-            return Path.Combine(TestDb.SitePath, relative.TrimStart('/'));
+            return Path.Combine(TestDb.Root, "src", relative.TrimStart('/'));
         }
         public override string GetKnownRequestHeader(int index)
         {

@@ -245,7 +245,7 @@ namespace SqlServerStandIn
             {
                 var sql = Convert.ToString(parameters[0].Value);
                 var values = parameters.Skip(2).ToDictionary(p => p.Key, p => p.Value);
-                Run(sql, values, output, true);
+                output.DoneProc(Run(sql, values, output, true) ? (ushort)0 : (ushort)0x02);
             }
             else
                 RunProcedure(procedure, parameters.ToDictionary(p => p.Key.StartsWith("@") ? p.Key : "@" + p.Key, p => p.Value), output);
@@ -267,11 +267,12 @@ namespace SqlServerStandIn
             if (body == null)
             {
                 output.Error(2812, "Could not find stored procedure '" + name + "'.");
-                output.Done(0x02, 0, true);
+                output.DoneProc(0x02);
                 return;
             }
-            Run(body, parameters, output, true);
-            output.ReturnStatus(0);
+            var ok = Run(body, parameters, output, true);
+            output.ReturnStatus(ok ? 0 : 1);
+            output.DoneProc(ok ? (ushort)0 : (ushort)0x02);
         }
 
         private void OnTransaction(byte[] message, TokenWriter output)
@@ -360,17 +361,15 @@ namespace SqlServerStandIn
             return statements.Where(s => s.Trim().Length > 0).ToList();
         }
 
-        private void Run(string sql, Dictionary<string, object> parameters, TokenWriter output, bool inProcedure)
+        /// <summary>Runs the statements one by one; false when one failed (its error is written).</summary>
+        private bool Run(string sql, Dictionary<string, object> parameters, TokenWriter output, bool inProcedure)
         {
             var statements = Split(sql);
-            if (statements.Count == 0)
-            {
+            if (statements.Count == 0 && !inProcedure)
                 output.Done(0x00, 0, false);
-                return;
-            }
             for (int s = 0; s < statements.Count; s++)
             {
-                bool last = s == statements.Count - 1;
+                bool last = s == statements.Count - 1 && !inProcedure;
                 try
                 {
                     using (var command = new SqliteCommand(statements[s], _db))
@@ -395,7 +394,7 @@ namespace SqlServerStandIn
                                 }
                                 var columns = Enumerable.Range(0, reader.FieldCount).Select(i => Column.Of(reader.GetName(i), reader.GetDataTypeName(i), rows.Select(r => r[i]))).ToArray();
                                 output.Result(columns, rows);
-                                output.Done((ushort)((last ? 0x00 : 0x01) | 0x10), rows.Count, inProcedure);
+                                output.Done((ushort)((last ? 0x00 : 0x01) | 0x10), rows.Count, inProcedure, true);
                             }
                             else
                                 output.Done((ushort)((last ? 0x00 : 0x01) | 0x10), Math.Max(0, reader.RecordsAffected), inProcedure);
@@ -405,10 +404,12 @@ namespace SqlServerStandIn
                 catch (SqliteException e)
                 {
                     output.Error(ErrorNumber(e), e.Message);
-                    output.Done(0x02, 0, inProcedure);
-                    return;
+                    if (!inProcedure)
+                        output.Done(0x02, 0, false);
+                    return false;
                 }
             }
+            return true;
         }
 
         private static object Read(SqliteDataReader reader, int i)

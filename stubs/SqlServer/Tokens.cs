@@ -94,16 +94,27 @@ namespace SqlServerStandIn
         {
             B(0x79);
             U32((uint)value);
-            Done(0x00, 0, true);
         }
 
-        /// <summary>DONE (or DONEPROC inside a procedure) with its status and row count.</summary>
-        public void Done(ushort status, long rowCount, bool inProcedure)
+        /// <summary>
+        /// DONE (DONEINPROC inside a procedure) with its status and the count of rows read
+        /// (a select) or changed.
+        /// </summary>
+        public void Done(ushort status, long rowCount, bool inProcedure, bool select = false)
         {
             B(inProcedure ? (byte)0xFF : (byte)0xFD);
             U16(status);
-            U16(0xC1);
+            U16(select ? 0xC1 : 0xC3);
             Bytes(BitConverter.GetBytes(rowCount));
+        }
+
+        /// <summary>The end of a procedure call (RPC).</summary>
+        public void DoneProc(ushort status)
+        {
+            B(0xFE);
+            U16(status);
+            U16(0xE0);
+            Bytes(BitConverter.GetBytes(0L));
         }
 
         public void Result(Column[] columns, List<object[]> rows)
