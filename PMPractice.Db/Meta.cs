@@ -163,14 +163,18 @@ namespace PMPractice.Db.Meta.Model
         public object DefaultValue { get; set; }
         public int Position { get; set; }
 
-        /// <summary>The type the database declares for this column of the entity's table.</summary>
+        /// <summary>
+        /// The type the database declares for this column of the entity's table, in lower case
+        /// (an INTEGER key is an int).
+        /// </summary>
         public string DbDataTypeName
         {
             get
             {
-                return DbUtility.DbToString(Entity.Model.Session.ExecuteScalar(
+                var type = DbUtility.DbToString(Entity.Model.Session.ExecuteScalar(
                     "SELECT type FROM pragma_table_info(@Table) WHERE name = @Column",
-                    new SqlParam("Table", Entity.TableName), new SqlParam("Column", Name)));
+                    new SqlParam("Table", Entity.TableName), new SqlParam("Column", Name))).ToLowerInvariant();
+                return type == "integer" ? "int" : type;
             }
         }
     }

@@ -142,7 +142,7 @@ namespace GALTARIA
             {
                 using (Microsoft.Web.Administration.ServerManager serverManager = new Microsoft.Web.Administration.ServerManager())
                 {
-                    string sitePath = HostingEnvironment.ApplicationHost.GetSiteName() + "/asyst";
+                    string sitePath = HostingEnvironment.SiteName + "/asyst";
                     Microsoft.Web.Administration.Configuration hostConfiguration = serverManager.GetApplicationHostConfiguration();
                     Microsoft.Web.Administration.ConfigurationSection authSection = hostConfiguration.GetSection("system.webServer/security/authentication/anonymousAuthentication", sitePath);
                     HTMLString += "asyst anon mode: " + StringAssert(authSection.GetAttributeValue("enabled").ToString(), "False") + "<br/>";

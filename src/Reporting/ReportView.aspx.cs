@@ -175,7 +175,7 @@ namespace GALTARIA.Reporting
                     
                 }
 
-                Response.Redirect(String.Format("~/Reporting/Error.aspx?path={0}&appName={1}&err={2}", Request.Path, HostingEnvironment.ApplicationHost.GetSiteName(), exc.Message), true);
+                Response.Redirect(String.Format("~/Reporting/Error.aspx?path={0}&appName={1}&err={2}", Request.Path, HostingEnvironment.SiteName, exc.Message), true);
                 Context.ApplicationInstance.CompleteRequest();
                 
                 

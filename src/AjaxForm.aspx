@@ -1,0 +1,3 @@
+<%@ Page Language="C#" Inherits="GALTARIA.AjaxForm" %>
+<%= CardCSS %><%= CardJS %>
+<%= Body %>
