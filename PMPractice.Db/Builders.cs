@@ -125,7 +125,7 @@ namespace PMPractice.Db.Web
 
     /// <summary>
     /// Renders a page: its title and elements (inside those of its master page); an element with
-    /// a query shows its rows as a table, the query's @UserId and @Account being the user's.
+    /// a query shows its rows as a table, the query's @AccountId and @Account being the user's.
     /// </summary>
     public class PageBuilder
     {
@@ -143,7 +143,7 @@ namespace PMPractice.Db.Web
         public string Render()
         {
             var html = new StringBuilder();
-            var context = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase) { { "UserId", _user.Id }, { "Account", _user.Account }, { "Lang", MultiLanguageUtils.CurrentLanguage } };
+            var context = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase) { { "AccountId", _user.Id }, { "Account", _user.Account }, { "Lang", MultiLanguageUtils.CurrentLanguage } };
             html.AppendLine("<div class='page' id='" + HttpUtility.HtmlAttributeEncode(_page.Name) + "'>");
             html.AppendLine("<h1>" + HttpUtility.HtmlEncode(MultiLanguageUtils.ThreadCultureString(_page.Title)) + "</h1>");
             var elements = (_page.MasterPage == null ? Enumerable.Empty<PageElement>() : _page.MasterPage.Elements).Concat(_page.Elements);

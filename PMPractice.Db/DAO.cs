@@ -330,13 +330,68 @@ namespace PMPractice.Db
 
         #region server and areas
 
-        public string GetSQLServerPath() { throw new NotImplementedException(); }
-        public void MakeArea(string backupPath, string mdfPath, string dataPath, string fileStreamAccount, string areaConnectionString, string dbName, string host) { throw new NotImplementedException(); }
-        public void BackupAndDeleteDB(string dbName, string backupPath) { throw new NotImplementedException(); }
-        public string GetCLREnabled() { throw new NotImplementedException(); }
-        public string GetSAState(string database) { throw new NotImplementedException(); }
-        public string GetThrustworty(string database) { throw new NotImplementedException(); }
-        public string GetMLStringState() { throw new NotImplementedException(); }
+        /// <summary>The file of the current database (its folder holds the other databases).</summary>
+        public string GetSQLServerPath()
+        {
+            return DbUtility.DbToString(Scalar("SELECT file FROM pragma_database_list WHERE name = 'main'"));
+        }
+
+        private static string Name(string database)
+        {
+            return "[" + database.Replace("]", "]]") + "]";
+        }
+
+        /// <summary>
+        /// Creates an area: its database and its files database restored from the template backup,
+        /// then registered with its host in the areas database. The data folder, the template's
+        /// data file and the FILESTREAM account of a SQL Server restore have no part in a restore
+        /// of the stand-in, which keeps every database in its own folder.
+        /// </summary>
+        public void MakeArea(string backupPath, string mdfPath, string dataPath, string fileStreamAccount, string areaConnectionString, string dbName, string host)
+        {
+            Execute("RESTORE DATABASE " + Name(dbName) + " FROM DISK = @Path", P("Path", backupPath));
+            Execute("RESTORE DATABASE " + Name(dbName + "_files") + " FROM DISK = @Path", P("Path", backupPath));
+            var areaConnection = new System.Data.SqlClient.SqlConnectionStringBuilder(areaConnectionString) { InitialCatalog = dbName };
+            var areas = new DbSession(areaConnectionString);
+            try
+            {
+                areas.Open();
+                areas.ExecuteNonQuery("INSERT INTO Area (name, dbName, host, ConnectionString) VALUES (@Name, @DbName, @Host, @ConnectionString)",
+                    P("Name", dbName), P("DbName", dbName), P("Host", host), P("ConnectionString", areaConnection.ConnectionString));
+            }
+            finally
+            {
+                if (areas.Active)
+                    areas.Close();
+            }
+        }
+
+        /// <summary>Backs a database up into the folder (name and time) and drops it.</summary>
+        public void BackupAndDeleteDB(string dbName, string backupPath)
+        {
+            Execute("BACKUP DATABASE " + Name(dbName) + " TO DISK = @Path", P("Path", Path.Combine(backupPath, dbName + "_" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".bak")));
+            Execute("DROP DATABASE " + Name(dbName));
+        }
+
+        public string GetCLREnabled()
+        {
+            return DbUtility.DbToString(Scalar("SELECT value_in_use FROM sys.configurations WHERE name = 'clr enabled'"));
+        }
+
+        public string GetSAState(string database)
+        {
+            return DbUtility.DbToString(Scalar("SELECT SUSER_SNAME(owner_sid) FROM sys.databases WHERE name = @Name", P("Name", database)));
+        }
+
+        public string GetThrustworty(string database)
+        {
+            return DbUtility.DbToString(Scalar("SELECT is_trustworthy_on FROM sys.databases WHERE name = @Name", P("Name", database)));
+        }
+
+        public string GetMLStringState()
+        {
+            return DbUtility.DbToString(Scalar("SELECT dbo.MLStringTest()"));
+        }
 
         #endregion
     }

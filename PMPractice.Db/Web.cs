@@ -196,7 +196,6 @@ namespace PMPractice.Db.Web
         {
             data["Account"] = userName;
             data["AccountId"] = userId;
-            data["UserId"] = userId;
             data["Lang"] = MultiLanguageUtils.CurrentLanguage;
         }
 
@@ -224,10 +223,16 @@ namespace PMPractice.Db.Web
         {
             if (!IsCloud)
                 return Configuration.DbConfig.ConnectionString;
+            return FindAreaConnectionString(request.Url.Authority);
+        }
+
+        /// <summary>The connection string of the area of a host (host:port), or null.</summary>
+        public static string FindAreaConnectionString(string host)
+        {
             if (_areas == null)
                 RefreshAreaList(true);
             string connectionString;
-            return _areas.TryGetValue(request.Url.Authority, out connectionString) ? connectionString : null;
+            return _areas.TryGetValue(host, out connectionString) ? connectionString : null;
         }
 
         /// <summary>Reloads the areas; when onlyIfEmpty is true a loaded list is kept.</summary>

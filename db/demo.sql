@@ -119,7 +119,7 @@ INSERT INTO MetaPage (PageId, Name, Title, MasterPageId) VALUES
 INSERT INTO MetaPageElement (PageId, Name, Title, Content, Query, Position) VALUES
   ('88888888-0000-0000-0000-000000000001', 'Greeting', NULL, '<p>##ViewRefresh##</p>', NULL, 1),
   ('88888888-0000-0000-0000-000000000002', 'MyProjects', 'Мои проекты', '<p>Проекты, где вы в роли</p>',
-   'SELECT p.Name, p.Code FROM Project p INNER JOIN RoleMember m ON m.DataId = CAST(p.ProjectId AS NVARCHAR) AND m.EntityId = ''11111111-0000-0000-0000-000000000001'' WHERE m.AccountId = @UserId ORDER BY p.Name', 1);
+   'SELECT p.Name, p.Code FROM Project p INNER JOIN RoleMember m ON m.DataId = CAST(p.ProjectId AS NVARCHAR) AND m.EntityId = ''11111111-0000-0000-0000-000000000001'' WHERE m.AccountId = @AccountId ORDER BY p.Name', 1);
 
 INSERT INTO MetaJSLibrary (JSLibraryId, Name, Script) VALUES
   ('aaaaaaaa-0000-0000-0000-000000000001', 'common', 'var Labels = { add: "##ViewAdd##", refresh: "##ViewRefresh##" };');

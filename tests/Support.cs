@@ -81,6 +81,8 @@ namespace GALTARIA.Tests
                         using (var command = new SqliteCommand(File.ReadAllText(Path.Combine(root, "db", "areas.sql")), connection))
                             command.ExecuteNonQuery();
                     }
+                    Directory.CreateDirectory(Path.Combine(_folder, "templates"));
+                    File.Copy(_template, Path.Combine(_folder, "templates", "asyst.bak"));
                     SqlServerStandIn.Program.Listen(14331, _folder, "asyst", "asyst-test");
                 }
                 SqlConnection.ClearAllPools();

@@ -217,8 +217,51 @@ namespace SqlServerStandIn
             var exec = Regex.Match(sql.Trim(), @"^EXEC(?:UTE)?\s+(\[?[\w.]+\]?)\s*(.*)$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
             if (exec.Success)
                 RunProcedure(exec.Groups[1].Value.Trim('[', ']'), new Dictionary<string, object>(), output);
-            else
+            else if (!Database(sql, new Dictionary<string, object>(), output))
                 Run(sql, new Dictionary<string, object>(), output, false);
+        }
+
+        /// <summary>
+        /// RESTORE DATABASE [x] FROM DISK = 'file' (a copy of the file), BACKUP DATABASE [x] TO
+        /// DISK = 'file' (VACUUM INTO the file) and DROP DATABASE [x] (the file deleted); files are
+        /// relative to the data folder. False for any other statement.
+        /// </summary>
+        private bool Database(string sql, Dictionary<string, object> parameters, TokenWriter output)
+        {
+            var m = Regex.Match(sql.Trim(), @"^(RESTORE|BACKUP|DROP)\s+DATABASE\s+\[?([^\]\s]+)\]?(?:\s+(?:FROM|TO)\s+DISK\s*=\s*(?:'([^']*)'|(@\w+)))?\s*;?$", RegexOptions.IgnoreCase);
+            if (!m.Success)
+                return false;
+            var file = Path.Combine(_dataFolder, m.Groups[2].Value + ".db");
+            var disk = m.Groups[3].Success ? m.Groups[3].Value : m.Groups[4].Success ? Convert.ToString(parameters.First(p => string.Equals(p.Key, m.Groups[4].Value, StringComparison.OrdinalIgnoreCase)).Value) : null;
+            if (disk != null)
+                disk = Path.Combine(_dataFolder, disk);
+            var verb = m.Groups[1].Value.ToUpperInvariant();
+            if (verb != "RESTORE" && !File.Exists(file))
+                output.Error(3701, "Cannot " + verb.ToLowerInvariant() + " the database '" + m.Groups[2].Value + "', because it does not exist.");
+            else if (verb == "RESTORE" && File.Exists(file))
+                output.Error(1801, "Database '" + m.Groups[2].Value + "' already exists.");
+            else if (verb == "RESTORE" && !File.Exists(disk))
+                output.Error(3201, "Cannot open backup device '" + disk + "'.");
+            else
+            {
+                if (verb == "RESTORE")
+                    File.Copy(disk, file);
+                else if (verb == "DROP")
+                    File.Delete(file);
+                else
+                    using (var source = new SqliteConnection("Data Source=" + file))
+                    using (var vacuum = new SqliteCommand("VACUUM INTO @File", source))
+                    {
+                        source.Open();
+                        Directory.CreateDirectory(Path.GetDirectoryName(disk));
+                        vacuum.Parameters.AddWithValue("@File", disk);
+                        vacuum.ExecuteNonQuery();
+                    }
+                output.Done(0x00, 0, parameters.Count > 0);
+                return true;
+            }
+            output.Done(0x02, 0, parameters.Count > 0);
+            return true;
         }
 
         private void OnRpc(byte[] message, TokenWriter output)
@@ -245,7 +288,10 @@ namespace SqlServerStandIn
             {
                 var sql = Convert.ToString(parameters[0].Value);
                 var values = parameters.Skip(2).ToDictionary(p => p.Key, p => p.Value);
-                output.DoneProc(Run(sql, values, output, true) ? (ushort)0 : (ushort)0x02);
+                if (Database(sql, values, output))
+                    output.DoneProc(0);
+                else
+                    output.DoneProc(Run(sql, values, output, true) ? (ushort)0 : (ushort)0x02);
             }
             else
                 RunProcedure(procedure, parameters.ToDictionary(p => p.Key.StartsWith("@") ? p.Key : "@" + p.Key, p => p.Value), output);
