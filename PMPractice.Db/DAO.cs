@@ -245,14 +245,17 @@ namespace PMPractice.Db
             throw new NotImplementedException();
         }
 
+        /// <summary>The search procedure (sp_FindAll) of the database.</summary>
         public DataTable FindAll(string text, string action, int maxCount, string account, string lang)
         {
-            throw new NotImplementedException();
+            return _session.ExecuteProcedure("sp_FindAll", P("Text", text), P("Action", action), P("MaxCount", maxCount), P("Account", account), P("Lang", lang));
         }
 
+        /// <summary>The tags with the title of their entity or of their tag type.</summary>
         public DataTable GetGleaningTreeData()
         {
-            throw new NotImplementedException();
+            return Table(@"SELECT t.GleaningTagId, t.Name, e.ListTitle AS EntityTitle, gtt.Title AS gttTitle FROM GleaningTag t
+                LEFT JOIN MetaEntity e ON e.EntityId = t.EntityId LEFT JOIN GleaningTagType gtt ON gtt.GleaningTagTypeId = t.GleaningTagTypeId ORDER BY t.Name");
         }
 
         #endregion

@@ -164,6 +164,21 @@ namespace PMPractice.Db
         public DataTable ExecuteDataTable(string sql, params SqlParam[] parameters)
         {
             using (var command = CreateCommand(sql, parameters))
+                return Read(command);
+        }
+
+        /// <summary>The first result of a stored procedure.</summary>
+        public DataTable ExecuteProcedure(string name, params SqlParam[] parameters)
+        {
+            using (var command = CreateCommand(name, parameters))
+            {
+                command.CommandType = CommandType.StoredProcedure;
+                return Read(command);
+            }
+        }
+
+        private static DataTable Read(SqlCommand command)
+        {
             using (var reader = command.ExecuteReader())
             {
                 var table = new DataTable();

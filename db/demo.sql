@@ -133,3 +133,18 @@ INSERT INTO ModifiedEntity (AccountId, EntityId) VALUES (2, '11111111-0000-0000-
 INSERT INTO ViewSample (ViewSampleId, AccountId, ViewName, Name, Sample) VALUES
   ('cccccccc-0000-0000-0000-000000000001', 2, 'ProjectView', NULL, '{"sort": "Name"}'),
   ('cccccccc-0000-0000-0000-000000000002', 2, 'ProjectView', 'По бюджету', '{"sort": "Budget"}');
+
+INSERT INTO GleaningTagType (GleaningTagTypeId, Title) VALUES (1, 'Регионы');
+INSERT INTO GleaningTag (Name, EntityId, GleaningTagTypeId) VALUES
+  ('Проекты', '11111111-0000-0000-0000-000000000001', NULL), ('Задачи', '11111111-0000-0000-0000-000000000003', NULL),
+  ('Москва', NULL, 1), ('Казань', NULL, 1);
+INSERT INTO Comment (EntityId, DataId, AuthorID, Content, ParentId, CreationDate) VALUES
+  ('11111111-0000-0000-0000-000000000001', '1', 2, 'Начали работы', NULL, '2026-03-01 10:00:00');
+INSERT INTO Board (AccountId, Body, CreationDate) VALUES (1, 'Добро пожаловать', '2026-01-10 09:00:00'), (2, 'Отчёт готов', '2026-01-11 09:30:00');
+INSERT INTO Note (EntityId, DataId, AuthorId, AccountId, Subject, Body, Priority, CreationDate) VALUES
+  ('11111111-0000-0000-0000-000000000001', '1', 1, 2, 'Проверьте смету', 'Смета обновлена', 2, '2026-03-02 12:00:00');
+INSERT INTO MailQueue (Recipient, Subject, Body, Attempts, CreationDate) VALUES
+  ('ivanov@example.test', 'Напоминание', '<p>Срок задачи</p>', 0, '2026-03-03 08:00:00'),
+  ('petrov@example.test', 'Старое', '<p>Не отправлено</p>', 3, '2026-03-03 08:00:00');
+INSERT INTO MetaDataHandler (EntityId, Name, Query, IsDeferred, Position) VALUES
+  ('11111111-0000-0000-0000-000000000001', 'BudgetLog', 'INSERT INTO Log (Date, Type, Source, Message) VALUES (CURRENT_TIMESTAMP, ''Information'', ''BudgetLog'', ''Project '' || @ProjectId || '': '' || COALESCE(@Old_Budget, '''') || '' -> '' || COALESCE(@Budget, ''''))', 1, 1);

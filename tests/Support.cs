@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Data.SqlClient;
 using System.IO;
+using System.Linq;
 using System.Security.Principal;
 using System.Text;
 using System.Web;
@@ -201,6 +202,46 @@ namespace GALTARIA.Tests
             handler.ProcessRequest(context);
             context.Response.Flush();
             return new Answer { Status = context.Response.StatusCode, Text = output.ToString(), Context = context };
+        }
+    }
+
+    /// <summary>
+    /// The SMTP server of the tests: Debian's aiosmtpd on port 2526, keeping letters in one maildir
+    /// (a server left by an earlier run keeps serving it).
+    /// </summary>
+    public static class Smtp
+    {
+        private static string _maildir;
+
+        public static string Maildir
+        {
+            get
+            {
+                if (_maildir == null)
+                {
+                    _maildir = Path.Combine(Path.GetTempPath(), "asyst-tests-mail");
+                    if (Listening())
+                        return _maildir;
+                    var server = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("/usr/bin/python3",
+                        "-m aiosmtpd -n -l 127.0.0.1:2526 -c aiosmtpd.handlers.Mailbox " + _maildir) { UseShellExecute = false });
+                    for (int i = 0; i < 50 && !Listening(); i++)
+                        System.Threading.Thread.Sleep(100);
+                }
+                return _maildir;
+            }
+        }
+
+        private static bool Listening()
+        {
+            try { using (new System.Net.Sockets.TcpClient("127.0.0.1", 2526)) return true; }
+            catch (System.Net.Sockets.SocketException) { return false; }
+        }
+
+        /// <summary>Every letter received so far, as raw text.</summary>
+        public static List<string> Letters()
+        {
+            var folder = Path.Combine(Maildir, "new");
+            return Directory.Exists(folder) ? Directory.GetFiles(folder).Select(File.ReadAllText).ToList() : new List<string>();
         }
     }
 
