@@ -302,13 +302,13 @@ namespace PMPractice.Db.Web.Access
 
         /// <summary>
         /// The user's rights on a card: per item, the rights of the user's roles on the card (a role
-        /// holds the user's id in the card's data), else the item's defaults for users with or
-        /// without roles.
+        /// holds the user's id in the card's data under its identifier and "Id"), else the item's
+        /// defaults for users with or without roles.
         /// </summary>
         public EntityUserAccess GetUserAccess(DbSession session, User user, object id)
         {
             var data = Entity.EditForm != null ? EntityHelper.GetFormData(session, Entity.EditForm, id) : EntityHelper.GetEntityData(session, Entity, id, false);
-            var userRoles = Entity.GetRoles(true).Where(r => HoldsUser(data, r.Identifier, user.Id)).ToList();
+            var userRoles = Entity.GetRoles(true).Where(r => HoldsUser(data, r.Identifier + "Id", user.Id)).ToList();
             var result = new EntityUserAccess(userRoles.Count > 0);
             foreach (var item in GetItems())
             {

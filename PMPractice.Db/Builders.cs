@@ -89,7 +89,7 @@ namespace PMPractice.Db.Web
                     return;
             }
             html.Append("<div class='control-group'><label class='control-label' for='" + name + "'>" + title + "</label><div class='controls'>");
-            var role = Form.Entity == null ? null : Form.Entity.GetRoles(true).FirstOrDefault(r => r.Identifier == (string.IsNullOrEmpty(element.FieldName) ? element.Name : element.FieldName));
+            var role = Form.Entity == null ? null : Form.Entity.GetRoles(true).FirstOrDefault(r => r.Identifier + "Id" == (string.IsNullOrEmpty(element.FieldName) ? element.Name : element.FieldName));
             if (role != null)
             {
                 var selected = value is IEnumerable && !(value is string) ? ((IEnumerable)value).Cast<object>().Select(DbUtility.DbToString).ToList() : new List<string>();

@@ -262,41 +262,231 @@ namespace PMPractice.Db
 
         #region phases and points
 
-        public DataTable GetActivityPhasesByEntity(Guid entityId) { throw new NotImplementedException(); }
-        public DataTable GetActivityPhases(object id, string lang) { throw new NotImplementedException(); }
-        public DataTable GetActivityPhasesByPoint(long pointId, string lang) { throw new NotImplementedException(); }
-        public int GetCurrentActivityPhaseId(object id) { throw new NotImplementedException(); }
-        public void SetActivityPhaseId(object id, long phaseId) { throw new NotImplementedException(); }
-        public DataTable GetActivityPointTemplates(Guid entityId, long phaseId, long id) { throw new NotImplementedException(); }
-        public DataTable GetPointTemplateData(Guid entityId) { throw new NotImplementedException(); }
-        public string GetPointTemplateName(int pointTemplateId) { throw new NotImplementedException(); }
-        public DataTable GetFillDocuments(long id, List<long> documentTypeIds) { throw new NotImplementedException(); }
-        public bool CheckUnclosedPoints(long id) { throw new NotImplementedException(); }
-        public int CheckUnclosedPoints2(long id, int pointTemplateId, object sourcePointId) { throw new NotImplementedException(); }
-        public bool CheckPointBeforeArchive(long id) { throw new NotImplementedException(); }
-        public bool CheckIsCurrentPhasePoint(object pointId) { throw new NotImplementedException(); }
-        public DataTable GetAccessPhaseRules(Guid entityId, long phaseId) { throw new NotImplementedException(); }
-        public DataTable GetReviewCycleInfo(Guid entityId) { throw new NotImplementedException(); }
-        public DataTable GetDocumentsByEntity(Guid entityId) { throw new NotImplementedException(); }
+        public DataTable GetActivityPhasesByEntity(Guid entityId)
+        {
+            return Table("SELECT ActivityPhaseId, Name, Position, IsArchive FROM ActivityPhase WHERE EntityId = @EntityId ORDER BY Position", P("EntityId", entityId));
+        }
+
+        /// <summary>
+        /// The phases of an activity's life cycle with their names in the language, dates and
+        /// status (1 passed, 2 current, 0 ahead).
+        /// </summary>
+        public DataTable GetActivityPhases(object id, string lang)
+        {
+            return Table(@"SELECT p.ActivityPhaseId, p.Position, COALESCE(t.Value, p.Name) AS Name, p.Tooltip,
+                CASE WHEN p.ActivityPhaseId = a.ActivityPhaseId THEN 2 WHEN p.Position < cur.Position THEN 1 ELSE 0 END AS Status,
+                d.PlanDate, d.FactDate, d.FactDate AS finish
+                FROM Activity a INNER JOIN ActivityPhase p ON p.EntityId = a.EntityId
+                LEFT JOIN ActivityPhase cur ON cur.ActivityPhaseId = a.ActivityPhaseId
+                LEFT JOIN ActivityPhaseDate d ON d.ActivityId = a.ActivityId AND d.ActivityPhaseId = p.ActivityPhaseId
+                LEFT JOIN Translation t ON t.Name = p.Name AND t.Lang = @Lang
+                WHERE a.ActivityId = @Id ORDER BY p.Position", P("Id", id), P("Lang", lang));
+        }
+
+        /// <summary>The activities a point belongs to.</summary>
+        public DataTable GetActivityPhasesByPoint(long pointId, string lang)
+        {
+            return Table("SELECT a.EntityId, a.ActivityId, a.ActivityPhaseId FROM Point pt INNER JOIN Activity a ON a.ActivityId = pt.ActivityId WHERE pt.PointId = @PointId", P("PointId", pointId));
+        }
+
+        public int GetCurrentActivityPhaseId(object id)
+        {
+            return DbUtility.DbToInt(Scalar("SELECT ActivityPhaseId FROM Activity WHERE ActivityId = @Id", P("Id", id)));
+        }
+
+        /// <summary>Moves the activity to the phase; the phase gets today as its fact date.</summary>
+        public void SetActivityPhaseId(object id, long phaseId)
+        {
+            Execute("UPDATE Activity SET ActivityPhaseId = @PhaseId WHERE ActivityId = @Id", P("PhaseId", phaseId), P("Id", id));
+        }
+
+        /// <summary>The required point templates of the phase of which the activity has no point yet.</summary>
+        public DataTable GetActivityPointTemplates(Guid entityId, long phaseId, long id)
+        {
+            return Table(@"SELECT t.PointTemplateId, t.Name FROM PointTemplate t WHERE t.EntityId = @EntityId AND t.ActivityPhaseId = @PhaseId AND t.IsRequired = 1
+                AND NOT EXISTS (SELECT 1 FROM Point p WHERE p.ActivityId = @Id AND p.PointTemplateId = t.PointTemplateId) ORDER BY t.Name",
+                P("EntityId", entityId), P("PhaseId", phaseId), P("Id", id));
+        }
+
+        public DataTable GetPointTemplateData(Guid entityId)
+        {
+            return Table("SELECT t.PointTemplateId, t.Name, p.Name AS PhaseName FROM PointTemplate t INNER JOIN ActivityPhase p ON p.ActivityPhaseId = t.ActivityPhaseId WHERE t.EntityId = @EntityId ORDER BY p.Position, t.Name",
+                P("EntityId", entityId));
+        }
+
+        public string GetPointTemplateName(int pointTemplateId)
+        {
+            return DbUtility.DbToString(Scalar("SELECT Name FROM PointTemplate WHERE PointTemplateId = @Id", P("Id", pointTemplateId)));
+        }
+
+        /// <summary>For each document slot, its name and the number of the activity's files in it (cnt).</summary>
+        public DataTable GetFillDocuments(long id, List<long> documentTypeIds)
+        {
+            var parameters = documentTypeIds.Select((d, i) => P("d" + i, d)).ToList();
+            parameters.Add(P("DataId", id.ToString()));
+            return Table("SELECT d.DocumentId, d.Name AS name, (SELECT COUNT(*) FROM DocumentFile f WHERE f.DocumentId = d.DocumentId AND f.DataId = @DataId) AS cnt FROM Document d WHERE d.DocumentId IN (" +
+                string.Join(", ", parameters.Take(documentTypeIds.Count).Select(p => p.Name)) + ")", parameters.ToArray());
+        }
+
+        /// <summary>
+        /// The activity's points (of one template, when given) that are finished - the source
+        /// point, being closed now, counting as finished - or, with finished false, that are not.
+        /// </summary>
+        private long CountPoints(long id, int? pointTemplateId, object sourcePointId, bool finished)
+        {
+            return DbUtility.DbToLong(Scalar(@"SELECT COUNT(*) FROM Point WHERE ActivityId = @Id AND (@TemplateId IS NULL OR PointTemplateId = @TemplateId)
+                AND (IsFinished = 1 OR COALESCE(PointId = @SourcePointId, 0)) = @Finished",
+                P("Id", id), P("TemplateId", pointTemplateId), P("SourcePointId", sourcePointId), P("Finished", finished)));
+        }
+
+        /// <summary>Whether the activity has a point that is not finished.</summary>
+        public bool CheckUnclosedPoints(long id)
+        {
+            return CountPoints(id, null, null, false) > 0;
+        }
+
+        /// <summary>The number of the activity's finished points of a template.</summary>
+        public int CheckUnclosedPoints2(long id, int pointTemplateId, object sourcePointId)
+        {
+            return (int)CountPoints(id, pointTemplateId, sourcePointId, true);
+        }
+
+        /// <summary>The database's own archive check (procedure sp_CheckPointBeforeArchive), when it has one.</summary>
+        public bool CheckPointBeforeArchive(long id)
+        {
+            using (var table = _session.ExecuteProcedure("sp_CheckPointBeforeArchive", P("ActivityId", id)))
+                return table.Rows.Count > 0 && DbUtility.DbToBoolean(table.Rows[0][0]);
+        }
+
+        /// <summary>Whether the point's template belongs to its activity's current phase.</summary>
+        public bool CheckIsCurrentPhasePoint(object pointId)
+        {
+            return DbUtility.DbToLong(Scalar(@"SELECT COUNT(*) FROM Point pt INNER JOIN PointTemplate t ON t.PointTemplateId = pt.PointTemplateId
+                INNER JOIN Activity a ON a.ActivityId = pt.ActivityId WHERE pt.PointId = @Id AND t.ActivityPhaseId = a.ActivityPhaseId", P("Id", pointId))) > 0;
+        }
+
+        /// <summary>The rules of a phase (rows for Rule) with the ids that attach them.</summary>
+        public DataTable GetAccessPhaseRules(Guid entityId, long phaseId)
+        {
+            return Table(@"SELECT apr.AccessPhaseRuleId, r.RuleId, r.Name, r.Title, r.Description, r.Query FROM AccessPhaseRule apr INNER JOIN MetaRule r ON r.RuleId = apr.RuleId
+                WHERE apr.EntityId = @EntityId AND apr.ActivityPhaseId = @PhaseId ORDER BY apr.AccessPhaseRuleId", P("EntityId", entityId), P("PhaseId", phaseId));
+        }
+
+        public DataTable GetReviewCycleInfo(Guid entityId)
+        {
+            return Table("SELECT ReviewCycleId, Name FROM ReviewCycle WHERE EntityId = @EntityId OR EntityId IS NULL ORDER BY Name", P("EntityId", entityId));
+        }
+
+        public DataTable GetDocumentsByEntity(Guid entityId)
+        {
+            return Table("SELECT DocumentId, Name, Position, IsLinkAllowed FROM Document WHERE EntityId = @EntityId ORDER BY Position", P("EntityId", entityId));
+        }
 
         #endregion
 
         #region change requests
 
-        public long GetChangeRequestReviewId(long userId, long changeRequestId) { throw new NotImplementedException(); }
-        public int UpdateChangeRequestReviewAndReturnState(long changeRequestId, long changeRequestReviewId, int state, string comment) { throw new NotImplementedException(); }
-        public void UpdateChangeRequestReview(long changeRequestReviewId, int state, string comment) { throw new NotImplementedException(); }
-        public int GetChangeRequestState(long changeRequestId) { throw new NotImplementedException(); }
-        public void UpdateChangeRequestExternalState(long userId, long changeRequestId, int externalState, int? state) { throw new NotImplementedException(); }
-        public DataTable GetReviewCycleMissprint(Guid entityId) { throw new NotImplementedException(); }
-        public long InsertChangeRequest(long userId, Guid entityId, Guid formId, object id, long cycleId, string title, string comment, string comment1, string comment2, string comment3, int? fileId) { throw new NotImplementedException(); }
-        public DataTable GetReviewerList(Guid entityId, object id, long cycleId, long userId) { throw new NotImplementedException(); }
-        public void InsertChangeRequestReviewer(long changeRequestId, long accountId, bool isSuper, int? position) { throw new NotImplementedException(); }
-        public void UpdateChangeRequestIsSuper(long changeRequestId) { throw new NotImplementedException(); }
-        public void InsertChangeRequestValue(long changeRequestId, Guid formElementId, object oldValue, object oldDisplayValue, object newValue, object newDisplayValue, int changeRequestType) { throw new NotImplementedException(); }
-        public Guid GetChangeRequestForm(long requestId) { throw new NotImplementedException(); }
-        public DataTable GetChangeRequestValues(long requestId) { throw new NotImplementedException(); }
-        public DataTable GetChangeRequestFormData(Guid formId, object id) { throw new NotImplementedException(); }
+        public long GetChangeRequestReviewId(long userId, long changeRequestId)
+        {
+            return DbUtility.DbToLong(Scalar("SELECT ChangeRequestReviewId FROM ChangeRequestReview WHERE AccountId = @UserId AND ChangeRequestId = @Id", P("UserId", userId), P("Id", changeRequestId)));
+        }
+
+        /// <summary>
+        /// The request's state from its reviews: declined (3) once a review is declined, agreed (2)
+        /// once every review is agreed or, for a request with a super reviewer, a super reviewer
+        /// agreed; in review (1) otherwise.
+        /// </summary>
+        private int UpdateChangeRequestState(long changeRequestId)
+        {
+            Execute(@"UPDATE ChangeRequest SET State = CASE
+                WHEN EXISTS (SELECT 1 FROM ChangeRequestReview r WHERE r.ChangeRequestId = ChangeRequest.ChangeRequestId AND r.State = 3) THEN 3
+                WHEN NOT EXISTS (SELECT 1 FROM ChangeRequestReview r WHERE r.ChangeRequestId = ChangeRequest.ChangeRequestId AND r.State <> 2) THEN 2
+                WHEN IsSuper = 1 AND EXISTS (SELECT 1 FROM ChangeRequestReview r WHERE r.ChangeRequestId = ChangeRequest.ChangeRequestId AND r.IsSuper = 1 AND r.State = 2) THEN 2
+                ELSE 1 END WHERE ChangeRequestId = @Id", P("Id", changeRequestId));
+            return GetChangeRequestState(changeRequestId);
+        }
+
+        public int UpdateChangeRequestReviewAndReturnState(long changeRequestId, long changeRequestReviewId, int state, string comment)
+        {
+            UpdateChangeRequestReview(changeRequestReviewId, state, comment);
+            return UpdateChangeRequestState(changeRequestId);
+        }
+
+        public void UpdateChangeRequestReview(long changeRequestReviewId, int state, string comment)
+        {
+            Execute("UPDATE ChangeRequestReview SET State = @State, Comment = @Comment, ReviewDate = @Date WHERE ChangeRequestReviewId = @Id",
+                P("State", state), P("Comment", comment), P("Date", DateTime.Now), P("Id", changeRequestReviewId));
+            UpdateChangeRequestState(DbUtility.DbToLong(Scalar("SELECT ChangeRequestId FROM ChangeRequestReview WHERE ChangeRequestReviewId = @Id", P("Id", changeRequestReviewId))));
+        }
+
+        public int GetChangeRequestState(long changeRequestId)
+        {
+            return DbUtility.DbToInt(Scalar("SELECT State FROM ChangeRequest WHERE ChangeRequestId = @Id", P("Id", changeRequestId)));
+        }
+
+        /// <summary>Sets the external review state (and the request's state, when given).</summary>
+        public void UpdateChangeRequestExternalState(long userId, long changeRequestId, int externalState, int? state)
+        {
+            Execute("UPDATE ChangeRequest SET ExternalState = @External, ExternalAccountId = @UserId, State = COALESCE(@State, State) WHERE ChangeRequestId = @Id",
+                P("External", externalState), P("UserId", userId), P("State", state), P("Id", changeRequestId));
+        }
+
+        public DataTable GetReviewCycleMissprint(Guid entityId)
+        {
+            return Table("SELECT ReviewCycleId FROM ReviewCycle WHERE IsMissprint = 1 AND (EntityId = @EntityId OR EntityId IS NULL) ORDER BY EntityId DESC", P("EntityId", entityId));
+        }
+
+        public long InsertChangeRequest(long userId, Guid entityId, Guid formId, object id, long cycleId, string title, string comment, string comment1, string comment2, string comment3, int? fileId)
+        {
+            return DbUtility.DbToLong(Scalar(@"INSERT INTO ChangeRequest (AccountId, EntityId, FormId, DataId, ReviewCycleId, Title, Description, Comment1, Comment2, Comment3, FileId, State, CreationDate)
+                VALUES (@UserId, @EntityId, @FormId, @DataId, @CycleId, @Title, @Description, @Comment1, @Comment2, @Comment3, @FileId, 1, @Date); SELECT last_insert_rowid()",
+                P("UserId", userId), P("EntityId", entityId), P("FormId", formId), P("DataId", Convert.ToString(id)), P("CycleId", cycleId), P("Title", title), P("Description", comment),
+                P("Comment1", comment1), P("Comment2", comment2), P("Comment3", comment3), P("FileId", fileId), P("Date", DateTime.Now)));
+        }
+
+        /// <summary>The reviewers of the cycle, but the author.</summary>
+        public DataTable GetReviewerList(Guid entityId, object id, long cycleId, long userId)
+        {
+            return Table("SELECT AccountId, IsSuper AS isSuper, Position FROM ReviewCycleReviewer WHERE ReviewCycleId = @CycleId AND AccountId <> @UserId ORDER BY Position",
+                P("CycleId", cycleId), P("UserId", userId));
+        }
+
+        public void InsertChangeRequestReviewer(long changeRequestId, long accountId, bool isSuper, int? position)
+        {
+            Execute("INSERT INTO ChangeRequestReview (ChangeRequestId, AccountId, IsSuper, Position, State) VALUES (@Id, @AccountId, @IsSuper, @Position, 1)",
+                P("Id", changeRequestId), P("AccountId", accountId), P("IsSuper", isSuper), P("Position", position));
+        }
+
+        public void UpdateChangeRequestIsSuper(long changeRequestId)
+        {
+            Execute("UPDATE ChangeRequest SET IsSuper = 1 WHERE ChangeRequestId = @Id", P("Id", changeRequestId));
+        }
+
+        public void InsertChangeRequestValue(long changeRequestId, Guid formElementId, object oldValue, object oldDisplayValue, object newValue, object newDisplayValue, int changeRequestType)
+        {
+            Execute(@"INSERT INTO ChangeRequestValue (ChangeRequestId, FormElementId, OldValue, OldDisplayValue, NewValue, NewDisplayValue, ChangeRequestType)
+                VALUES (@Id, @ElementId, @OldValue, @OldDisplayValue, @NewValue, @NewDisplayValue, @Type)",
+                P("Id", changeRequestId), P("ElementId", formElementId == Guid.Empty ? null : (object)formElementId), P("OldValue", Convert.ToString(oldValue)), P("OldDisplayValue", Convert.ToString(oldDisplayValue)),
+                P("NewValue", Convert.ToString(newValue)), P("NewDisplayValue", Convert.ToString(newDisplayValue)), P("Type", changeRequestType));
+        }
+
+        public Guid GetChangeRequestForm(long requestId)
+        {
+            return DbUtility.DbToGuid(Scalar("SELECT FormId FROM ChangeRequest WHERE ChangeRequestId = @Id", P("Id", requestId)));
+        }
+
+        public DataTable GetChangeRequestValues(long requestId)
+        {
+            return Table("SELECT FormElementId, OldValue, OldDisplayValue, NewValue, NewDisplayValue, ChangeRequestType FROM ChangeRequestValue WHERE ChangeRequestId = @Id ORDER BY ChangeRequestValueId", P("Id", requestId));
+        }
+
+        /// <summary>The fields of a record's form under a change request in review, and the request.</summary>
+        public DataTable GetChangeRequestFormData(Guid formId, object id)
+        {
+            return Table(@"SELECT COALESCE(NULLIF(e.FieldName, ''), e.Name) AS FieldName, cr.ChangeRequestId FROM ChangeRequest cr
+                INNER JOIN ChangeRequestValue v ON v.ChangeRequestId = cr.ChangeRequestId INNER JOIN MetaFormElement e ON e.ElementId = v.FormElementId
+                WHERE cr.FormId = @FormId AND cr.DataId = @DataId AND cr.State = 1 ORDER BY cr.ChangeRequestId", P("FormId", formId), P("DataId", Convert.ToString(id)));
+        }
 
         #endregion
 

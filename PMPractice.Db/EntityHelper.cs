@@ -9,8 +9,8 @@ namespace PMPractice.Db.Web
 {
     /// <summary>
     /// Reads, saves and deletes the records of entities: the entity's table row (keys are the
-    /// column names) and its role members (keys are the role identifiers, values lists of
-    /// account ids).
+    /// column names) and its role members (keys are the role identifier and "Id", values lists
+    /// of account ids).
     /// </summary>
     public static class EntityHelper
     {
@@ -76,7 +76,7 @@ namespace PMPractice.Db.Web
             foreach (var column in entity.GetColumns(true))
                 data[column.Name] = withDefaults ? column.DefaultValue : null;
             foreach (var role in entity.GetRoles(true))
-                data[role.Identifier] = new List<object>();
+                data[role.Identifier + "Id"] = new List<object>();
             return data;
         }
 
@@ -98,7 +98,7 @@ namespace PMPractice.Db.Web
                 using (var members = session.ExecuteDataTable("SELECT RoleId, AccountId FROM RoleMember WHERE EntityId = @EntityId AND DataId = @DataId ORDER BY RoleMemberId",
                     new SqlParam("EntityId", entity.Id), new SqlParam("DataId", Convert.ToString(id))))
                     foreach (var role in entity.GetRoles(true))
-                        data[role.Identifier] = members.Rows.Cast<DataRow>().Where(r => DbUtility.DbToLong(r["RoleId"]) == role.Id)
+                        data[role.Identifier + "Id"] = members.Rows.Cast<DataRow>().Where(r => DbUtility.DbToLong(r["RoleId"]) == role.Id)
                             .Select(r => (object)DbUtility.DbToLong(r["AccountId"])).ToList();
                 return data;
             }
@@ -158,7 +158,7 @@ namespace PMPractice.Db.Web
             foreach (var role in entity.GetRoles(true))
             {
                 object value;
-                if (!data.TryGetValue(role.Identifier, out value))
+                if (!data.TryGetValue(role.Identifier + "Id", out value))
                     continue;
                 var accounts = value is IEnumerable && !(value is string) ? ((IEnumerable)value).Cast<object>().ToList() : new List<object> { value };
                 var key = new[] { new SqlParam("EntityId", entity.Id), new SqlParam("DataId", Convert.ToString(id)), new SqlParam("RoleId", role.Id) };
@@ -166,9 +166,9 @@ namespace PMPractice.Db.Web
                 foreach (var account in accounts.Where(a => !DbUtility.DbIsEmpty(a)))
                     session.ExecuteNonQuery("INSERT INTO RoleMember (EntityId, DataId, RoleId, AccountId) VALUES (@EntityId, @DataId, @RoleId, @AccountId)",
                         key.Concat(new[] { new SqlParam("AccountId", DbUtility.DbToLong(account is IDictionary<string, object> ? ((IDictionary<string, object>)account)["Id"] : account)) }).ToArray());
-                var before = old == null ? null : old[role.Identifier];
+                var before = old == null ? null : old[role.Identifier + "Id"];
                 if (Text(before) != Text(accounts))
-                    changes.AddField(role.Identifier, role.Name, before, accounts);
+                    changes.AddField(role.Identifier + "Id", role.Name, before, accounts);
             }
             changes.Save(session, entity, id, isNew, userContext, changeRequestId);
         }

@@ -13,19 +13,14 @@ namespace PMPractice.Db.Meta.Model
     {
         public ElementAttributes(string json)
         {
-            Attr = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            Attr = new System.Collections.Specialized.StringDictionary();
             if (!string.IsNullOrWhiteSpace(json))
                 foreach (var pair in JsonConvert.DeserializeObject<Dictionary<string, string>>(json))
                     Attr[pair.Key] = pair.Value;
         }
 
         /// <summary>Attribute values by name; an absent attribute reads as null.</summary>
-        public IDictionary<string, string> Attr { get; private set; }
-
-        public string this[string name]
-        {
-            get { string value; return Attr.TryGetValue(name, out value) ? value : null; }
-        }
+        public System.Collections.Specialized.StringDictionary Attr { get; private set; }
     }
 
     /// <summary>An element of a form: a field editor, a role, a tab sheet, a group or a text.</summary>
@@ -166,7 +161,7 @@ namespace PMPractice.Db.Meta.Model
             foreach (var column in entity.GetColumns(true).Where(c => c.IsVisible))
                 form.Elements.Add(new FormElement(form, "Field", column.Name, column.Title, column.Name));
             foreach (var role in entity.GetRoles(true))
-                form.Elements.Add(new FormElement(form, "Role", role.Identifier, role.Name, role.Identifier));
+                form.Elements.Add(new FormElement(form, "Role", role.Identifier, role.Name, role.Identifier + "Id"));
             return form;
         }
 

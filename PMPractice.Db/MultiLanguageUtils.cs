@@ -66,7 +66,7 @@ namespace PMPractice.Db
         {
             if (string.IsNullOrEmpty(text))
                 return text;
-            return Regex.Replace(text, MagicString + @"(\w+?)" + MagicString, m => Translate(m.Value) ?? m.Value);
+            return Regex.Replace(text, MagicString + @"([^#<>""']+?)" + MagicString, m => Translate(m.Value) ?? m.Value);
         }
 
         /// <summary>The text in the thread's language; an unknown key is shown without its markers.</summary>
@@ -74,7 +74,7 @@ namespace PMPractice.Db
         {
             if (string.IsNullOrEmpty(text))
                 return text;
-            return Regex.Replace(text, MagicString + @"(\w+?)" + MagicString, m => Translate(m.Value) ?? m.Groups[1].Value);
+            return Regex.Replace(text, MagicString + @"([^#<>""']+?)" + MagicString, m => Translate(m.Value) ?? m.Groups[1].Value);
         }
 
         /// <summary>As ThreadCultureString, but leaves the text unchanged when a key is unknown.</summary>

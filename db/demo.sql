@@ -5,12 +5,14 @@ INSERT INTO Account (AccountId, Account, FullName, Email, Enabled, Lang) VALUES
   (1, 'admin', 'Администратор', 'admin@example.test', 1, 'ru'),
   (2, 'ivanov', 'Иванов Иван', 'ivanov@example.test', 1, 'ru'),
   (3, 'petrov', 'Petrov Petr', 'petrov@example.test', 1, 'en'),
-  (4, 'sidorov', 'Сидоров Сидор', NULL, 0, 'ru');
+  (4, 'sidorov', 'Сидоров Сидор', NULL, 0, 'ru'),
+  (5, 'kozlov', 'Козлов Кирилл', 'kozlov@example.test', 1, 'ru');
 INSERT INTO [User] (UserId, Password, PasswordHash, PasswordSalt, IsFunctionalAdministrator) VALUES
   (1, 'admin', 'oQoSLZ6zsY9YVaSbQAroWiCjeOf0vDAxWrk+BYFr1Ew=', 'Qz7!salt#A1b2C3d', 1),
   (2, 'ivanov123', 'lXg6TgkiKrmgkZQjkE4bP/w0ffKWJWvpWzbAft7LAj8=', 'iV9%k3Jh5Gf7Ds1A', 0),
   (3, NULL, 'L1zXTvujsV2SGcrREwkAx9bi9W5me9uHDOq6rAkHv8k=', 'pT4$s8Lm0Nq2Rv6W', 0),
-  (4, 'sidorov', NULL, NULL, 0);
+  (4, 'sidorov', NULL, NULL, 0),
+  (5, 'kozlov123', NULL, NULL, 0);
 INSERT INTO Deputy (AccountId, DeputyId, BeginDate, EndDate) VALUES (2, 3, '2026-01-01 00:00:00', '2030-12-31 00:00:00');
 
 INSERT INTO Translation (Name, Lang, Value) VALUES
@@ -27,10 +29,28 @@ INSERT INTO MetaSetting (Name, Value) VALUES
   ('ViewCSS', '.view-row { padding: 2px; }'), ('ViewJS', 'var viewHint = "##ViewRefresh##";');
 
 INSERT INTO ProjectStatus (StatusId, Name) VALUES (1, 'Планирование'), (2, 'Исполнение'), (3, 'Закрыт');
+-- The life cycle of a project: its phases, point templates, document slots and phase rules.
+INSERT INTO ActivityPhase (ActivityPhaseId, EntityId, Name, Position, IsArchive, Tooltip) VALUES
+  (1, '11111111-0000-0000-0000-000000000001', 'Инициация', 1, 0, 'Устав и команда'),
+  (2, '11111111-0000-0000-0000-000000000001', 'Планирование', 2, 0, 'Смета'),
+  (3, '11111111-0000-0000-0000-000000000001', 'Исполнение', 3, 0, 'Работы'),
+  (4, '11111111-0000-0000-0000-000000000001', 'Архив', 4, 1, NULL);
 INSERT INTO Project (ProjectId, Name, Code, Budget, StartDate, StatusId, ActivityPhaseId) VALUES
-  (1, 'Строительство склада', 'PRJ-001', 1500000, '2026-02-01 00:00:00', 2, NULL),
-  (2, 'Внедрение CRM', 'PRJ-002', 420000.5, '2026-03-15 00:00:00', 1, NULL),
-  (3, 'Ремонт офиса', 'PRJ-003', 99000, '2025-11-20 00:00:00', 3, NULL);
+  (1, 'Строительство склада', 'PRJ-001', 1500000, '2026-02-01 00:00:00', 2, 3),
+  (2, 'Внедрение CRM', 'PRJ-002', 420000.5, '2026-03-15 00:00:00', 1, 1),
+  (3, 'Ремонт офиса', 'PRJ-003', 99000, '2025-11-20 00:00:00', 3, 4);
+INSERT INTO ActivityPhaseDate (ActivityId, ActivityPhaseId, PlanDate, FactDate) VALUES
+  (1, 1, '2026-02-01 00:00:00', '2026-02-03 00:00:00'), (1, 2, '2026-02-15 00:00:00', '2026-02-20 00:00:00'), (1, 3, '2026-06-01 00:00:00', NULL);
+INSERT INTO PointTemplate (PointTemplateId, EntityId, ActivityPhaseId, Name, IsRequired) VALUES
+  (1, '11111111-0000-0000-0000-000000000001', 1, 'Утверждение устава', 1),
+  (2, '11111111-0000-0000-0000-000000000001', 2, 'Смета утверждена', 1),
+  (3, '11111111-0000-0000-0000-000000000001', 3, 'Приёмка работ', 1);
+INSERT INTO Point (PointId, ActivityId, PointTemplateId, Name, IsFinished, FinishDate) VALUES
+  (1, 1, 1, 'Устав', 1, '2026-02-03 00:00:00'), (2, 1, 2, 'Смета', 1, '2026-02-20 00:00:00'), (3, 1, 3, 'Приёмка', 0, NULL);
+INSERT INTO Document (DocumentId, EntityId, Name, Position) VALUES
+  (1, '11111111-0000-0000-0000-000000000001', 'Устав проекта', 1), (2, '11111111-0000-0000-0000-000000000001', 'Смета', 2);
+INSERT INTO DocumentFile (DocumentId, DataId, ActivityPhaseId, Name, Url, IsLink, CreationAuthorId, CreationDate) VALUES
+  (1, '1', 1, 'Устав склада', 'http://intranet.example.test/charter', 1, 2, '2026-02-02 00:00:00');
 INSERT INTO Task (TaskId, ProjectId, Name) VALUES (1, 1, 'Заливка фундамента'), (2, 1, 'Монтаж кровли');
 
 INSERT INTO MetaEntity (EntityId, Name, Title, ListTitle, EntityOwner, IsSystem, Kind, TableName, EntityIdFieldName, EntityDisplayFieldName, IsViewSampled, IsAccessMatrixVisible, IsViewHomeVisible, IsSearchable, DefaultViewId, EditFormId, ViewFormId) VALUES
@@ -91,12 +111,12 @@ INSERT INTO MetaFormElement (ElementId, FormId, ParentId, Name, Title, ElementTy
   ('55555555-0000-0000-0000-000000000001', '44444444-0000-0000-0000-000000000001', NULL, 'MainTab', 'Основное', 'TabSheet', NULL, NULL, 1, 1, 0, 1, '{"id": "tabMain"}', NULL, NULL, NULL),
   ('55555555-0000-0000-0000-000000000002', '44444444-0000-0000-0000-000000000001', '55555555-0000-0000-0000-000000000001', 'Name', '##ProjectName##', 'Field', 'Name', 'Name', 1, 0, 0, 0, NULL, NULL, NULL, NULL),
   ('55555555-0000-0000-0000-000000000003', '44444444-0000-0000-0000-000000000001', '55555555-0000-0000-0000-000000000001', 'Code', 'Код', 'Field', 'Code', 'Code', 2, 0, 0, 1, NULL, NULL, NULL, NULL),
-  ('55555555-0000-0000-0000-000000000004', '44444444-0000-0000-0000-000000000001', '55555555-0000-0000-0000-000000000001', 'Budget', 'Бюджет', 'Field', 'Budget', 'Budget', 3, 1, 0, 1, NULL, NULL, NULL, NULL),
+  ('55555555-0000-0000-0000-000000000004', '44444444-0000-0000-0000-000000000001', '55555555-0000-0000-0000-000000000001', 'Budget', 'Бюджет', 'Field', 'Budget', 'Budget', 3, 0, 0, 1, NULL, NULL, NULL, NULL),
   ('55555555-0000-0000-0000-000000000005', '44444444-0000-0000-0000-000000000001', '55555555-0000-0000-0000-000000000001', 'StartDate', 'Дата начала', 'Field', 'StartDate', 'StartDate', 4, 0, 0, 1, NULL, NULL, NULL, NULL),
   ('55555555-0000-0000-0000-000000000006', '44444444-0000-0000-0000-000000000001', '55555555-0000-0000-0000-000000000001', 'Status', 'Статус', 'Field', 'StatusId', 'Status', 5, 0, 0, 1, NULL,
      'SELECT StatusId, Name FROM ProjectStatus ORDER BY StatusId', 'StatusId', 'Name'),
-  ('55555555-0000-0000-0000-000000000007', '44444444-0000-0000-0000-000000000001', NULL, 'Manager', 'Руководитель проекта', 'Role', 'Manager', 'Manager', 2, 0, 1, 1, NULL, NULL, NULL, NULL),
-  ('55555555-0000-0000-0000-000000000008', '44444444-0000-0000-0000-000000000001', NULL, 'Team', 'Команда', 'Role', 'Team', 'Team', 3, 0, 1, 1, NULL, NULL, NULL, NULL),
+  ('55555555-0000-0000-0000-000000000007', '44444444-0000-0000-0000-000000000001', NULL, 'Manager', 'Руководитель проекта', 'Role', 'ManagerId', 'Manager', 2, 0, 1, 1, NULL, NULL, NULL, NULL),
+  ('55555555-0000-0000-0000-000000000008', '44444444-0000-0000-0000-000000000001', NULL, 'Team', 'Команда', 'Role', 'TeamId', 'Team', 3, 1, 1, 1, NULL, NULL, NULL, NULL),
   ('55555555-0000-0000-0000-000000000011', '44444444-0000-0000-0000-000000000002', NULL, 'Name', '##ProjectName##', 'Field', 'Name', 'Name', 1, 0, 0, 0, NULL, NULL, NULL, NULL),
   ('55555555-0000-0000-0000-000000000012', '44444444-0000-0000-0000-000000000002', NULL, 'Budget', 'Бюджет', 'Field', 'Budget', 'Budget', 2, 0, 0, 1, NULL, NULL, NULL, NULL),
   ('55555555-0000-0000-0000-000000000013', '44444444-0000-0000-0000-000000000002', NULL, 'Hint', NULL, 'Text', NULL, NULL, 3, 0, 0, 1, NULL, NULL, NULL, NULL);
@@ -109,9 +129,13 @@ INSERT INTO MetaFormHandlerAction (ActionId, HandlerId, Name, Position, Query, T
 INSERT INTO MetaSaveCheck (EntityId, Position, Query, Message) VALUES
   ('11111111-0000-0000-0000-000000000001', 1, 'SELECT COUNT(*) FROM Project WHERE ProjectId = @Id AND (Budget IS NULL OR Budget >= 0)', 'Бюджет не может быть отрицательным');
 
-INSERT INTO MetaRuleType (RuleTypeId, Name) VALUES ('99999999-0000-0000-0000-000000000001', 'Validation');
+INSERT INTO MetaRuleType (RuleTypeId, Name) VALUES ('99999999-0000-0000-0000-000000000001', 'Validation'), ('99999999-0000-0000-0000-000000000002', 'PhaseRules');
 INSERT INTO MetaRule (RuleId, RuleTypeId, Name, Title, Description, Query) VALUES
-  (1, '99999999-0000-0000-0000-000000000001', 'BudgetPositive', 'Бюджет больше нуля', 'Бюджет должен быть больше нуля', 'SELECT CASE WHEN CAST(@Budget AS FLOAT) > 0 THEN 1 ELSE 0 END');
+  (1, '99999999-0000-0000-0000-000000000001', 'BudgetPositive', 'Бюджет больше нуля', 'Бюджет должен быть больше нуля', 'SELECT CASE WHEN CAST(@Budget AS FLOAT) > 0 THEN 1 ELSE 0 END'),
+  (2, '99999999-0000-0000-0000-000000000002', 'HasStartDate', 'Дата начала указана', 'Укажите дату начала', 'SELECT CASE WHEN @StartDate IS NULL THEN 0 ELSE 1 END'),
+  (3, '99999999-0000-0000-0000-000000000002', 'BudgetSet', 'Бюджет указан', 'Укажите бюджет', 'SELECT CASE WHEN @Budget IS NULL THEN 0 ELSE 1 END');
+INSERT INTO AccessPhaseRule (EntityId, ActivityPhaseId, RuleId) VALUES
+  ('11111111-0000-0000-0000-000000000001', 1, 2), ('11111111-0000-0000-0000-000000000001', 3, 3);
 
 INSERT INTO MetaPage (PageId, Name, Title, MasterPageId) VALUES
   ('88888888-0000-0000-0000-000000000001', 'Master', 'Общее', NULL),
@@ -148,3 +172,42 @@ INSERT INTO MailQueue (Recipient, Subject, Body, Attempts, CreationDate) VALUES
   ('petrov@example.test', 'Старое', '<p>Не отправлено</p>', 3, '2026-03-03 08:00:00');
 INSERT INTO MetaDataHandler (EntityId, Name, Query, IsDeferred, Position) VALUES
   ('11111111-0000-0000-0000-000000000001', 'BudgetLog', 'INSERT INTO Log (Date, Type, Source, Message) VALUES (CURRENT_TIMESTAMP, ''Information'', ''BudgetLog'', ''Project '' || @ProjectId || '': '' || COALESCE(@Old_Budget, '''') || '' -> '' || COALESCE(@Budget, ''''))', 1, 1);
+
+-- System entities read by the phase and change request handlers.
+INSERT INTO MetaEntity (EntityId, Name, Title, ListTitle, EntityOwner, IsSystem, Kind, TableName, EntityIdFieldName, EntityDisplayFieldName) VALUES
+  ('11111111-0000-0000-0000-000000000005', 'ActivityPhase', 'Фаза', 'Фазы', '', 1, 0, 'ActivityPhase', 'ActivityPhaseId', 'Name'),
+  ('11111111-0000-0000-0000-000000000006', 'ChangeRequest', 'Запрос на изменение', 'Запросы на изменение', '', 1, 0, 'ChangeRequest', 'ChangeRequestId', 'Title'),
+  ('11111111-0000-0000-0000-000000000007', 'ChangeRequestReview', 'Согласование запроса', 'Согласования', '', 1, 0, 'ChangeRequestReview', 'ChangeRequestReviewId', 'Comment');
+INSERT INTO MetaField (FieldId, EntityId, Name, Title, DataTypeName, IsVisible, Position) VALUES
+  ('22222222-0000-0000-0000-000000000051', '11111111-0000-0000-0000-000000000005', 'Name', 'Наименование', 'nvarchar', 1, 1),
+  ('22222222-0000-0000-0000-000000000052', '11111111-0000-0000-0000-000000000005', 'IsArchive', 'Архив', 'bit', 1, 2),
+  ('22222222-0000-0000-0000-000000000061', '11111111-0000-0000-0000-000000000006', 'Title', 'Заголовок', 'nvarchar', 1, 1),
+  ('22222222-0000-0000-0000-000000000062', '11111111-0000-0000-0000-000000000006', 'State', 'Состояние', 'int', 1, 2),
+  ('22222222-0000-0000-0000-000000000071', '11111111-0000-0000-0000-000000000007', 'State', 'Состояние', 'int', 1, 1);
+INSERT INTO MetaDataHandler (EntityId, Name, Query, IsDeferred, Position) VALUES
+  ('11111111-0000-0000-0000-000000000006', 'RequestLog', 'INSERT INTO Log (Date, Type, Source, Message) VALUES (CURRENT_TIMESTAMP, ''Information'', ''RequestLog'', ''Request '' || @ChangeRequestId || '': '' || COALESCE(@Old_State, '''') || '' -> '' || @State)', 0, 1);
+
+-- Review cycles, the access matrix of projects and a local profile.
+INSERT INTO ReviewCycle (ReviewCycleId, EntityId, Name, DocumentId, IsGrouping, IsMissprint) VALUES
+  (1, '11111111-0000-0000-0000-000000000001', 'Согласование бюджета', 2, 0, 0),
+  (2, '11111111-0000-0000-0000-000000000001', 'Опечатка', 0, 0, 1);
+INSERT INTO ReviewCycleReviewer (ReviewCycleId, AccountId, IsSuper, Position) VALUES (1, 1, 1, 1), (1, 3, 0, 2), (2, 1, 0, 1);
+INSERT INTO AccessRule (AccessRuleId, EntityId, ActivityPhaseId, Name, Position, Query) VALUES
+  (1, '11111111-0000-0000-0000-000000000001', 3, 'Закрытый проект', 1, 'SELECT CASE WHEN @StatusId = 3 THEN 1 ELSE 0 END');
+INSERT INTO AccessItem (AccessItemId, EntityId, ActivityPhaseId, AccessRuleId, ItemType, ItemId, IsRequired, DefaultIsVisible, DefaultIsReadonly, DefaultReviewCycleId, RoleDefaultIsVisible, RoleDefaultIsReadonly, RoleDefaultReviewCycleId) VALUES
+  (1, '11111111-0000-0000-0000-000000000001', 3, 0, 1, '22222222000000000000000000000004', 1, 0, 1, 0, 1, 1, 1),
+  (2, '11111111-0000-0000-0000-000000000001', 3, 0, 4, 'tabMain', 0, 0, 1, 0, 1, 0, 0),
+  (3, '11111111-0000-0000-0000-000000000001', 3, 0, 7, '2', 0, 0, 0, 0, 1, 0, 0),
+  (4, '11111111-0000-0000-0000-000000000001', 3, 1, 1, '22222222000000000000000000000002', 0, 1, 1, 0, 1, 1, 0),
+  (5, '11111111-0000-0000-0000-000000000001', 1, 0, 2, '2', 1, 1, 1, 0, 1, 0, 0),
+  (6, '11111111-0000-0000-0000-000000000001', 1, 0, 5, '1', 1, 1, 0, 0, 1, 0, 0),
+  (7, '11111111-0000-0000-0000-000000000001', 3, 0, 1, '22222222000000000000000000000003', 0, 1, 1, 0, 1, 0, 0);
+INSERT INTO AccessItemRole (AccessItemId, RoleId, ParentEntityId, IsVisible, IsReadonly, ReviewCycleId) VALUES (1, 1, NULL, 1, 0, 0);
+INSERT INTO LocalProfile (EntityId, DataId, ItemType, ItemId, Value) VALUES
+  ('11111111-0000-0000-0000-000000000001', '1', 1, '22222222000000000000000000000003', 3),
+  ('11111111-0000-0000-0000-000000000001', '2', 6, '1', 2);
+INSERT INTO ChangeRequest (ChangeRequestId, AccountId, EntityId, FormId, DataId, ReviewCycleId, Title, State, IsSuper, CreationDate) VALUES
+  (1, 3, '11111111-0000-0000-0000-000000000001', '44444444-0000-0000-0000-000000000001', '1', 1, 'Новый статус', 1, 1, '2026-03-05 00:00:00');
+INSERT INTO ChangeRequestValue (ChangeRequestId, FormElementId, OldValue, OldDisplayValue, NewValue, NewDisplayValue, ChangeRequestType) VALUES
+  (1, '55555555-0000-0000-0000-000000000006', '2', 'Исполнение', '3', 'Закрыт', 0);
+INSERT INTO ChangeRequestReview (ChangeRequestId, AccountId, IsSuper, Position, State) VALUES (1, 1, 1, 1, 1), (1, 2, 0, 2, 1);

@@ -65,6 +65,24 @@ CREATE TABLE Comment (CommentListID INTEGER PRIMARY KEY, EntityId UNIQUEIDENTIFI
 CREATE TABLE ChatTemplate (ChatTemplateId INTEGER PRIMARY KEY, AccountId INT NOT NULL REFERENCES Account(AccountId), Template NVARCHAR);
 CREATE TABLE Note (NoteId INTEGER PRIMARY KEY, EntityId UNIQUEIDENTIFIER, DataId NVARCHAR, AuthorId INT, AccountId INT NOT NULL REFERENCES Account(AccountId), Subject NVARCHAR, Body NVARCHAR, Priority INT, CreationDate DATETIME, DigestDate DATETIME);
 CREATE TABLE MailQueue (MailQueueId INTEGER PRIMARY KEY, Recipient NVARCHAR, Subject NVARCHAR, Body NVARCHAR, Attempts INT NOT NULL DEFAULT 0, CreationDate DATETIME, SentDate DATETIME);
+CREATE TABLE ActivityPhase (ActivityPhaseId INTEGER PRIMARY KEY, EntityId UNIQUEIDENTIFIER NOT NULL, Name NVARCHAR NOT NULL, Position INT NOT NULL, IsArchive BIT NOT NULL DEFAULT 0, Tooltip NVARCHAR);
+CREATE TABLE Activity (ActivityId INTEGER PRIMARY KEY, EntityId UNIQUEIDENTIFIER NOT NULL, ActivityPhaseId INT REFERENCES ActivityPhase(ActivityPhaseId));
+CREATE TABLE ActivityPhaseDate (ActivityId INT NOT NULL REFERENCES Activity(ActivityId), ActivityPhaseId INT NOT NULL REFERENCES ActivityPhase(ActivityPhaseId), PlanDate DATETIME, FactDate DATETIME, PRIMARY KEY (ActivityId, ActivityPhaseId));
+CREATE TABLE PointTemplate (PointTemplateId INTEGER PRIMARY KEY, EntityId UNIQUEIDENTIFIER NOT NULL, ActivityPhaseId INT NOT NULL REFERENCES ActivityPhase(ActivityPhaseId), Name NVARCHAR NOT NULL, IsRequired BIT NOT NULL DEFAULT 0);
+CREATE TABLE Point (PointId INTEGER PRIMARY KEY, ActivityId INT NOT NULL REFERENCES Activity(ActivityId), PointTemplateId INT REFERENCES PointTemplate(PointTemplateId), Name NVARCHAR, IsFinished BIT NOT NULL DEFAULT 0, FinishDate DATETIME);
+CREATE TABLE AccessPhaseRule (AccessPhaseRuleId INTEGER PRIMARY KEY, EntityId UNIQUEIDENTIFIER NOT NULL, ActivityPhaseId INT NOT NULL, RuleId INT NOT NULL REFERENCES MetaRule(RuleId));
+CREATE TABLE Document (DocumentId INTEGER PRIMARY KEY, EntityId UNIQUEIDENTIFIER NOT NULL, Name NVARCHAR NOT NULL, Position INT, IsLinkAllowed BIT NOT NULL DEFAULT 1);
+CREATE TABLE DocumentFile (FileId INTEGER PRIMARY KEY, DocumentId INT NOT NULL REFERENCES Document(DocumentId), DataId NVARCHAR NOT NULL, ActivityPhaseId INT, Name NVARCHAR, Url NVARCHAR, IsLink BIT NOT NULL DEFAULT 0,
+  CreationAuthorId INT, CreationDate DATETIME);
+
+CREATE TABLE ChangeRequest (ChangeRequestId INTEGER PRIMARY KEY, AccountId INT NOT NULL REFERENCES Account(AccountId), EntityId UNIQUEIDENTIFIER NOT NULL, FormId UNIQUEIDENTIFIER NOT NULL, DataId NVARCHAR NOT NULL,
+  ReviewCycleId BIGINT, Title NVARCHAR, Description NVARCHAR, Comment1 NVARCHAR, Comment2 NVARCHAR, Comment3 NVARCHAR, FileId INT, State INT NOT NULL DEFAULT 1, ExternalState INT, ExternalAccountId INT,
+  IsSuper BIT NOT NULL DEFAULT 0, CreationDate DATETIME);
+CREATE TABLE ChangeRequestValue (ChangeRequestValueId INTEGER PRIMARY KEY, ChangeRequestId INT NOT NULL REFERENCES ChangeRequest(ChangeRequestId), FormElementId UNIQUEIDENTIFIER,
+  OldValue NVARCHAR, OldDisplayValue NVARCHAR, NewValue NVARCHAR, NewDisplayValue NVARCHAR, ChangeRequestType INT NOT NULL DEFAULT 0);
+CREATE TABLE ChangeRequestReview (ChangeRequestReviewId INTEGER PRIMARY KEY, ChangeRequestId INT NOT NULL REFERENCES ChangeRequest(ChangeRequestId), AccountId INT NOT NULL REFERENCES Account(AccountId),
+  IsSuper BIT NOT NULL DEFAULT 0, Position INT, State INT NOT NULL DEFAULT 1, Comment NVARCHAR, ReviewDate DATETIME);
+
 CREATE TABLE GleaningTagType (GleaningTagTypeId INTEGER PRIMARY KEY, Title NVARCHAR NOT NULL);
 CREATE TABLE GleaningTag (GleaningTagId INTEGER PRIMARY KEY, Name NVARCHAR NOT NULL, EntityId UNIQUEIDENTIFIER, GleaningTagTypeId INT REFERENCES GleaningTagType(GleaningTagTypeId));
 
@@ -72,3 +90,13 @@ CREATE TABLE GleaningTag (GleaningTagId INTEGER PRIMARY KEY, Name NVARCHAR NOT N
 CREATE TABLE ProjectStatus (StatusId INTEGER PRIMARY KEY, Name NVARCHAR NOT NULL);
 CREATE TABLE Project (ProjectId INTEGER PRIMARY KEY, Name NVARCHAR NOT NULL, Code NVARCHAR, Budget FLOAT, StartDate DATETIME, StatusId INT REFERENCES ProjectStatus(StatusId), ActivityPhaseId INT);
 CREATE TABLE Task (TaskId INTEGER PRIMARY KEY, ProjectId INT NOT NULL REFERENCES Project(ProjectId), Name NVARCHAR NOT NULL);
+-- A project is an activity: its phase is kept in Activity too.
+CREATE TRIGGER ProjectActivityInsert AFTER INSERT ON Project BEGIN
+  INSERT INTO Activity (ActivityId, EntityId, ActivityPhaseId) VALUES (NEW.ProjectId, '11111111-0000-0000-0000-000000000001', NEW.ActivityPhaseId);
+END;
+CREATE TRIGGER ProjectActivityPhase AFTER UPDATE OF ActivityPhaseId ON Project BEGIN
+  UPDATE Activity SET ActivityPhaseId = NEW.ActivityPhaseId WHERE ActivityId = NEW.ProjectId;
+END;
+CREATE TRIGGER ProjectActivityDelete AFTER DELETE ON Project BEGIN
+  DELETE FROM Activity WHERE ActivityId = OLD.ProjectId;
+END;

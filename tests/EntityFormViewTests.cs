@@ -27,7 +27,7 @@ namespace GALTARIA.Tests
             Assert.Equal(2, (long)fresh["__userid__"]);
             var existing = JObject.Parse(Web.Process(new EntityHandler(), "ivanov", "GET", new { entity = "Project", id = "1" }, "{\"isAccessNeed\": true}").Text);
             Assert.Equal("Строительство склада", (string)existing["Name"]);
-            Assert.Equal(new[] { 2L }, existing["Manager"].Select(v => (long)v));
+            Assert.Equal(new[] { 2L }, existing["ManagerId"].Select(v => (long)v));
             Assert.True((bool)existing["__access__"]["Name"]["IsReadonly"]);
             Assert.Equal("ivanov", (string)existing["__useraccount__"]);
         }
@@ -35,7 +35,7 @@ namespace GALTARIA.Tests
         [Fact]
         public void EntityHandlerSavesAndRollsBackOnFailedChecks()
         {
-            var inserted = JObject.Parse(Web.Process(new EntityHandler(), "admin", "POST", new { entity = "Project", id = "new" }, "{\"Name\": \"Новый\", \"Budget\": 10, \"Manager\": [3]}").Text);
+            var inserted = JObject.Parse(Web.Process(new EntityHandler(), "admin", "POST", new { entity = "Project", id = "new" }, "{\"Name\": \"Новый\", \"Budget\": 10, \"ManagerId\": [3]}").Text);
             var id = (long)inserted["id"];
             Assert.Equal("Новый", Scalar("SELECT Name FROM Project WHERE ProjectId = " + id));
             Assert.Equal(3L, System.Convert.ToInt64(Scalar("SELECT AccountId FROM RoleMember WHERE RoleId = 1 AND DataId = '" + id + "'")));
@@ -145,7 +145,7 @@ namespace GALTARIA.Tests
             var page = JArray.Parse(Web.Process(new DataSourceHandler(), "ivanov", "GET", new { source = "page", name = "Dashboard", element = "MyProjects" }).Text);
             Assert.Equal("Строительство склада", (string)page.Single()["Name"]);
             var view = JArray.Parse(Web.Process(new DataSourceHandler(), "admin", "GET", new { source = "view", name = "AccountView", element = "" }).Text);
-            Assert.Equal(4, view.Count);
+            Assert.Equal(5, view.Count);
         }
 
         [Fact]
