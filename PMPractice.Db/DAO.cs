@@ -235,16 +235,6 @@ namespace PMPractice.Db
 
         #region search and tags
 
-        public DataTable FindDocumentByName(string text, int maxCount)
-        {
-            throw new NotImplementedException();
-        }
-
-        public DataTable FindDocumentByContent(string text, int maxCount)
-        {
-            throw new NotImplementedException();
-        }
-
         /// <summary>The search procedure (sp_FindAll) of the database.</summary>
         public DataTable FindAll(string text, string action, int maxCount, string account, string lang)
         {
@@ -379,7 +369,7 @@ namespace PMPractice.Db
 
         public DataTable GetDocumentsByEntity(Guid entityId)
         {
-            return Table("SELECT DocumentId, Name, Position, IsLinkAllowed FROM Document WHERE EntityId = @EntityId ORDER BY Position", P("EntityId", entityId));
+            return Table("SELECT DocumentId, Name, Identifier, Position, IsFile AS isFile, IsLink AS isLink FROM Document WHERE EntityId = @EntityId ORDER BY Position", P("EntityId", entityId));
         }
 
         #endregion
@@ -492,26 +482,169 @@ namespace PMPractice.Db
 
         #region files
 
-        public long InsertDocumentFile(long userId, long documentId, string dataId, string fileName, long? activityPhaseId) { throw new NotImplementedException(); }
-        public DataTable GetDocumentAndExtInfo(long documentId, string extension) { throw new NotImplementedException(); }
-        public object GetFileStorageGuid(long fileId) { throw new NotImplementedException(); }
-        public Guid InsertFileStorage(long fileId, string name, string extension, Stream content) { throw new NotImplementedException(); }
-        public void UpdateFileStorage(Guid guid, Stream content) { throw new NotImplementedException(); }
-        public void CopyFileStorageToVersion(long userId, Guid guid) { throw new NotImplementedException(); }
-        public void UpdateDocumentFileUrl(long fileId, string url) { throw new NotImplementedException(); }
-        public DataTable GetFileInfo(long fileId) { throw new NotImplementedException(); }
-        public void DeleteDocumentFile(long fileId) { throw new NotImplementedException(); }
-        public void DeleteFileInStorageMode(long fileId) { throw new NotImplementedException(); }
-        public DataTable GetAnotherSharePointInfo(object fileId) { throw new NotImplementedException(); }
-        public DataTable GetAnotherFileStorageInfo(Guid guid, object fileId) { throw new NotImplementedException(); }
-        public DataTable GetTasInfo() { throw new NotImplementedException(); }
-        public DataTable GetFileStorageLastModifiedInfo(Guid guid) { throw new NotImplementedException(); }
-        public DataTable GetFileStorageContentFSMode(Guid guid, int version) { throw new NotImplementedException(); }
-        public DataTable GetFileStorageContentClassicMode(Guid guid, int version) { throw new NotImplementedException(); }
-        public bool IsDeprecatedExt(string extension) { throw new NotImplementedException(); }
-        public long InsertFileLink(long userId, long documentId, string dataId, long? activityPhaseId, string name, string url) { throw new NotImplementedException(); }
-        public DataTable GetFilesInfo(object dataId, long documentId, bool withContent) { throw new NotImplementedException(); }
-        public DataTable GetDocumentActivityPhase(long documentId, string lang) { throw new NotImplementedException(); }
+        private static byte[] ReadAll(Stream content)
+        {
+            using (var copy = new MemoryStream())
+            {
+                content.CopyTo(copy);
+                return copy.ToArray();
+            }
+        }
+
+        public long InsertDocumentFile(long userId, long documentId, string dataId, string fileName, long? activityPhaseId)
+        {
+            return DbUtility.DbToLong(Scalar("INSERT INTO DocumentFile (DocumentId, DataId, ActivityPhaseId, Name, IsLink, CreationAuthorId, CreationDate) VALUES (@DocumentId, @DataId, @PhaseId, @Name, 0, @UserId, @Date); SELECT last_insert_rowid()",
+                P("DocumentId", documentId), P("DataId", dataId), P("PhaseId", activityPhaseId), P("Name", fileName), P("UserId", userId), P("Date", DateTime.Now)));
+        }
+
+        public long InsertFileLink(long userId, long documentId, string dataId, long? activityPhaseId, string name, string url)
+        {
+            return DbUtility.DbToLong(Scalar("INSERT INTO DocumentFile (DocumentId, DataId, ActivityPhaseId, Name, Url, IsLink, CreationAuthorId, CreationDate) VALUES (@DocumentId, @DataId, @PhaseId, @Name, @Url, 1, @UserId, @Date); SELECT last_insert_rowid()",
+                P("DocumentId", documentId), P("DataId", dataId), P("PhaseId", activityPhaseId), P("Name", name), P("Url", url), P("UserId", userId), P("Date", DateTime.Now)));
+        }
+
+        /// <summary>The document slot (its entity and name) and the extension's icon and MIME type.</summary>
+        public DataTable GetDocumentAndExtInfo(long documentId, string extension)
+        {
+            return Table("SELECT d.EntityId, d.Name, x.Icon, x.MIME FROM Document d LEFT JOIN FileExtension x ON x.Ext = LOWER(@Ext) WHERE d.DocumentId = @DocumentId",
+                P("DocumentId", documentId), P("Ext", extension));
+        }
+
+        public bool IsDeprecatedExt(string extension)
+        {
+            return DbUtility.DbToLong(Scalar("SELECT COUNT(*) FROM FileExtension WHERE Ext = LOWER(@Ext) AND IsDeprecated = 1", P("Ext", extension))) > 0;
+        }
+
+        /// <summary>The id of the stored content of a file, or null when it has none.</summary>
+        public object GetFileStorageGuid(long fileId)
+        {
+            var id = Scalar("SELECT FileStorageId FROM FileStorage WHERE FileId = @FileId", P("FileId", fileId));
+            return DbUtility.DbIsEmpty(id) ? null : (object)DbUtility.DbToGuid(id);
+        }
+
+        public Guid InsertFileStorage(long fileId, string name, string extension, Stream content)
+        {
+            var id = Guid.NewGuid();
+            Execute("INSERT INTO FileStorage (FileStorageId, FileId, Name, Ext, Body, LastModified) VALUES (@Id, @FileId, @Name, @Ext, @Body, @Date)",
+                P("Id", id), P("FileId", fileId), P("Name", name), P("Ext", extension), P("Body", ReadAll(content)), P("Date", DateTime.Now));
+            return id;
+        }
+
+        public void UpdateFileStorage(Guid guid, Stream content)
+        {
+            Execute("UPDATE FileStorage SET Body = @Body, LastModified = @Date WHERE FileStorageId = @Id", P("Body", ReadAll(content)), P("Date", DateTime.Now), P("Id", guid));
+        }
+
+        /// <summary>Keeps the stored content as the file's next version.</summary>
+        public void CopyFileStorageToVersion(long userId, Guid guid)
+        {
+            Execute(@"INSERT INTO FileStorageVersion (FileStorageId, Version, Name, Ext, Body, CreationAuthorId, CreationDate)
+                SELECT FileStorageId, (SELECT COALESCE(MAX(Version), 0) + 1 FROM FileStorageVersion WHERE FileStorageId = @Id), Name, Ext, Body, @UserId, @Date FROM FileStorage WHERE FileStorageId = @Id",
+                P("Id", guid), P("UserId", userId), P("Date", DateTime.Now));
+        }
+
+        public void UpdateDocumentFileUrl(long fileId, string url)
+        {
+            Execute("UPDATE DocumentFile SET Url = @Url WHERE FileId = @FileId", P("Url", url), P("FileId", fileId));
+        }
+
+        /// <summary>A file with its slot, record and icon.</summary>
+        public DataTable GetFileInfo(long fileId)
+        {
+            return Table(@"SELECT f.FileId, f.DocumentId, d.Name AS DocumentName, d.EntityId, f.DataId, f.Name, f.Url, f.IsLink, f.ActivityPhaseId, s.FileStorageId,
+                CASE WHEN f.IsLink = 1 THEN 'icon-link' ELSE x.Icon END AS Icon
+                FROM DocumentFile f INNER JOIN Document d ON d.DocumentId = f.DocumentId LEFT JOIN FileStorage s ON s.FileId = f.FileId
+                LEFT JOIN FileExtension x ON x.Ext = LOWER(LTRIM(COALESCE(s.Ext, ''), '.')) WHERE f.FileId = @FileId", P("FileId", fileId));
+        }
+
+        public void DeleteDocumentFile(long fileId)
+        {
+            Execute("DELETE FROM DocumentFile WHERE FileId = @FileId", P("FileId", fileId));
+        }
+
+        /// <summary>Deletes a stored file with its versions.</summary>
+        public void DeleteFileInStorageMode(long fileId)
+        {
+            var id = P("FileId", fileId);
+            Execute("DELETE FROM FileStorageVersion WHERE FileStorageId IN (SELECT FileStorageId FROM FileStorage WHERE FileId = @FileId)", id);
+            Execute("DELETE FROM FileStorage WHERE FileId = @FileId", id);
+            DeleteDocumentFile(fileId);
+        }
+
+        /// <summary>A file kept in SharePoint, with its author and tags.</summary>
+        public DataTable GetAnotherSharePointInfo(object fileId)
+        {
+            return Table("SELECT f.FileId, f.Name, a.FullName AS CreationAuthorName, f.Tags FROM DocumentFile f LEFT JOIN Account a ON a.AccountId = f.CreationAuthorId WHERE f.FileId = @FileId",
+                P("FileId", Convert.ToString(fileId)));
+        }
+
+        /// <summary>The versions of a stored file (by its storage id, or by the file's id).</summary>
+        public DataTable GetAnotherFileStorageInfo(Guid guid, object fileId)
+        {
+            return Table(@"SELECT v.FileStorageId, v.Name, v.Ext, v.Version, v.CreationDate, a.FullName AS CreationAuthorName, LENGTH(v.Body) AS filesize, f.Tags
+                FROM FileStorageVersion v INNER JOIN FileStorage s ON s.FileStorageId = v.FileStorageId INNER JOIN DocumentFile f ON f.FileId = s.FileId
+                LEFT JOIN Account a ON a.AccountId = v.CreationAuthorId
+                WHERE v.FileStorageId = @Guid OR (@Guid = @Empty AND s.FileId = @FileId) ORDER BY v.Version DESC",
+                P("Guid", guid), P("Empty", Guid.Empty), P("FileId", Convert.ToString(fileId)));
+        }
+
+        /// <summary>The tags files can be given.</summary>
+        public DataTable GetTasInfo()
+        {
+            return Table("SELECT GleaningTagId AS id, Name AS name FROM GleaningTag ORDER BY Name");
+        }
+
+        /// <summary>The record, slot and modification time of a stored file.</summary>
+        public DataTable GetFileStorageLastModifiedInfo(Guid guid)
+        {
+            return Table(@"SELECT f.DataId, d.EntityId, f.DocumentId, s.LastModified FROM FileStorage s INNER JOIN DocumentFile f ON f.FileId = s.FileId
+                INNER JOIN Document d ON d.DocumentId = f.DocumentId WHERE s.FileStorageId = @Id", P("Id", guid));
+        }
+
+        /// <summary>
+        /// The FILESTREAM path and transaction context of a stored file: SQL Server's own, which the
+        /// stand-in answers with an error, so the caller sends the file the classic way.
+        /// </summary>
+        public DataTable GetFileStorageContentFSMode(Guid guid, int version)
+        {
+            return Table("SELECT Body.PathName() AS PathName, GET_FILESTREAM_TRANSACTION_CONTEXT() AS cont, Name, Ext, LastModified FROM FileStorage WHERE FileStorageId = @Id", P("Id", guid));
+        }
+
+        /// <summary>The content of a stored file: the current one, or a version.</summary>
+        public DataTable GetFileStorageContentClassicMode(Guid guid, int version)
+        {
+            if (version < 0)
+                return Table("SELECT Body AS body, Name, Ext, LastModified FROM FileStorage WHERE FileStorageId = @Id", P("Id", guid));
+            return Table("SELECT Body AS body, Name, Ext, CreationDate AS LastModified FROM FileStorageVersion WHERE FileStorageId = @Id AND Version = @Version", P("Id", guid), P("Version", version));
+        }
+
+        /// <summary>The files and links of a record in a slot (sizes of stored files when withSize).</summary>
+        public DataTable GetFilesInfo(object dataId, long documentId, bool withSize)
+        {
+            return Table(@"SELECT f.FileId, f.Name, CASE WHEN f.IsLink = 1 THEN 'icon-link' ELSE x.Icon END AS Icon, f.Url AS url, f.IsLink AS isLink, f.ActivityPhaseId AS activityPhaseId, f.Tags,
+                CASE WHEN @WithSize = 1 THEN LENGTH(s.Body) END AS fileSize
+                FROM DocumentFile f LEFT JOIN FileStorage s ON s.FileId = f.FileId LEFT JOIN FileExtension x ON x.Ext = LOWER(LTRIM(COALESCE(s.Ext, ''), '.'))
+                WHERE f.DataId = @DataId AND f.DocumentId = @DocumentId ORDER BY f.FileId", P("DataId", Convert.ToString(dataId)), P("DocumentId", documentId), P("WithSize", withSize));
+        }
+
+        public DataTable GetDocumentActivityPhase(long documentId, string lang)
+        {
+            return Table(@"SELECT p.ActivityPhaseId, p.Position, COALESCE(t.Value, p.Name) AS Name FROM DocumentPhase dp INNER JOIN ActivityPhase p ON p.ActivityPhaseId = dp.ActivityPhaseId
+                LEFT JOIN Translation t ON t.Name = p.Name AND t.Lang = @Lang WHERE dp.DocumentId = @DocumentId ORDER BY p.Position", P("DocumentId", documentId), P("Lang", lang));
+        }
+
+        public DataTable FindDocumentByName(string text, int maxCount)
+        {
+            return Table(@"SELECT f.Name, f.Url, d.EntityId, f.DataId, f.DocumentId FROM DocumentFile f INNER JOIN Document d ON d.DocumentId = f.DocumentId
+                WHERE f.Name LIKE '%' || @Text || '%' ORDER BY f.Name LIMIT @Count", P("Text", text), P("Count", maxCount));
+        }
+
+        /// <summary>Stored files whose content (as text) contains the text.</summary>
+        public DataTable FindDocumentByContent(string text, int maxCount)
+        {
+            return Table(@"SELECT f.Name, f.Url, d.EntityId, f.DataId, f.DocumentId FROM FileStorage s INNER JOIN DocumentFile f ON f.FileId = s.FileId
+                INNER JOIN Document d ON d.DocumentId = f.DocumentId WHERE CAST(s.Body AS TEXT) LIKE '%' || @Text || '%' ORDER BY f.Name LIMIT @Count", P("Text", text), P("Count", maxCount));
+        }
 
         #endregion
 

@@ -47,10 +47,19 @@ INSERT INTO PointTemplate (PointTemplateId, EntityId, ActivityPhaseId, Name, IsR
   (3, '11111111-0000-0000-0000-000000000001', 3, 'Приёмка работ', 1);
 INSERT INTO Point (PointId, ActivityId, PointTemplateId, Name, IsFinished, FinishDate) VALUES
   (1, 1, 1, 'Устав', 1, '2026-02-03 00:00:00'), (2, 1, 2, 'Смета', 1, '2026-02-20 00:00:00'), (3, 1, 3, 'Приёмка', 0, NULL);
-INSERT INTO Document (DocumentId, EntityId, Name, Position) VALUES
-  (1, '11111111-0000-0000-0000-000000000001', 'Устав проекта', 1), (2, '11111111-0000-0000-0000-000000000001', 'Смета', 2);
-INSERT INTO DocumentFile (DocumentId, DataId, ActivityPhaseId, Name, Url, IsLink, CreationAuthorId, CreationDate) VALUES
-  (1, '1', 1, 'Устав склада', 'http://intranet.example.test/charter', 1, 2, '2026-02-02 00:00:00');
+INSERT INTO Document (DocumentId, EntityId, Name, Identifier, Position, IsFile, IsLink) VALUES
+  (1, '11111111-0000-0000-0000-000000000001', 'Устав проекта', 'Charter', 1, 1, 1), (2, '11111111-0000-0000-0000-000000000001', 'Смета', 'Estimate', 2, 1, 0),
+  (3, '11111111-0000-0000-0000-000000000001', 'Договоры', 'Contracts', 3, 1, 1);
+INSERT INTO DocumentPhase (DocumentId, ActivityPhaseId) VALUES (1, 1), (2, 2), (2, 3);
+INSERT INTO FileExtension (Ext, Icon, MIME, IsDeprecated) VALUES
+  ('pdf', 'icon-pdf', 'application/pdf', 0), ('txt', 'icon-text', 'text/plain', 0), ('exe', NULL, 'application/octet-stream', 1);
+INSERT INTO DocumentFile (FileId, DocumentId, DataId, ActivityPhaseId, Name, Url, IsLink, Tags, CreationAuthorId, CreationDate) VALUES
+  (1, 1, '1', 1, 'Устав склада', 'http://intranet.example.test/charter', 1, 'Москва', 2, '2026-02-02 00:00:00'),
+  (2, 2, '1', 2, 'smeta.txt', '/asyst/api/file/get/dddddddd-0000-0000-0000-000000000001/smeta.txt', 0, 'Москва,Казань', 1, '2026-02-18 00:00:00');
+INSERT INTO FileStorage (FileStorageId, FileId, Name, Ext, Body, LastModified) VALUES
+  ('dddddddd-0000-0000-0000-000000000001', 2, 'smeta', '.txt', CAST('Смета: бетон 100 м3' AS BLOB), '2026-02-18 00:00:00');
+INSERT INTO FileStorageVersion (FileStorageId, Version, Name, Ext, Body, CreationAuthorId, CreationDate) VALUES
+  ('dddddddd-0000-0000-0000-000000000001', 1, 'smeta', '.txt', CAST('Смета: бетон 100 м3' AS BLOB), 1, '2026-02-18 00:00:00');
 INSERT INTO Task (TaskId, ProjectId, Name) VALUES (1, 1, 'Заливка фундамента'), (2, 1, 'Монтаж кровли');
 
 INSERT INTO MetaEntity (EntityId, Name, Title, ListTitle, EntityOwner, IsSystem, Kind, TableName, EntityIdFieldName, EntityDisplayFieldName, IsViewSampled, IsAccessMatrixVisible, IsViewHomeVisible, IsSearchable, DefaultViewId, EditFormId, ViewFormId) VALUES
@@ -201,7 +210,8 @@ INSERT INTO AccessItem (AccessItemId, EntityId, ActivityPhaseId, AccessRuleId, I
   (4, '11111111-0000-0000-0000-000000000001', 3, 1, 1, '22222222000000000000000000000002', 0, 1, 1, 0, 1, 1, 0),
   (5, '11111111-0000-0000-0000-000000000001', 1, 0, 2, '2', 1, 1, 1, 0, 1, 0, 0),
   (6, '11111111-0000-0000-0000-000000000001', 1, 0, 5, '1', 1, 1, 0, 0, 1, 0, 0),
-  (7, '11111111-0000-0000-0000-000000000001', 3, 0, 1, '22222222000000000000000000000003', 0, 1, 1, 0, 1, 0, 0);
+  (7, '11111111-0000-0000-0000-000000000001', 3, 0, 1, '22222222000000000000000000000003', 0, 1, 1, 0, 1, 0, 0),
+  (8, '11111111-0000-0000-0000-000000000001', 3, 0, 5, '3', 0, 0, 1, 0, 1, 0, 0);
 INSERT INTO AccessItemRole (AccessItemId, RoleId, ParentEntityId, IsVisible, IsReadonly, ReviewCycleId) VALUES (1, 1, NULL, 1, 0, 0);
 INSERT INTO LocalProfile (EntityId, DataId, ItemType, ItemId, Value) VALUES
   ('11111111-0000-0000-0000-000000000001', '1', 1, '22222222000000000000000000000003', 3),

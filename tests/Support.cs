@@ -54,6 +54,9 @@ namespace GALTARIA.Tests
             PMPractice.Db.Configuration.DbConfig.AreaConnectionString.ToString();
             PMPractice.Db.Configuration.DbConfig.IsCloud.ToString();
             Settings.Default.ToString();
+            // The site's Web.config raises the connections per host (system.net); App.config's section is
+            // not read once the web configuration system takes over.
+            System.Net.ServicePointManager.DefaultConnectionLimit = 100;
             AppDomain.CurrentDomain.SetData(".appPath", SitePath);
             AppDomain.CurrentDomain.SetData(".appVPath", "/asyst");
         }
@@ -220,20 +223,25 @@ namespace GALTARIA.Tests
                 if (_maildir == null)
                 {
                     _maildir = Path.Combine(Path.GetTempPath(), "asyst-tests-mail");
-                    if (Listening())
+                    if (Listening(2526))
                         return _maildir;
-                    var server = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("/usr/bin/python3",
-                        "-m aiosmtpd -n -l 127.0.0.1:2526 -c aiosmtpd.handlers.Mailbox " + _maildir) { UseShellExecute = false });
-                    for (int i = 0; i < 50 && !Listening(); i++)
+                    Background("/usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:2526 -c aiosmtpd.handlers.Mailbox " + _maildir);
+                    for (int i = 0; i < 50 && !Listening(2526); i++)
                         System.Threading.Thread.Sleep(100);
                 }
                 return _maildir;
             }
         }
 
-        private static bool Listening()
+        /// <summary>Starts a server detached from the test run's output, so the run does not wait for it.</summary>
+        public static void Background(string command)
         {
-            try { using (new System.Net.Sockets.TcpClient("127.0.0.1", 2526)) return true; }
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("/bin/sh", "-c \"" + command + " >/dev/null 2>&1 </dev/null &\"") { UseShellExecute = false }).WaitForExit();
+        }
+
+        public static bool Listening(int port)
+        {
+            try { using (new System.Net.Sockets.TcpClient("127.0.0.1", port)) return true; }
             catch (System.Net.Sockets.SocketException) { return false; }
         }
 
@@ -242,6 +250,30 @@ namespace GALTARIA.Tests
         {
             var folder = Path.Combine(Maildir, "new");
             return Directory.Exists(folder) ? Directory.GetFiles(folder).Select(File.ReadAllText).ToList() : new List<string>();
+        }
+    }
+
+    /// <summary>The SharePoint stand-in of the tests on port 8091, keeping its files in one folder.</summary>
+    public static class SharePoint
+    {
+        private static string _folder;
+
+        public static string Folder
+        {
+            get
+            {
+                if (_folder == null)
+                {
+                    _folder = Path.Combine(Path.GetTempPath(), "asyst-tests-sharepoint");
+                    if (!Smtp.Listening(8091))
+                    {
+                        Smtp.Background("python3 " + Path.Combine(TestDb.Root, "stubs", "SharePoint", "sharepoint.py") + " 8091 " + _folder);
+                        for (int i = 0; i < 50 && !Smtp.Listening(8091); i++)
+                            System.Threading.Thread.Sleep(100);
+                    }
+                }
+                return _folder;
+            }
         }
     }
 
