@@ -650,7 +650,18 @@ namespace PMPractice.Db
 
         #region reports
 
-        public DataTable GetReportFiles(long userId, string reportName, string lang) { throw new NotImplementedException(); }
+        /// <summary>
+        /// The files of a report the account may open (a report without access rows is open to
+        /// all): the main definition, subreports, scripts and styles, with the report's title in
+        /// the language.
+        /// </summary>
+        public DataTable GetReportFiles(long userId, string reportName, string lang)
+        {
+            return Table(@"SELECT COALESCE(t.Value, r.Title) AS Title, f.Identifier, f.Name, f.Body, f.Url FROM Report r INNER JOIN ReportFile f ON f.ReportId = r.ReportId
+                LEFT JOIN Translation t ON t.Name = r.Title AND t.Lang = @Lang
+                WHERE r.Name = @Name AND (NOT EXISTS (SELECT 1 FROM ReportAccess a WHERE a.ReportId = r.ReportId) OR EXISTS (SELECT 1 FROM ReportAccess a WHERE a.ReportId = r.ReportId AND a.AccountId = @UserId))
+                ORDER BY f.ReportFileId", P("Name", reportName), P("Lang", lang), P("UserId", userId));
+        }
 
         #endregion
 

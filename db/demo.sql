@@ -221,3 +221,24 @@ INSERT INTO ChangeRequest (ChangeRequestId, AccountId, EntityId, FormId, DataId,
 INSERT INTO ChangeRequestValue (ChangeRequestId, FormElementId, OldValue, OldDisplayValue, NewValue, NewDisplayValue, ChangeRequestType) VALUES
   (1, '55555555-0000-0000-0000-000000000006', '2', 'Исполнение', '3', 'Закрыт', 0);
 INSERT INTO ChangeRequestReview (ChangeRequestId, AccountId, IsSuper, Position, State) VALUES (1, 1, 1, 1, 1), (1, 2, 0, 2, 1);
+
+-- A report: projects of a status from a date.
+INSERT INTO Report (ReportId, Name, Title) VALUES (1, 'Projects', '##Projects##');
+INSERT INTO ReportFile (ReportId, Identifier, Name, Body, Url) VALUES
+  (1, 'ReportingMainFile', 'Projects.rdl', CAST('<?xml version="1.0" encoding="utf-8"?>
+<Report xmlns="http://schemas.microsoft.com/sqlserver/reporting/2010/01/reportdefinition">
+  <DataSets>
+    <DataSet Name="Statuses"><Query><DataSourceName>AsystConnectionString</DataSourceName><CommandType>Text</CommandType><CommandText>SELECT StatusId, Name FROM ProjectStatus ORDER BY StatusId</CommandText><QueryParameters /></Query></DataSet>
+    <DataSet Name="Projects"><Query><DataSourceName>Main</DataSourceName><CommandType>Text</CommandType><CommandText>SELECT Name, Code, Budget FROM Project WHERE StatusId = @StatusId AND StartDate &gt;= @StartFrom ORDER BY Name</CommandText>
+      <QueryParameters><QueryParameter Name="@StatusId"><Value>=Parameters!StatusId.Value</Value></QueryParameter><QueryParameter Name="@StartFrom"><Value>=Parameters!StartFrom.Value</Value></QueryParameter></QueryParameters></Query></DataSet>
+  </DataSets>
+  <ReportParameters>
+    <ReportParameter Name="StatusId"><DataType>Integer</DataType><Prompt>Статус</Prompt>
+      <ValidValues><DataSetReference><DataSetName>Statuses</DataSetName><ValueField>StatusId</ValueField><LabelField>Name</LabelField></DataSetReference></ValidValues>
+      <DefaultValue><Values><Value>2</Value></Values></DefaultValue></ReportParameter>
+    <ReportParameter Name="StartFrom"><DataType>DateTime</DataType><Prompt>С даты</Prompt><DefaultValue><Values><Value>01.01.2025</Value></Values></DefaultValue></ReportParameter>
+    <ReportParameter Name="Lang"><DataType>String</DataType><Hidden>true</Hidden></ReportParameter>
+  </ReportParameters>
+  <CustomProperties><CustomProperty><Name>ReportHardApply</Name><Value>false</Value></CustomProperty></CustomProperties>
+</Report>' AS BLOB), NULL),
+  (1, 'ReportingCSS', NULL, NULL, '/asyst/css/report.css');

@@ -88,6 +88,10 @@ CREATE TABLE ChangeRequestValue (ChangeRequestValueId INTEGER PRIMARY KEY, Chang
 CREATE TABLE ChangeRequestReview (ChangeRequestReviewId INTEGER PRIMARY KEY, ChangeRequestId INT NOT NULL REFERENCES ChangeRequest(ChangeRequestId), AccountId INT NOT NULL REFERENCES Account(AccountId),
   IsSuper BIT NOT NULL DEFAULT 0, Position INT, State INT NOT NULL DEFAULT 1, Comment NVARCHAR, ReviewDate DATETIME);
 
+CREATE TABLE Report (ReportId INTEGER PRIMARY KEY, Name NVARCHAR NOT NULL UNIQUE, Title NVARCHAR);
+CREATE TABLE ReportFile (ReportFileId INTEGER PRIMARY KEY, ReportId INT NOT NULL REFERENCES Report(ReportId), Identifier NVARCHAR NOT NULL, Name NVARCHAR, Body VARBINARY, Url NVARCHAR);
+CREATE TABLE ReportAccess (ReportId INT NOT NULL REFERENCES Report(ReportId), AccountId INT NOT NULL REFERENCES Account(AccountId), PRIMARY KEY (ReportId, AccountId));
+
 CREATE TABLE GleaningTagType (GleaningTagTypeId INTEGER PRIMARY KEY, Title NVARCHAR NOT NULL);
 CREATE TABLE GleaningTag (GleaningTagId INTEGER PRIMARY KEY, Name NVARCHAR NOT NULL, EntityId UNIQUEIDENTIFIER, GleaningTagTypeId INT REFERENCES GleaningTagType(GleaningTagTypeId));
 

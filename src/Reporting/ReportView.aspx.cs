@@ -100,6 +100,7 @@ namespace GALTARIA.Reporting
             }
 
             this.parameterValidationResult = new ParameterValidationResult();
+            ReportViewer1.LocalReport.SubreportProcessing += OnSubreportProcessing;
         }
 
         protected void RedefineHardApply()
