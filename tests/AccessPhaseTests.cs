@@ -6,13 +6,8 @@ using Xunit;
 
 namespace GALTARIA.Tests
 {
-    public class AccessTests
+    public class AccessTests : DbTest
     {
-        public AccessTests()
-        {
-            TestDb.Reset();
-        }
-
         private static JObject Access(string account, string id)
         {
             return (JObject)JObject.Parse(Web.Process(new FormHandler(), account, "GET", new { form = "ProjectEditForm", id = id }).Text)["__access__"];
@@ -139,18 +134,8 @@ namespace GALTARIA.Tests
         }
     }
 
-    public class PhaseTests
+    public class PhaseTests : DbTest
     {
-        public PhaseTests()
-        {
-            TestDb.Reset();
-        }
-
-        private static object Scalar(string sql)
-        {
-            using (var session = new Session())
-                return session.Db.ExecuteScalar(sql);
-        }
 
         private static Answer Phase(string account, long id, string body = "{}")
         {

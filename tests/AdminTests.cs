@@ -12,18 +12,8 @@ using Xunit;
 
 namespace GALTARIA.Tests
 {
-    public class AdminTests
+    public class AdminTests : DbTest
     {
-        public AdminTests()
-        {
-            TestDb.Reset();
-        }
-
-        private static object Scalar(string sql)
-        {
-            using (var session = new Session())
-                return session.Db.ExecuteScalar(sql);
-        }
 
         private static bool Accepts(string user, string password, bool useHash)
         {

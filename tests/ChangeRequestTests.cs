@@ -3,18 +3,8 @@ using Xunit;
 
 namespace GALTARIA.Tests
 {
-    public class ChangeRequestTests
+    public class ChangeRequestTests : DbTest
     {
-        public ChangeRequestTests()
-        {
-            TestDb.Reset();
-        }
-
-        private static object Scalar(string sql)
-        {
-            using (var session = new Session())
-                return session.Db.ExecuteScalar(sql);
-        }
 
         private static Answer Request(string account, string id, string body)
         {

@@ -7,18 +7,8 @@ using Xunit;
 
 namespace GALTARIA.Tests
 {
-    public class CommunicationTests
+    public class CommunicationTests : DbTest
     {
-        public CommunicationTests()
-        {
-            TestDb.Reset();
-        }
-
-        private static object Scalar(string sql)
-        {
-            using (var session = new Session())
-                return session.Db.ExecuteScalar(sql);
-        }
 
         [Fact]
         public void CommentsAreAddedAnsweredCountedAndDeleted()
@@ -109,13 +99,8 @@ namespace GALTARIA.Tests
 }
 namespace GALTARIA.Tests
 {
-    public class DataHandlerTests
+    public class DataHandlerTests : DbTest
     {
-        public DataHandlerTests()
-        {
-            TestDb.Reset();
-        }
-
         [Fact]
         public void DeferredHandlersAreQueuedAndRunByTheWarmUp()
         {

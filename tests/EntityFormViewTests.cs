@@ -6,18 +6,8 @@ using Xunit;
 
 namespace GALTARIA.Tests
 {
-    public class EntityFormViewTests
+    public class EntityFormViewTests : DbTest
     {
-        public EntityFormViewTests()
-        {
-            TestDb.Reset();
-        }
-
-        private static object Scalar(string sql)
-        {
-            using (var session = new Session())
-                return session.Db.ExecuteScalar(sql);
-        }
 
         [Fact]
         public void EntityHandlerGivesNewAndExistingRecords()

@@ -7,18 +7,8 @@ using Xunit;
 
 namespace GALTARIA.Tests
 {
-    public class FileTests
+    public class FileTests : DbTest
     {
-        public FileTests()
-        {
-            TestDb.Reset();
-        }
-
-        private static object Scalar(string sql)
-        {
-            using (var session = new Session())
-                return session.Db.ExecuteScalar(sql);
-        }
 
         private static readonly NameValueCollection Binary = new NameValueCollection { { "Content-Type", "application/octet-stream" } };
 

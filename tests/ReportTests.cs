@@ -9,13 +9,8 @@ using Xunit;
 
 namespace GALTARIA.Tests
 {
-    public class ReportTests
+    public class ReportTests : DbTest
     {
-        public ReportTests()
-        {
-            TestDb.Reset();
-        }
-
         private static Report LoadDemoReport()
         {
             using (var session = new Session())

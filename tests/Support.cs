@@ -104,6 +104,21 @@ namespace GALTARIA.Tests
         }
     }
 
+    /// <summary>A test over a fresh copy of the demo database.</summary>
+    public abstract class DbTest
+    {
+        protected DbTest()
+        {
+            TestDb.Reset();
+        }
+
+        protected static object Scalar(string sql)
+        {
+            using (var session = new Session())
+                return session.Db.ExecuteScalar(sql);
+        }
+    }
+
     /// <summary>A request to the site built on SimpleWorkerRequest: verb, headers and body.</summary>
     public class TestRequest : SimpleWorkerRequest
     {
