@@ -80,6 +80,20 @@ namespace GALTARIA.Tests
         }
 
         [Fact]
+        public void RoutesGiveEachRequestANewHandlerWithItsRouteData()
+        {
+            if (System.Web.Routing.RouteTable.Routes.Count == 0)
+                typeof(Global).GetMethod("Application_Start", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(new Global(), new object[] { null, EventArgs.Empty });
+            var context = new System.Web.HttpContextWrapper(new System.Web.HttpContext(new TestRequest("view/ProjectView", "", "GET", null, null, new System.IO.StringWriter())));
+            var route = System.Web.Routing.RouteTable.Routes.GetRouteData(context);
+            var first = route.RouteHandler.GetHttpHandler(new System.Web.Routing.RequestContext(context, route));
+            var second = route.RouteHandler.GetHttpHandler(new System.Web.Routing.RequestContext(context, route));
+            Assert.IsType<ViewHandler>(first);
+            Assert.NotSame(first, second);
+            Assert.Equal("ProjectView", ((ViewHandler)first).RouteData.Values["name"]);
+        }
+
+        [Fact]
         public void ViewHandlerReadsRowsThroughTheStandIn()
         {
             var answer = Web.Process(new ViewHandler(), "admin", "GET", new { name = "ProjectView" });
