@@ -145,7 +145,7 @@ namespace PMPractice.Db.Web.Access
 
         public bool Check(DbSession session, IDictionary<string, object> data)
         {
-            return !string.IsNullOrEmpty(Query) && DbUtility.DbToBoolean(session.ExecuteScalar(Query, DbSession.ParamsFrom(Query, data)));
+            return !string.IsNullOrEmpty(Query) && DbUtility.DbToBoolean(session.ExecuteScalar(Query, data));
         }
     }
 

@@ -53,7 +53,7 @@ namespace PMPractice.Db
                 {
                     var query = DbUtility.DbToString(check["Query"]);
                     var values = new Dictionary<string, object> { { "Id", id }, { "UserId", userId }, { "Lang", lang } };
-                    if (!DbUtility.DbToBoolean(Scalar(query, DbSession.ParamsFrom(query, values))))
+                    if (!DbUtility.DbToBoolean(_session.ExecuteScalar(query, values)))
                         messages.Rows.Add(MultiLanguageUtils.ThreadCultureString(DbUtility.DbToString(check["Message"])));
                 }
             return messages;

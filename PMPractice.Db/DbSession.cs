@@ -149,6 +149,22 @@ namespace PMPractice.Db
             return result.ToArray();
         }
 
+        /// <summary>Runs a statement whose @parameters are valued from the data.</summary>
+        public DataTable ExecuteDataTable(string sql, IDictionary<string, object> data)
+        {
+            return ExecuteDataTable(sql, ParamsFrom(sql, data));
+        }
+
+        public object ExecuteScalar(string sql, IDictionary<string, object> data)
+        {
+            return ExecuteScalar(sql, ParamsFrom(sql, data));
+        }
+
+        public int ExecuteNonQuery(string sql, IDictionary<string, object> data)
+        {
+            return ExecuteNonQuery(sql, ParamsFrom(sql, data));
+        }
+
         public object ExecuteScalar(string sql, params SqlParam[] parameters)
         {
             using (var command = CreateCommand(sql, parameters))

@@ -127,7 +127,7 @@ namespace PMPractice.Db.Meta.Model
         {
             if (string.IsNullOrEmpty(PicklistQuery))
                 return null;
-            return session.ExecuteDataTable(PicklistQuery, DbSession.ParamsFrom(PicklistQuery, context));
+            return session.ExecuteDataTable(PicklistQuery, context);
         }
     }
 
@@ -204,7 +204,7 @@ namespace PMPractice.Db.Meta.Model
         public DataTable GetDataSource(DbSession session, IDictionary<string, object> context)
         {
             var sql = string.IsNullOrEmpty(Query) ? "SELECT AccountId, FullName FROM Account WHERE Enabled = 1 ORDER BY FullName" : Query;
-            return session.ExecuteDataTable(sql, DbSession.ParamsFrom(sql, context));
+            return session.ExecuteDataTable(sql, context);
         }
     }
 

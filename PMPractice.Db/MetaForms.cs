@@ -244,7 +244,7 @@ namespace PMPractice.Db.Meta.Model
         {
             var values = new Dictionary<string, object>(data, StringComparer.OrdinalIgnoreCase);
             values["Flag"] = flag;
-            Handler.Form.Model.Session.ExecuteNonQuery(Query, DbSession.ParamsFrom(Query, values));
+            Handler.Form.Model.Session.ExecuteNonQuery(Query, values);
         }
     }
 }

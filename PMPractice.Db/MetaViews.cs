@@ -266,7 +266,7 @@ namespace PMPractice.Db.Meta.Model
         {
             if (string.IsNullOrEmpty(Query))
                 return null;
-            return session.ExecuteDataTable(Query, DbSession.ParamsFrom(Query, context));
+            return session.ExecuteDataTable(Query, context);
         }
     }
 
@@ -320,7 +320,7 @@ namespace PMPractice.Db.Meta.Model
         /// <summary>True when the query's first value is true or a non-zero number.</summary>
         public bool Check(DbSession session, IDictionary<string, object> data)
         {
-            return DbUtility.DbToBoolean(session.ExecuteScalar(Query, DbSession.ParamsFrom(Query, data)));
+            return DbUtility.DbToBoolean(session.ExecuteScalar(Query, data));
         }
     }
 
@@ -366,7 +366,7 @@ namespace PMPractice.Db.Meta.Model
 
         public List<DataTable> GetData(DbSession session, IDictionary<string, object> data)
         {
-            return _queries.Select(q => session.ExecuteDataTable(q, DbSession.ParamsFrom(q, data))).ToList();
+            return _queries.Select(q => session.ExecuteDataTable(q, data)).ToList();
         }
     }
 

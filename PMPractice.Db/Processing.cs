@@ -33,12 +33,10 @@ namespace PMPractice.Db.Meta.Model
         }
 
         public PMPractice.Db.Model Model { get; private set; }
-        public Entity Entity { get; private set; }
 
         /// <summary>Reads the record; a missing record leaves every member null.</summary>
         public void Load(DbSession session, Entity entity, object id)
         {
-            Entity = entity;
             _data = new Dictionary<string, object>(Web.EntityHelper.GetEntityData(session, entity, id, false) ?? new Dictionary<string, object>(), StringComparer.OrdinalIgnoreCase);
         }
 
@@ -82,7 +80,7 @@ namespace PMPractice.Db.Web
                         session.ExecuteNonQuery("INSERT INTO DeferredHandler (DataHandlerId, Data, CreationDate) VALUES (@Id, @Data, @Date)",
                             new SqlParam("Id", handler["DataHandlerId"]), new SqlParam("Data", JsonHelper.Serialize(values)), new SqlParam("Date", DateTime.Now));
                     else
-                        session.ExecuteNonQuery(query, DbSession.ParamsFrom(query, values));
+                        session.ExecuteNonQuery(query, values);
                 }
         }
 
@@ -98,7 +96,7 @@ namespace PMPractice.Db.Web
                     {
                         var query = DbUtility.DbToString(row["Query"]);
                         var values = JsonHelper.DeserializeJson(DbUtility.DbToString(row["Data"])) as IDictionary<string, object>;
-                        session.ExecuteNonQuery(query, DbSession.ParamsFrom(query, new Dictionary<string, object>(values, StringComparer.OrdinalIgnoreCase)));
+                        session.ExecuteNonQuery(query, new Dictionary<string, object>(values, StringComparer.OrdinalIgnoreCase));
                         session.ExecuteNonQuery("DELETE FROM DeferredHandler WHERE DeferredHandlerId = @Id", new SqlParam("Id", row["DeferredHandlerId"]));
                     }
             }

@@ -188,6 +188,22 @@ namespace GALTARIA.Tests
             return context;
         }
 
+        private static HttpContext Routed(BaseHandler handler, string account, string verb, object routeValues, string body, string query, NameValueCollection headers, TextWriter output)
+        {
+            var context = Context(account, verb, body, query, headers, output);
+            var route = new RouteData();
+            foreach (var property in (routeValues ?? new object()).GetType().GetProperties())
+                route.Values[property.Name] = property.GetValue(routeValues);
+            handler.RouteData = route;
+            return context;
+        }
+
+        private static Answer Finish(HttpContext context, StringWriter output)
+        {
+            context.Response.Flush();
+            return new Answer { Status = context.Response.StatusCode, Text = output.ToString(), Context = context };
+        }
+
         /// <summary>
         /// Calls the handler's Process directly, behind the licence check, as the routed request
         /// would: route values, the request's context, the thread's language.
@@ -195,31 +211,37 @@ namespace GALTARIA.Tests
         public static Answer Process(BaseHandler handler, string account, string verb, object routeValues, string body = null, string query = "", NameValueCollection headers = null)
         {
             var output = new StringWriter();
-            var context = Context(account, verb, body, query, headers, output);
-            var route = new RouteData();
-            foreach (var property in (routeValues ?? new object()).GetType().GetProperties())
-                route.Values[property.Name] = property.GetValue(routeValues);
-            handler.RouteData = route;
+            var context = Routed(handler, account, verb, routeValues, body, query, headers, output);
             handler.context = context;
             using (var session = new Session())
                 MultiLanguageUtils.Init(context, session.Db);
             handler.Process(context);
-            context.Response.Flush();
-            return new Answer { Status = context.Response.StatusCode, Text = output.ToString(), Context = context };
+            return Finish(context, output);
         }
 
         /// <summary>The full request: ProcessRequest with its licence check.</summary>
         public static Answer ProcessRequest(BaseHandler handler, string account, string verb, object routeValues)
         {
             var output = new StringWriter();
-            var context = Context(account, verb, null, "", null, output);
-            var route = new RouteData();
-            foreach (var property in (routeValues ?? new object()).GetType().GetProperties())
-                route.Values[property.Name] = property.GetValue(routeValues);
-            handler.RouteData = route;
+            var context = Routed(handler, account, verb, routeValues, null, "", null, output);
             handler.ProcessRequest(context);
-            context.Response.Flush();
-            return new Answer { Status = context.Response.StatusCode, Text = output.ToString(), Context = context };
+            return Finish(context, output);
+        }
+    }
+
+    /// <summary>The servers the tests start themselves, outside the test run.</summary>
+    public static class Servers
+    {
+        /// <summary>Starts a server detached from the test run's output, so the run does not wait for it.</summary>
+        public static void Background(string command)
+        {
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("/bin/sh", "-c \"" + command + " >/dev/null 2>&1 </dev/null &\"") { UseShellExecute = false }).WaitForExit();
+        }
+
+        public static bool Listening(int port)
+        {
+            try { using (new System.Net.Sockets.TcpClient("127.0.0.1", port)) return true; }
+            catch (System.Net.Sockets.SocketException) { return false; }
         }
     }
 
@@ -238,26 +260,14 @@ namespace GALTARIA.Tests
                 if (_maildir == null)
                 {
                     _maildir = Path.Combine(Path.GetTempPath(), "asyst-tests-mail");
-                    if (Listening(2526))
+                    if (Servers.Listening(2526))
                         return _maildir;
-                    Background("/usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:2526 -c aiosmtpd.handlers.Mailbox " + _maildir);
-                    for (int i = 0; i < 50 && !Listening(2526); i++)
+                    Servers.Background("/usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:2526 -c aiosmtpd.handlers.Mailbox " + _maildir);
+                    for (int i = 0; i < 50 && !Servers.Listening(2526); i++)
                         System.Threading.Thread.Sleep(100);
                 }
                 return _maildir;
             }
-        }
-
-        /// <summary>Starts a server detached from the test run's output, so the run does not wait for it.</summary>
-        public static void Background(string command)
-        {
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("/bin/sh", "-c \"" + command + " >/dev/null 2>&1 </dev/null &\"") { UseShellExecute = false }).WaitForExit();
-        }
-
-        public static bool Listening(int port)
-        {
-            try { using (new System.Net.Sockets.TcpClient("127.0.0.1", port)) return true; }
-            catch (System.Net.Sockets.SocketException) { return false; }
         }
 
         /// <summary>Every letter received so far, as raw text.</summary>
@@ -280,10 +290,10 @@ namespace GALTARIA.Tests
                 if (_folder == null)
                 {
                     _folder = Path.Combine(Path.GetTempPath(), "asyst-tests-sharepoint");
-                    if (!Smtp.Listening(8091))
+                    if (!Servers.Listening(8091))
                     {
-                        Smtp.Background("python3 " + Path.Combine(TestDb.Root, "stubs", "SharePoint", "sharepoint.py") + " 8091 " + _folder);
-                        for (int i = 0; i < 50 && !Smtp.Listening(8091); i++)
+                        Servers.Background("python3 " + Path.Combine(TestDb.Root, "stubs", "SharePoint", "sharepoint.py") + " 8091 " + _folder);
+                        for (int i = 0; i < 50 && !Servers.Listening(8091); i++)
                             System.Threading.Thread.Sleep(100);
                     }
                 }

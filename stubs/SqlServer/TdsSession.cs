@@ -217,7 +217,7 @@ namespace SqlServerStandIn
             var exec = Regex.Match(sql.Trim(), @"^EXEC(?:UTE)?\s+(\[?[\w.]+\]?)\s*(.*)$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
             if (exec.Success)
                 RunProcedure(exec.Groups[1].Value.Trim('[', ']'), new Dictionary<string, object>(), output);
-            else if (!Database(sql, new Dictionary<string, object>(), output))
+            else if (!Database(sql, new Dictionary<string, object>(), output, false))
                 Run(sql, new Dictionary<string, object>(), output, false);
         }
 
@@ -226,7 +226,7 @@ namespace SqlServerStandIn
         /// DISK = 'file' (VACUUM INTO the file) and DROP DATABASE [x] (the file deleted); files are
         /// relative to the data folder. False for any other statement.
         /// </summary>
-        private bool Database(string sql, Dictionary<string, object> parameters, TokenWriter output)
+        private bool Database(string sql, Dictionary<string, object> parameters, TokenWriter output, bool inProcedure)
         {
             var m = Regex.Match(sql.Trim(), @"^(RESTORE|BACKUP|DROP)\s+DATABASE\s+\[?([^\]\s]+)\]?(?:\s+(?:FROM|TO)\s+DISK\s*=\s*(?:'([^']*)'|(@\w+)))?\s*;?$", RegexOptions.IgnoreCase);
             if (!m.Success)
@@ -257,10 +257,10 @@ namespace SqlServerStandIn
                         vacuum.Parameters.AddWithValue("@File", disk);
                         vacuum.ExecuteNonQuery();
                     }
-                output.Done(0x00, 0, parameters.Count > 0);
+                output.Done(0x00, 0, inProcedure);
                 return true;
             }
-            output.Done(0x02, 0, parameters.Count > 0);
+            output.Done(0x02, 0, inProcedure);
             return true;
         }
 
@@ -288,7 +288,7 @@ namespace SqlServerStandIn
             {
                 var sql = Convert.ToString(parameters[0].Value);
                 var values = parameters.Skip(2).ToDictionary(p => p.Key, p => p.Value);
-                if (Database(sql, values, output))
+                if (Database(sql, values, output, true))
                     output.DoneProc(0);
                 else
                     output.DoneProc(Run(sql, values, output, true) ? (ushort)0 : (ushort)0x02);
