@@ -162,6 +162,8 @@ namespace PMPractice.Db
             { "ViewSampleDefault", new[] { "По умолчанию", "Default" } },
             { "ViewSampleDelete", new[] { "Удалить шаблон", "Delete sample" } },
             { "ViewSampleSaveAs", new[] { "Сохранить как", "Save as" } },
+            { "План", new[] { "План", "Plan" } },
+            { "Факт", new[] { "Факт", "Actual" } },
         };
 
         /// <summary>The text of a key in the thread's language, or null.</summary>

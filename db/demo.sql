@@ -1,5 +1,6 @@
 -- Demo data: three accounts, the Project entity with its fields, roles, views and forms, and
--- the metadata the handlers serve. Passwords: admin/admin, ivanov/ivanov123, petrov/petrov123
+-- the metadata the handlers serve. Passwords: admin/admin, ivanov/ivanov123, petrov/petrov123,
+-- kozlov/kozlov123
 -- (hash = base64 of SHA-256 over password + salt). No licence: none can be made.
 INSERT INTO Account (AccountId, Account, FullName, Email, Enabled, Lang) VALUES
   (1, 'admin', 'Администратор', 'admin@example.test', 1, 'ru'),
@@ -12,7 +13,7 @@ INSERT INTO [User] (UserId, Password, PasswordHash, PasswordSalt, IsFunctionalAd
   (2, 'ivanov123', 'lXg6TgkiKrmgkZQjkE4bP/w0ffKWJWvpWzbAft7LAj8=', 'iV9%k3Jh5Gf7Ds1A', 0),
   (3, NULL, 'L1zXTvujsV2SGcrREwkAx9bi9W5me9uHDOq6rAkHv8k=', 'pT4$s8Lm0Nq2Rv6W', 0),
   (4, 'sidorov', NULL, NULL, 0),
-  (5, 'kozlov123', NULL, NULL, 0);
+  (5, 'kozlov123', 'gIzmV2qMl6KayfZPTDSTueltCAYE8UFDAIsSan26mCk=', 'kF2@w7Yr4Tz9Bx3E', 0);
 INSERT INTO Deputy (AccountId, DeputyId, BeginDate, EndDate) VALUES (2, 3, '2026-01-01 00:00:00', '2030-12-31 00:00:00');
 
 INSERT INTO Translation (Name, Lang, Value) VALUES
@@ -63,7 +64,7 @@ INSERT INTO FileStorageVersion (FileStorageId, Version, Name, Ext, Body, Creatio
 INSERT INTO Task (TaskId, ProjectId, Name) VALUES (1, 1, 'Заливка фундамента'), (2, 1, 'Монтаж кровли');
 
 INSERT INTO MetaEntity (EntityId, Name, Title, ListTitle, EntityOwner, IsSystem, Kind, TableName, EntityIdFieldName, EntityDisplayFieldName, IsViewSampled, IsAccessMatrixVisible, IsViewHomeVisible, IsSearchable, DefaultViewId, EditFormId, ViewFormId) VALUES
-  ('11111111-0000-0000-0000-000000000001', 'Project', '##Project##', '##Projects##', 'demo', 0, 0, 'Project', 'ProjectId', 'Name', 1, 1, 1, 1, '33333333-0000-0000-0000-000000000001', '44444444-0000-0000-0000-000000000001', '44444444-0000-0000-0000-000000000002'),
+  ('11111111-0000-0000-0000-000000000001', 'Project', '##Project##', 'Проекты', 'demo', 0, 0, 'Project', 'ProjectId', 'Name', 1, 1, 1, 1, '33333333-0000-0000-0000-000000000001', '44444444-0000-0000-0000-000000000001', '44444444-0000-0000-0000-000000000002'),
   ('11111111-0000-0000-0000-000000000002', 'ProjectStatus', 'Статус проекта', 'Статусы проектов', '', 0, 0, 'ProjectStatus', 'StatusId', 'Name', 0, 0, 0, 0, NULL, NULL, NULL),
   ('11111111-0000-0000-0000-000000000003', 'Task', 'Задача', 'Задачи', 'demo', 0, 0, 'Task', 'TaskId', 'Name', 0, 0, 0, 1, NULL, NULL, NULL),
   ('11111111-0000-0000-0000-000000000004', 'Account', 'Учётная запись', 'Учётные записи', '', 1, 0, 'Account', 'AccountId', 'FullName', 0, 0, 0, 0, NULL, NULL, NULL);

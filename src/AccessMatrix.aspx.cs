@@ -306,6 +306,7 @@ namespace GALTARIA
                     sb.Append("}\n");
                 }
                 jsData += sb.ToString();
+                TableHtml = BuildTable();
 
             }
             finally

@@ -77,7 +77,7 @@ namespace GALTARIA
                                 var isDisplayField = metaField != null && String.Equals(metaField.Name, entity.EntityDisplayFieldName, StringComparison.OrdinalIgnoreCase);
                                 builder.Append("<td>");
                                 if (isDisplayField)
-                                    builder.Append("<a href='/" + entity.Name + "/form/auto/" + r[entity.EntityIdFieldName] + "?mode=view'>");
+                                    builder.Append("<a href='/asyst/" + entity.Name + "/form/auto/" + r[entity.EntityIdFieldName] + "?mode=view'>");
                                 else
                                     builder.Append("<span>");
                                 var value = r[column];

@@ -148,7 +148,8 @@ namespace GALTARIA.Tests
             var all = JArray.Parse(Phase("ivanov", 1, null).Text);
             Assert.Equal(new[] { "Инициация", "Планирование", "Исполнение", "Архив" }, all.Select(p => (string)p["name"]));
             Assert.Equal(2, (int)all[2]["status"]);
-            Assert.Contains("03.02.2026", (string)all[0]["tooltip"]);
+            Assert.Equal("Устав и команда<br>План: 01.02.2026<br>Факт: 03.02.2026", (string)all[0]["tooltip"]);
+            Assert.Contains("<br>Plan: 01.02.2026<br>Actual: 03.02.2026", (string)JArray.Parse(Phase("petrov", 1, null).Text)[0]["tooltip"]);
             var limited = JArray.Parse(Phase("kozlov", 1, null).Text);
             Assert.DoesNotContain(limited, p => (string)p["name"] == "Планирование");
         }

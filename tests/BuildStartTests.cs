@@ -37,6 +37,7 @@ namespace GALTARIA.Tests
         {
             Assert.True(LoginPageAccepts("ivanov", "ivanov123", false));
             Assert.True(LoginPageAccepts("petrov", "petrov123", true));
+            Assert.True(LoginPageAccepts("kozlov", "kozlov123", true));
             Assert.False(LoginPageAccepts("ivanov", "wrong", false));
             Assert.False(LoginPageAccepts("petrov", "wrong", true));
             // petrov has no plain password, ivanov's plain one is not his hash.

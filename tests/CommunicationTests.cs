@@ -64,7 +64,7 @@ namespace GALTARIA.Tests
         public void GleaningTagsAreGroupedUnderEntitiesAndTypes()
         {
             var tree = JArray.Parse(Web.Process(new GleaningTreeHandler(), "admin", "GET", null).Text);
-            Assert.Equal(new[] { "##Projects##", "Задачи" }, tree[0]["children"].Select(c => (string)c["data"]["title"]).OrderBy(t => t, System.StringComparer.Ordinal));
+            Assert.Equal(new[] { "Задачи", "Проекты" }, tree[0]["children"].Select(c => (string)c["data"]["title"]).OrderBy(t => t, System.StringComparer.Ordinal));
             Assert.Equal(new[] { "Казань", "Москва" }, tree[1]["children"][0]["children"].Select(c => (string)c["data"]["title"]));
         }
 

@@ -48,7 +48,7 @@ namespace GALTARIA.Tests
         {
             var url = "/asyst/api/file/get/dddddddd-0000-0000-0000-000000000001/smeta.txt";
             var parts = url.Split('/');
-            var headers = new NameValueCollection { { "If-Modified-Since", "2027-01-01 00:00:00" } };
+            var headers = new NameValueCollection { { "If-Modified-Since", "Fri, 01 Jan 2027 00:00:00 GMT" } };
             Assert.Equal(304, Web.Process(new NewFileHandler(), "petrov", "GET", new { guid = parts[5], filename = parts[6] }, null, "", headers).Status);
             Assert.Equal("Запрещенное расширение", (string)Upload("admin", "setup.exe", "MZ")["error"]);
         }

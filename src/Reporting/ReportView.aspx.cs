@@ -83,6 +83,7 @@ namespace GALTARIA.Reporting
             SelectCount = MultiLanguageUtils.ReplaceSubstring("##ReportingSelectedCount##");
             NothingFound = MultiLanguageUtils.ReplaceSubstring("##ReportingNotFound##");
             Update = MultiLanguageUtils.ReplaceSubstring("##ReportingRefresh##");
+            update1.Text = Update;
             IsCollapsed = ((requestData["Collapsed"] ?? "false") == "true");
             IsDebug = Context.Request["debug"] == "true";
 
