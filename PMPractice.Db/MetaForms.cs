@@ -72,7 +72,7 @@ namespace PMPractice.Db.Meta.Model
         public string Popover { get; private set; }
         public bool IsAccessManaged { get; private set; }
         public bool IsMultiple { get; private set; }
-        public bool IsNullable { get; private set; }
+        public bool IsNullable { get; internal set; }
         public ElementAttributes Attributes { get; private set; }
         public FormElementCollection Elements { get; private set; }
     }
@@ -159,7 +159,11 @@ namespace PMPractice.Db.Meta.Model
         {
             var form = new Form(entity.Model, entity.Id) { Id = Guid.NewGuid(), Name = entity.Name, Title = entity.Title, IsEditForm = !viewMode };
             foreach (var column in entity.GetColumns(true).Where(c => c.IsVisible))
-                form.Elements.Add(new FormElement(form, "Field", column.Name, column.Title, column.Name));
+                form.Elements.Add(new FormElement(form, "Field", column.Name, column.Title, column.Name)
+                {
+                    IsNullable = !column.IsRequired, PicklistQuery = column.PicklistQuery,
+                    PicklistValueField = column.PicklistValueField, PicklistNameField = column.PicklistNameField
+                });
             foreach (var role in entity.GetRoles(true))
                 form.Elements.Add(new FormElement(form, "Role", role.Identifier, role.Name, role.Identifier + "Id"));
             return form;

@@ -121,7 +121,7 @@ namespace PMPractice.Db.Web
 
         /// <summary>
         /// Sends each unsent letter of the queue that has had fewer than retryLimit attempts; a
-        /// sent letter gets its date, a failed one one attempt more.
+        /// sent letter gets its date, one that fails for any reason one attempt more.
         /// </summary>
         public static void ProcessMail(PMPractice.Db.Model model, string server, int port, string email, string password, int retryLimit)
         {
@@ -137,7 +137,7 @@ namespace PMPractice.Db.Web
                             client.Send(message);
                         session.ExecuteNonQuery("UPDATE MailQueue SET SentDate = @Date WHERE MailQueueId = @Id", new SqlParam("Date", DateTime.Now), id);
                     }
-                    catch (SmtpException)
+                    catch (Exception)
                     {
                         session.ExecuteNonQuery("UPDATE MailQueue SET Attempts = Attempts + 1 WHERE MailQueueId = @Id", id);
                     }
@@ -156,8 +156,16 @@ namespace PMPractice.Db.Web
                     foreach (var note in group)
                         body.Append("<li><b>" + HttpUtility.HtmlEncode(DbUtility.DbToString(note["Subject"])) + "</b><br/>" + HttpUtility.HtmlEncode(DbUtility.DbToString(note["Body"])) + "</li>");
                     body.Append("</ul>");
-                    using (var message = new MailMessage(email, DbUtility.DbToString(group.First()["Email"]), model.Title, body.ToString()) { IsBodyHtml = true })
-                        client.Send(message);
+                    try
+                    {
+                        using (var message = new MailMessage(email, DbUtility.DbToString(group.First()["Email"]), model.Title, body.ToString()) { IsBodyHtml = true })
+                            client.Send(message);
+                    }
+                    catch (Exception)
+                    {
+                        // The account's notes wait for the next digest; the others go on.
+                        continue;
+                    }
                     foreach (var note in group)
                         session.ExecuteNonQuery("UPDATE Note SET DigestDate = @Date WHERE NoteId = @Id", new SqlParam("Date", DateTime.Now), new SqlParam("Id", note["NoteId"]));
                 }

@@ -163,6 +163,7 @@ namespace GALTARIA.Tests
             var moved = JObject.Parse(Phase("ivanov", 1).Text);
             Assert.Equal(4, (int)moved["nextPhaseId"]);
             Assert.Equal(4L, System.Convert.ToInt64(Scalar("SELECT ActivityPhaseId FROM Activity WHERE ActivityId = 1")));
+            Assert.Equal(System.DateTime.Today.ToString("dd.MM.yyyy"), (string)JArray.Parse(Phase("ivanov", 1, null).Text)[3]["fact"]);
             Assert.Contains("Это последняя фаза", (string)JObject.Parse(Phase("ivanov", 1).Text)["info"]);
         }
 

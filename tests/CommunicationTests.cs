@@ -53,6 +53,9 @@ namespace GALTARIA.Tests
         {
             var found = JArray.Parse(Web.Process(new GlobalSearchHandler(), "admin", "GET", null, null, "text=склад&action=entitysearch&useSearchProc=false").Text);
             Assert.Equal("Строительство склада", (string)found.Single()["Name"]);
+            // LIKE ignores the case of every letter, as SQL Server's collation does.
+            var anyCase = JArray.Parse(Web.Process(new GlobalSearchHandler(), "admin", "GET", null, null, "text=ремонт&action=entitysearch&useSearchProc=false").Text);
+            Assert.Equal("Ремонт офиса", (string)anyCase.Single()["Name"]);
             var limited = JArray.Parse(Web.Process(new GlobalSearchHandler(), "admin", "GET", null, null, "text=о&action=entitysearch&useSearchProc=false&entityMaxCount=2").Text);
             Assert.Equal(2, limited.Count);
             var proc = JArray.Parse(Web.Process(new GlobalSearchHandler(), "admin", "GET", null, null, "text=CRM&action=&useSearchProc=true").Text);
@@ -93,6 +96,17 @@ namespace GALTARIA.Tests
             {
                 MailSender.ProcessMail(new Model(session.Db), "127.0.0.1", 1, "asyst@example.test", null, 3);
                 Assert.Equal(1L, System.Convert.ToInt64(session.Db.ExecuteScalar("SELECT Attempts FROM MailQueue WHERE Subject = 'Напоминание'")));
+                // A malformed address fails its own letter only; the queue and the digest go on.
+                Scalar("INSERT INTO MailQueue (MailQueueId, Recipient, Subject) VALUES (0, 'no address', 'Плохое')");
+                Scalar("UPDATE Account SET Email = 'no address' WHERE AccountId = 2");
+                Scalar("INSERT INTO Note (AccountId, Subject, Body) VALUES (3, 'Тема', 'Текст')");
+                var letters = Smtp.Letters().Count;
+                MailSender.ProcessMail(new Model(session.Db), "127.0.0.1", 2526, "asyst@example.test", null, 3);
+                MailSender.SendDigest(new Model(session.Db), "127.0.0.1", 2526, "asyst@example.test", null);
+                Assert.Equal(1L, System.Convert.ToInt64(session.Db.ExecuteScalar("SELECT Attempts FROM MailQueue WHERE Subject = 'Плохое'")));
+                Assert.NotNull(session.Db.ExecuteScalar("SELECT SentDate FROM MailQueue WHERE Subject = 'Напоминание'"));
+                Assert.Equal(2L, System.Convert.ToInt64(session.Db.ExecuteScalar("SELECT AccountId FROM Note WHERE DigestDate IS NULL")));
+                Assert.Equal(letters + 2, Smtp.Letters().Count);
             }
         }
     }

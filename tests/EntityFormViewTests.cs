@@ -43,6 +43,9 @@ namespace GALTARIA.Tests
             Assert.Equal("ReferenceError", (string)refused["message"]);
             Assert.Equal("true", Web.Process(new EntityHandler(), "admin", "DELETE", new { entity = "Project", id = "3" }).Text);
             Assert.Equal(0L, Scalar("SELECT COUNT(*) FROM Project WHERE ProjectId = 3"));
+            // An identity never gives a deleted record's id again.
+            var inserted = JObject.Parse(Web.Process(new EntityHandler(), "admin", "POST", new { entity = "Project", id = "new" }, "{\"Name\": \"Новый\"}").Text);
+            Assert.Equal(4L, (long)inserted["id"]);
         }
 
         [Fact]

@@ -63,6 +63,10 @@ namespace GALTARIA.Tests
                 var view = status.CreateAutoView();
                 Assert.Equal(new[] { "StatusId", "Name" }, view.Columns.Select(c => c.Name));
                 Assert.Equal(3, view.Select(session.Db, null).Rows.Count);
+                // The generated form takes the field's picklist and required flag.
+                var task = new BootstrapFormBuilder(model.Entities.Find("Task").CreateAutoForm(false), session.Db, "1", PMPractice.Db.Data.User.Get(session.Db, "admin")).Render(true);
+                Assert.Contains("<option value='1' selected>Строительство склада</option>", task);
+                Assert.Contains("name='Name' id='Name' value='Заливка фундамента' required/>", task);
             }
         }
 

@@ -1,9 +1,10 @@
 # Stand-in for a SharePoint document library: the REST calls of SPUtils, over files kept in a
 # folder. POST /_api/contextinfo answers a form digest; POST /_api/web/folders makes the folder
 # named by ServerRelativeUrl; PUT stores a file (with "Overwrite: F" an existing file is refused
-# with 409); GET returns a file; DELETE removes it.
+# with 409); GET returns a file; DELETE removes it. POST /asystSPUtil/SPUtil.asmx/SaveExcelExport
+# stores the posted html table as an .xls file under exports/ and answers its url.
 # Usage: python3 sharepoint.py <port> <folder>
-import json, os, sys, uuid
+import json, os, re, sys, uuid
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import unquote, urlparse
 
@@ -41,6 +42,16 @@ class Library(BaseHTTPRequestHandler):
             url = json.loads(data.decode().replace("'", '"'))['ServerRelativeUrl']
             os.makedirs(local(url), exist_ok=True)
             self.answer(201, b'{}', 'application/json')
+        elif self.path.endswith('/SPUtil.asmx/SaveExcelExport'):
+            table = re.search(r"html\W*:\s*(['\"])(.*)\1", data.decode(), re.S)
+            if not table:
+                self.answer(400)
+                return
+            name = 'exports/%s.xls' % uuid.uuid4()
+            os.makedirs(os.path.dirname(local(name)), exist_ok=True)
+            with open(local(name), 'w', encoding='utf-8') as f:
+                f.write(table.group(2))
+            self.answer(200, json.dumps({'d': '/' + name}).encode(), 'application/json')
         else:
             self.answer(404)
 

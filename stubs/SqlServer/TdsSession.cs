@@ -25,6 +25,11 @@ namespace SqlServerStandIn
         private bool _inTransaction;
         private long _transactionId;
 
+        static TdsSession()
+        {
+            SqliteFunction.RegisterFunction(typeof(Like));
+        }
+
         public TdsSession(TcpClient client, string dataFolder, string user, string password)
         {
             _client = client;
@@ -501,5 +506,21 @@ namespace SqlServerStandIn
         }
 
         #endregion
+    }
+
+    /// <summary>
+    /// LIKE as SQL Server's default collation has it: case is ignored for every letter, where
+    /// SQLite's own LIKE ignores it for ASCII only. SQLite calls like(pattern, text).
+    /// </summary>
+    [SqliteFunction(Name = "like", Arguments = 2, FuncType = FunctionType.Scalar)]
+    public class Like : SqliteFunction
+    {
+        public override object Invoke(object[] args)
+        {
+            if (args[0] == null || args[0] is DBNull || args[1] == null || args[1] is DBNull)
+                return null;
+            var pattern = "^" + Regex.Escape(Convert.ToString(args[0], CultureInfo.InvariantCulture)).Replace("%", ".*").Replace("_", ".") + "$";
+            return Regex.IsMatch(Convert.ToString(args[1], CultureInfo.InvariantCulture), pattern, RegexOptions.IgnoreCase | RegexOptions.CultureInvariant | RegexOptions.Singleline) ? 1 : 0;
+        }
     }
 }
