@@ -47,8 +47,9 @@ namespace GALTARIA
 
 		/// <summary>
 		/// Verb 'copy': a file (fileId) copied into a slot (documentId) of a record (dataId) as a new
-		/// file - a link as a link, a stored file as new stored content; 403 without the right to
-		/// change the target slot.
+		/// file - a link as a link, a stored file as new stored content (in the SharePoint library
+		/// when that is the storage); 403 unless the user sees the source slot and may change the
+		/// target slot, 404 for an unknown file or slot.
 		/// </summary>
 		private void CopyFile(HttpContext context)
 		{
@@ -59,23 +60,25 @@ namespace GALTARIA
 			activityPhaseId = activityPhaseId == 0 ? null : activityPhaseId;
 			context.Response.ContentType = "application/json";
 
-			Entity entity;
-			string docName;
+			using (var dtFileInfo = Session.DAO.GetFileInfo(fileId))
 			using (var dtDocument = Session.DAO.GetDocumentAndExtInfo(documentId, string.Empty))
 			{
-				entity = Model.Entities.Items[DbUtility.DbToGuid(dtDocument.Rows[0]["EntityId"])];
-				docName = DbUtility.DbToString(dtDocument.Rows[0]["Name"]);
-			}
-			var access = GetDocumentAccessOfFile(entity, dataId, documentId);
-			if (!access.IsVisible || access.IsReadonly)
-			{
-				WebUtils.SetErorResponse(context.Response, 403);
-				return;
-			}
-
-			using (var dtFileInfo = Session.DAO.GetFileInfo(fileId))
-			{
+				if (dtFileInfo.Rows.Count == 0 || dtDocument.Rows.Count == 0)
+				{
+					WebUtils.SetErorResponse(context.Response, 404);
+					return;
+				}
 				DataRow source = dtFileInfo.Rows[0];
+				var entity = Model.Entities.Items[DbUtility.DbToGuid(dtDocument.Rows[0]["EntityId"])];
+				var docName = DbUtility.DbToString(dtDocument.Rows[0]["Name"]);
+				var sourceAccess = GetDocumentAccessOfFile(Model.Entities.Items[DbUtility.DbToGuid(source["EntityId"])], DbUtility.DbToString(source["DataId"]), DbUtility.DbToLong(source["DocumentId"]));
+				var access = GetDocumentAccessOfFile(entity, dataId, documentId);
+				if (!sourceAccess.IsVisible || !access.IsVisible || access.IsReadonly)
+				{
+					WebUtils.SetErorResponse(context.Response, 403);
+					return;
+				}
+
 				string name = DbUtility.DbToString(source["Name"]);
 				string url = DbUtility.DbToString(source["Url"]);
 				long newFileId;
@@ -87,12 +90,21 @@ namespace GALTARIA
 					else
 					{
 						newFileId = Session.DAO.InsertDocumentFile(User.Id, documentId, dataId, name, activityPhaseId);
-						using (var content = Session.DAO.GetFileStorageContentClassicMode(DbUtility.DbToGuid(source["FileStorageId"]), NotVersion))
-						using (var stream = new MemoryStream((byte[])content.Rows[0]["body"]))
+						if (Model.IsSharepointFileStorage)
 						{
-							var guid = Session.DAO.InsertFileStorage(newFileId, DbUtility.DbToString(content.Rows[0]["Name"]), DbUtility.DbToString(content.Rows[0]["Ext"]), stream);
-							Session.DAO.CopyFileStorageToVersion(User.Id, guid);
-							url = "/" + SPUtils.CombineUrl("/asyst/api/file/get/", guid.ToString(), name);
+							var folder = SPUtils.CombineUrl(GALTARIA.Properties.Settings.Default.SPDocumentsFolder, entity.Name, dataId);
+							SPUtils.WriteFile(GALTARIA.Properties.Settings.Default.SPDocumentsSiteUrl, folder, name, SPUtils.ReadFile(GALTARIA.Properties.Settings.Default.SPDocumentsSiteUrl, url));
+							url = "/" + SPUtils.CombineUrl(folder, name);
+						}
+						else
+						{
+							using (var content = Session.DAO.GetFileStorageContentClassicMode(DbUtility.DbToGuid(source["FileStorageId"]), NotVersion))
+							using (var stream = new MemoryStream((byte[])content.Rows[0]["body"]))
+							{
+								var guid = Session.DAO.InsertFileStorage(newFileId, DbUtility.DbToString(content.Rows[0]["Name"]), DbUtility.DbToString(content.Rows[0]["Ext"]), stream);
+								Session.DAO.CopyFileStorageToVersion(User.Id, guid);
+								url = "/" + SPUtils.CombineUrl("/asyst/api/file/get/", guid.ToString(), name);
+							}
 						}
 						Session.DAO.UpdateDocumentFileUrl(newFileId, url);
 					}

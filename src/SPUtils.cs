@@ -93,6 +93,18 @@ namespace GALTARIA
     }
 
     /// <summary>
+    /// Прочитать файл по его адресу относительно портала
+    /// </summary>
+    public static byte[] ReadFile(string portalPath, string fileUrl)
+    {
+      using (var client = new WebClient { Credentials = nfc })
+      {
+        client.Headers["X-FORMS_BASED_AUTH_ACCEPTED"] = "f";
+        return client.DownloadData(CombineUrl(portalPath, fileUrl));
+      }
+    }
+
+    /// <summary>
     /// Удалить файл из каталога
     /// </summary>
     public static void DeleteFile(string portalPath, string folder, string fileName)

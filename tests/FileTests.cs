@@ -95,6 +95,34 @@ namespace GALTARIA.Tests
             Assert.Equal(403, Web.Process(new NewFileHandler(), "kozlov", "POST", new { verb = "copy" }, "{\"fileId\": 2, \"documentId\": 2, \"dataId\": \"2\"}").Status);
         }
 
+        private static Answer Copy(string account, long fileId, long documentId, string dataId)
+        {
+            return Web.Process(new NewFileHandler(), account, "POST", new { verb = "copy" }, "{\"fileId\": " + fileId + ", \"documentId\": " + documentId + ", \"dataId\": \"" + dataId + "\"}");
+        }
+
+        [Fact]
+        public void CopyReadsOnlyAVisibleSourceAndAnswers404ForAnUnknownOne()
+        {
+            // kozlov may change slot 1 of project 2; slot 3 of project 1 is hidden from him.
+            var hidden = (long)Upload("admin", "contract.txt", "договор")["id"];
+            Assert.Equal(403, Copy("kozlov", hidden, 1, "2").Status);
+            Assert.Equal("Смета: бетон 100 м3", Get("kozlov", (string)JObject.Parse(Copy("kozlov", 2, 1, "2").Text)["url"]).Text);
+            Assert.Equal(404, Copy("admin", 99, 1, "2").Status);
+            Assert.Equal(404, Copy("admin", 2, 99, "2").Status);
+        }
+
+        [Fact]
+        public void SharePointCopyIsWrittenIntoTheTargetRecordsFolder()
+        {
+            var folder = SharePoint.Folder;
+            Scalar("INSERT INTO MetaSetting (Name, Value) VALUES ('IsSharepointFileStorage', 'true')");
+            string source = Guid.NewGuid().ToString("N"), target = Guid.NewGuid().ToString("N");
+            var uploaded = Upload("admin", "plan.txt", "план", "dataId=" + source + "&documentId=3");
+            var copy = JObject.Parse(Copy("admin", (long)uploaded["id"], 2, target).Text);
+            Assert.Equal("/Documents/Project/" + target + "/plan.txt", (string)copy["url"]);
+            Assert.Equal("план", File.ReadAllText(Path.Combine(folder, "Documents", "Project", target, "plan.txt")));
+        }
+
         [Fact]
         public void SharePointStorageWritesAndDeletesThere()
         {
