@@ -25,6 +25,11 @@ namespace GALTARIA.Tests
                 : Web.Process(new NewFileHandler(), account, "GET", new { guid = parts[5], filename = parts[6] });
         }
 
+        private static Answer Copy(string account, long fileId, long documentId, string dataId)
+        {
+            return Web.Process(new NewFileHandler(), account, "POST", new { verb = "copy" }, "{\"fileId\": " + fileId + ", \"documentId\": " + documentId + ", \"dataId\": \"" + dataId + "\"}");
+        }
+
         [Fact]
         public void UploadedFileIsServedWithItsVersions()
         {
@@ -90,14 +95,9 @@ namespace GALTARIA.Tests
             var access = JObject.Parse(Web.Process(new NewFileHandler(), "petrov", "POST", new { verb = "access" }, "{\"fileId\": 2}").Text);
             Assert.True((bool)access["IsVisible"]);
             Assert.Equal(404, Web.Process(new NewFileHandler(), "petrov", "POST", new { verb = "access" }, "{\"fileId\": 99}").Status);
-            var copy = JObject.Parse(Web.Process(new NewFileHandler(), "admin", "POST", new { verb = "copy" }, "{\"fileId\": 2, \"documentId\": 2, \"dataId\": \"2\"}").Text);
+            var copy = JObject.Parse(Copy("admin", 2, 2, "2").Text);
             Assert.Equal("Смета: бетон 100 м3", Get("admin", (string)copy["url"]).Text);
-            Assert.Equal(403, Web.Process(new NewFileHandler(), "kozlov", "POST", new { verb = "copy" }, "{\"fileId\": 2, \"documentId\": 2, \"dataId\": \"2\"}").Status);
-        }
-
-        private static Answer Copy(string account, long fileId, long documentId, string dataId)
-        {
-            return Web.Process(new NewFileHandler(), account, "POST", new { verb = "copy" }, "{\"fileId\": " + fileId + ", \"documentId\": " + documentId + ", \"dataId\": \"" + dataId + "\"}");
+            Assert.Equal(403, Copy("kozlov", 2, 2, "2").Status);
         }
 
         [Fact]
