@@ -178,10 +178,13 @@ namespace PMPractice.Db.Web
         public GlobalSearch()
         {
             TotalMaxCount = 50;
+            EntityMaxCount = int.MaxValue;
             Result = new List<Dictionary<string, object>>();
         }
 
         public int TotalMaxCount { get; set; }
+        /// <summary>The most records taken from one entity.</summary>
+        public int EntityMaxCount { get; set; }
         public List<Dictionary<string, object>> Result { get; private set; }
 
         public void Search(PMPractice.Db.Model model, DbSession session, string text)
@@ -191,7 +194,7 @@ namespace PMPractice.Db.Web
                 if (Result.Count >= TotalMaxCount)
                     break;
                 var sql = "SELECT [" + entity.EntityIdFieldName + "] AS Id, [" + entity.EntityDisplayFieldName + "] AS Name FROM [" + entity.TableName + "] WHERE [" + entity.EntityDisplayFieldName + "] LIKE '%' || @Text || '%' ORDER BY 2 LIMIT @Count";
-                using (var table = session.ExecuteDataTable(sql, new SqlParam("Text", text), new SqlParam("Count", TotalMaxCount - Result.Count)))
+                using (var table = session.ExecuteDataTable(sql, new SqlParam("Text", text), new SqlParam("Count", Math.Min(EntityMaxCount, TotalMaxCount - Result.Count))))
                     foreach (DataRow row in table.Rows)
                         Result.Add(new Dictionary<string, object>
                         {

@@ -150,7 +150,7 @@ namespace GALTARIA
             String json = "{";
             json += "\"Id\": " + item.Id.ToString();
             json += ", \"ItemType\": \"" + itemType + "\"";
-            json += ", \"ItemId\": \"" + itemId + "\"";
+            json += ", \"ItemId\": \"" + HttpUtility.JavaScriptStringEncode(itemId) + "\"";
             json += ", \"IsRequired\": " + item.IsRequired.ToString().ToLower();
             json += ", \"DefaultIsVisible\": " + item.DefaultIsVisible.ToString().ToLower();
             json += ", \"DefaultIsReadonly\": " + item.DefaultIsReadonly.ToString().ToLower();

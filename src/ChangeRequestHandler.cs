@@ -61,7 +61,7 @@ namespace GALTARIA {
             string comment = DbUtility.DbToString(request["Comment"]);
             long changeRequestId = DbUtility.DbToLong(request["ChangeRequestId"]);
             long userId = User.Id;
-            if (request.ContainsKey("UserId")) {
+            if (request.ContainsKey("UserId") && User.IsFunctionalAdministrator) {
                 userId = DbUtility.DbToLong(request["UserId"]);
             }
             const int state = 2;
@@ -111,7 +111,7 @@ namespace GALTARIA {
             string comment = DbUtility.DbToString(request["Comment"]);
             long changeRequestId = DbUtility.DbToLong(request["ChangeRequestId"]);
             long userId = User.Id;
-            if (request.ContainsKey("UserId")) {
+            if (request.ContainsKey("UserId") && User.IsFunctionalAdministrator) {
                 userId = DbUtility.DbToLong(request["UserId"]);
             }
             int state = 3;
@@ -276,6 +276,8 @@ namespace GALTARIA {
             using (DataTable dt = Session.DAO.GetChangeRequestValues(requestId)) {
                 foreach (DataRow dr in dt.Rows) {
                     FormElement element = form.Elements.Find(DbUtility.DbToGuid(dr["FormElementId"]));
+                    if (element == null)
+                        continue;
                     object value = !string.IsNullOrEmpty(element.FieldName) && formData.ContainsKey(element.FieldName) ? formData[element.FieldName] : formData[element.Name];
                     var changeRequestType = (ChangeRequestType)DbUtility.DbToInt(dr["ChangeRequestType"]);
                     if (changeRequestType == ChangeRequestType.Value)

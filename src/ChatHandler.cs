@@ -114,12 +114,8 @@ A.lnk:hover { color: #5a5a5a; }
                     noteBody = noteBody.Replace("{%ENTITY%}", entity.CultureTitle);
                     noteBody = noteBody.Replace("{%LINK%}", "http://" + host + "/asyst/" + entity.Name + "/form/auto/" + dataId + "?mode=view&back=%2Fdefault.aspx");                    
                     
-                    if (entityData.ContainsKey("Code")) {
-                        noteBody = noteBody.Replace("{%CODE%}", DbUtility.DbToString(entityData["Code"]));
-                    }
-                    if (entityData.ContainsKey("Name")) {
-                        noteBody = noteBody.Replace("{%NAME%}", DbUtility.DbToString(entityData["Name"]));
-                    }
+                    noteBody = noteBody.Replace("{%CODE%}", entityData.ContainsKey("Code") ? HttpUtility.HtmlEncode(DbUtility.DbToString(entityData["Code"])) : string.Empty);
+                    noteBody = noteBody.Replace("{%NAME%}", entityData.ContainsKey("Name") ? HttpUtility.HtmlEncode(DbUtility.DbToString(entityData["Name"])) : string.Empty);
 
                     noteBody = noteBody.Replace("{%DATE%}", System.DateTime.Now.ToString());
 

@@ -35,14 +35,13 @@ namespace GALTARIA
 				{
 					item = ent;
 				}
-				else
+				else if (ent != null)
 				{
 					item = ent.FindField(elementName, true);
 				}
-				if (item == null)
+				if (item == null && ent != null)
 				{
-					// Fields are searched first, then roles; this also runs when the entity name
-					// is unknown, in which case ent is null.
+					// Fields are searched first, then roles; an unknown entity leaves no item.
 					item = ent.Roles.Find(elementName, true);
 				}
 			}
@@ -72,7 +71,7 @@ namespace GALTARIA
 			}
 			using (DataTable dataTable = GetDataTable(item, Session, Data))
 			{
-				if (!isPicklist)
+				if (!isPicklist || dataTable == null)
 				{
 					WebUtils.WriteDataTableToResponse(context.Response, dataTable);
 				}

@@ -134,8 +134,9 @@ namespace GALTARIA
         }
         catch (SqlException sqlException)
         {
-          // Errors 8152 and 6522 are both reported as text too long, and any other SQL error is
-          // thrown again.
+          // The save is rolled back; errors 8152 and 6522 are both reported as text too long, and
+          // any other SQL error is thrown again.
+          Session.NestedRollback();
           if (sqlException.Number == 8152)
             WriteError(context, MultiLanguageUtils.Resources.ErrorTooLongText, string.Empty);
           else if (sqlException.Number == 6522)

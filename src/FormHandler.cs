@@ -399,8 +399,9 @@ namespace GALTARIA
                             }
                             catch (SqlException e)
                             {
-                                // SQL errors 8152 and 6522 are both reported as text that is too
-                                // long.
+                                // Any failure rolls the save back; SQL errors 8152 and 6522 are
+                                // both reported as text that is too long.
+                                Session.NestedRollback();
                                 if (e.Number == 8152)//слишком длинный текст со стороны клиента
                                 {
                                     WriteError(context, Resources.ErrorTooLongText, string.Empty);
@@ -413,11 +414,13 @@ namespace GALTARIA
                                 }
                                 else
                                 {
-                                    // Other SQL errors roll back and rethrow, while other
-                                    // exception types leave this block without a rollback here.
-                                    Session.NestedRollback();
                                     throw;
                                 }
+                            }
+                            catch
+                            {
+                                Session.NestedRollback();
+                                throw;
                             }
                         }
                         writer.Flush();

@@ -42,7 +42,7 @@ namespace GALTARIA
 
                     if (Data.ContainsKey("entityMaxCount"))
                     {
-                        search.TotalMaxCount = DbUtility.DbToInt(Data["entityMaxCount"]);
+                        search.EntityMaxCount = DbUtility.DbToInt(Data["entityMaxCount"]);
                     }
 
                     search.Search(Model, Session, text);

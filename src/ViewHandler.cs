@@ -62,7 +62,7 @@ namespace GALTARIA
 							writer.WritePropertyName("EntityName");
 							writer.WriteValue(view.Entity.Name);
 							writer.WritePropertyName("KeyName");
-							writer.WriteValue(view.Entity.EntityIdFieldName);
+							writer.WriteValue(keyFieldName);
 							
 							writer.WritePropertyName("EditFormName");
 							writer.WriteValue(view.EditForm == null ? null : view.EditForm.Name);

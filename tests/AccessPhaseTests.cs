@@ -115,6 +115,8 @@ namespace GALTARIA.Tests
             var updated = JObject.Parse(Web.Process(new AccessMatrixHandler(), "admin", "POST", null, body.Replace("\"PhaseId\": 2,", "\"PhaseId\": 2, \"Id\": " + id + ",").Replace("\"IsRequired\": true", "\"IsRequired\": false")).Text);
             Assert.Equal(id, (long)updated["Id"]);
             Assert.False((bool)updated["IsRequired"]);
+            var element = JObject.Parse(Web.Process(new AccessMatrixHandler(), "admin", "POST", null, body.Replace("\"PhaseId\": 2,", "\"PhaseId\": 1,").Replace("\"field\"", "\"formElement\"").Replace("\"22222222000000000000000000000005\"", "\"Tab \\\"Main\\\"\"")).Text);
+            Assert.Equal("Tab \"Main\"", (string)element["ItemId"]);
             Assert.Equal("", Web.Process(new AccessMatrixHandler(), "admin", "DELETE", null, "{\"EntityId\": \"11111111-0000-0000-0000-000000000001\", \"PhaseId\": 2, \"ItemType\": \"field\", \"Id\": 999}").Text);
             Assert.Equal("{}", Web.Process(new AccessMatrixHandler(), "admin", "DELETE", null, "{\"EntityId\": \"11111111-0000-0000-0000-000000000001\", \"PhaseId\": 2, \"ItemType\": \"field\", \"Id\": " + id + "}").Text);
             using (var session = new Session())

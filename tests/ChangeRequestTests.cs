@@ -56,6 +56,17 @@ namespace GALTARIA.Tests
         }
 
         [Fact]
+        public void OnlyAnAdministratorActsForAnotherReviewer()
+        {
+            Scalar("UPDATE ChangeRequest SET IsSuper = 0 WHERE ChangeRequestId = 1");
+            Request("kozlov", "1", "{\"ActionType\": \"agree\", \"ChangeRequestId\": 1, \"Comment\": \"\", \"UserId\": 1}");
+            Request("kozlov", "1", "{\"ActionType\": \"decline\", \"ChangeRequestId\": 1, \"Comment\": \"\", \"UserId\": 2}");
+            Assert.Equal("1|1|1", Scalar("SELECT group_concat(State, '|') FROM (SELECT State FROM ChangeRequestReview WHERE ChangeRequestId = 1 UNION ALL SELECT State FROM ChangeRequest WHERE ChangeRequestId = 1)"));
+            Request("admin", "1", "{\"ActionType\": \"agree\", \"ChangeRequestId\": 1, \"Comment\": \"\", \"UserId\": 2}");
+            Assert.Equal(2L, System.Convert.ToInt64(Scalar("SELECT State FROM ChangeRequestReview WHERE ChangeRequestId = 1 AND AccountId = 2")));
+        }
+
+        [Fact]
         public void ExternalReviewAgreeAndDeclineAreForAnAdministrator()
         {
             Request("ivanov", "1", "{\"ActionType\": \"externalReviewStart\", \"ChangeRequestId\": 1}");
@@ -75,6 +86,10 @@ namespace GALTARIA.Tests
             var id = (long)JArray.Parse(Request("petrov", "1", body).Text)[0];
             Request("admin", "1", "{\"ActionType\": \"agree\", \"ChangeRequestId\": " + id + ", \"Comment\": \"\"}");
             Assert.Equal(2L, Scalar("SELECT COUNT(*) FROM RoleMember WHERE DataId = '1' AND RoleId = 2"));
+            // A value for an element the form does not hold is stored and left out when applied.
+            var missing = (long)JArray.Parse(Request("petrov", "2", BudgetRequest.Replace("MISPRINT", "false").Replace("\"Budget\"", "\"Gone\"")).Text)[0];
+            Request("admin", "2", "{\"ActionType\": \"agree\", \"ChangeRequestId\": " + missing + ", \"Comment\": \"\"}");
+            Assert.Equal(2L, System.Convert.ToInt64(Scalar("SELECT State FROM ChangeRequest WHERE ChangeRequestId = " + missing)));
         }
     }
 }

@@ -46,6 +46,10 @@ namespace GALTARIA.Tests
             var letter = (string)Scalar("SELECT Body FROM MailQueue WHERE Recipient = 'petrov@example.test' AND Attempts = 0");
             Assert.Contains("/asyst/Project/form/auto/1?mode=view", letter);
             Assert.Contains("PRJ-001", letter);
+            // The record's name reaches the letter as text.
+            Scalar("UPDATE Project SET Name = '<b>Склад</b>' WHERE ProjectId = 1");
+            Web.Process(new ChatHandler(), "admin", "POST", null, "{\"EntityName\": \"Project\", \"DataId\": 1, \"Role\": \"Team\", \"Priority\": 1, \"Body\": \"Ещё\"}");
+            Assert.Contains("&lt;b&gt;Склад&lt;/b&gt;", (string)Scalar("SELECT Body FROM MailQueue WHERE Recipient = 'petrov@example.test' AND Body LIKE '%Ещё%'"));
         }
 
         [Fact]
@@ -56,8 +60,9 @@ namespace GALTARIA.Tests
             // LIKE ignores the case of every letter, as SQL Server's collation does.
             var anyCase = JArray.Parse(Web.Process(new GlobalSearchHandler(), "admin", "GET", null, null, "text=ремонт&action=entitysearch&useSearchProc=false").Text);
             Assert.Equal("Ремонт офиса", (string)anyCase.Single()["Name"]);
-            var limited = JArray.Parse(Web.Process(new GlobalSearchHandler(), "admin", "GET", null, null, "text=о&action=entitysearch&useSearchProc=false&entityMaxCount=2").Text);
-            Assert.Equal(2, limited.Count);
+            // Two projects and one task hold the letter; each entity gives at most entityMaxCount.
+            var limited = JArray.Parse(Web.Process(new GlobalSearchHandler(), "admin", "GET", null, null, "text=о&action=entitysearch&useSearchProc=false&entityMaxCount=1").Text);
+            Assert.Equal(new[] { "Project", "Task" }, limited.Select(r => (string)r["EntityName"]));
             var proc = JArray.Parse(Web.Process(new GlobalSearchHandler(), "admin", "GET", null, null, "text=CRM&action=&useSearchProc=true").Text);
             Assert.Equal("PRJ-002", (string)proc.Single()["Code"]);
             Assert.Equal("[]", Web.Process(new GlobalSearchHandler(), "admin", "GET", null, null, "text=&action=&useSearchProc=false").Text);

@@ -36,6 +36,31 @@ namespace GALTARIA.Tests
             Assert.Equal(420000.5, Scalar("SELECT Budget FROM Project WHERE ProjectId = 2"));
         }
 
+        private sealed class OpenEntityHandler : EntityHandler { public DbSession Db { get { return Session; } } }
+        private sealed class OpenFormHandler : FormHandler { public DbSession Db { get { return Session; } } }
+
+        [Fact]
+        public void TooLongTextIsReportedAndItsSaveRolledBack()
+        {
+            using (var connection = new Mono.Data.Sqlite.SqliteConnection("Data Source=" + System.IO.Path.Combine(TestDb.Folder, "asyst.db")))
+            using (var command = new Mono.Data.Sqlite.SqliteCommand("CREATE TRIGGER CodeLength BEFORE UPDATE OF Code ON Project WHEN length(NEW.Code) > 10 BEGIN SELECT RAISE(ABORT, 'string or blob too big'); END", connection))
+            {
+                connection.Open();
+                command.ExecuteNonQuery();
+            }
+            var entity = new OpenEntityHandler();
+            Assert.True((bool)JObject.Parse(Web.Process(entity, "admin", "POST", new { entity = "Project", id = "2" }, "{\"Code\": \"PRJ-000000002\"}").Text)["thisIsError"]);
+            var form = new OpenFormHandler();
+            Assert.True((bool)JObject.Parse(Web.Process(form, "admin", "POST", new { form = "ProjectEditForm", id = "2" }, "{\"Code\": \"PRJ-000000002\"}").Text)["thisIsError"]);
+            // No transaction stays open: what the request writes afterwards is kept when its session closes.
+            foreach (var session in new[] { entity.Db, form.Db })
+            {
+                session.ExecuteNonQuery("INSERT INTO Log (Source, Message) VALUES ('Test', 'after')");
+                session.Close();
+            }
+            Assert.Equal(2L, Scalar("SELECT COUNT(*) FROM Log WHERE Source = 'Test'"));
+        }
+
         [Fact]
         public void EntityHandlerDeleteReportsRelatedRecords()
         {
@@ -103,6 +128,9 @@ namespace GALTARIA.Tests
             var generated = JObject.Parse(Web.Process(new ViewHandler(), "admin", "GET", new { name = "ProjectStatus" }).Text);
             Assert.Equal(3, ((JArray)generated["data"]).Count);
             Assert.Equal("[]", Web.Process(new ViewHandler(), "admin", "GET", new { name = "Nothing" }).Text);
+            // Without the id column the view names no key.
+            Scalar("DELETE FROM MetaViewColumn WHERE ViewId = '33333333-0000-0000-0000-000000000002' AND Name = 'ProjectId'");
+            Assert.Equal(JTokenType.Null, JObject.Parse(Web.Process(new ViewHandler(), "admin", "GET", new { name = "ProjectBudgetView" }).Text)["KeyName"].Type);
         }
 
         [Fact]
