@@ -94,6 +94,11 @@ namespace GALTARIA
                 }
 
                 Entity = Model.Entities.Find(Request["entity"]);
+                if (Entity == null)
+                {
+                    CurrentEntityHtml = MultiLanguageUtils.Resources.AMSelectEntity;
+                    return;
+                }
 
                 CurrentEntityHtml = HttpUtility.HtmlEncode(Entity.CultureTitle);
 
@@ -377,7 +382,7 @@ namespace GALTARIA
 				{
 					html += "<span class='label label-success'>" + MultiLanguageUtils.Resources.AMWrite + "</span>";
 				}
-				if (role.ReviewCycleId > 0)
+				if (role.ReviewCycleId > 0 && Reviews.ContainsKey(role.ReviewCycleId))
 				{
 					html += ",  " + MultiLanguageUtils.Resources.AMAgreement + ": <span class='label label-info'>" + HttpUtility.HtmlEncode(Reviews[role.ReviewCycleId]) + "</span>";
 				}
@@ -423,7 +428,7 @@ namespace GALTARIA
 			{
 				html += "<span class='label label-success'>" + MultiLanguageUtils.Resources.AMWrite + "</span>";
 			}
-			if (item.DefaultReviewCycleId > 0)
+			if (item.DefaultReviewCycleId > 0 && Reviews.ContainsKey(item.DefaultReviewCycleId))
 			{
 				html += ",  " + MultiLanguageUtils.Resources.AMAgreement + ": <span class='label label-info'>" + HttpUtility.HtmlEncode(Reviews[item.DefaultReviewCycleId]) + "</span>";
 			}
@@ -585,6 +590,8 @@ namespace GALTARIA
 					sb.AppendLine("            <a class='btn btn-mini btn-success' href='#' onclick='AddPhaseRule($(\"#addPhaseRuleSelect\").val())'><i class='icon-plus icon-white'></i>" + MultiLanguageUtils.Resources.AMAddMoveRules + "</a>");
 				}
 			}
+			else
+				sb.AppendLine("            </select>");
 			sb.AppendLine("            </span>");
 			sb.AppendLine("        </td>");
 			sb.AppendLine("    </tr>");

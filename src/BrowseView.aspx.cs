@@ -243,7 +243,7 @@ namespace GALTARIA
 
                 if (!String.IsNullOrEmpty(group))
                 {
-                    Body += "   <span class='title'>" + group + "</span>" + Environment.NewLine;
+                    Body += "   <span class='title'>" + HttpUtility.HtmlEncode(group) + "</span>" + Environment.NewLine;
                 }
 
                 // Reached only when the menu is empty; at this point that happens only for
@@ -281,7 +281,7 @@ namespace GALTARIA
                 // viewName and reloads the list with that layout's id.
                 foreach(var sample in ViewSampleHandler.GetViewSamples(Session, view.Name, User.Id))
                 {
-                    viewSampleHtml += "           <li><a href=\"javascript: viewName = '" + HttpUtility.JavaScriptStringEncode(view.Name) + "'; showBrowser('#view', '" + HttpUtility.JavaScriptStringEncode(view.Name) + "', '" + HttpUtility.JavaScriptStringEncode(Convert.ToString(sample.Value)) + "');$('#viewSampleSelectBtn').text('" + HttpUtility.JavaScriptStringEncode(sample.Key) + "');void(0);\" data-viewSampleId='" + HttpUtility.HtmlEncode(sample.Value) + "'>" + HttpUtility.HtmlEncode(sample.Key) + "</a></li>" + Environment.NewLine;
+                    viewSampleHtml += "           <li><a href=\"javascript: viewName = '" + HttpUtility.JavaScriptStringEncode(view.Name) + "'; showBrowser('#view', '" + HttpUtility.JavaScriptStringEncode(view.Name) + "', '" + HttpUtility.JavaScriptStringEncode(Convert.ToString(sample.Value)) + "');$('#viewSampleSelectBtn').text('" + HttpUtility.HtmlAttributeEncode(HttpUtility.JavaScriptStringEncode(sample.Key)) + "');void(0);\" data-viewSampleId='" + HttpUtility.HtmlEncode(sample.Value) + "'>" + HttpUtility.HtmlEncode(sample.Key) + "</a></li>" + Environment.NewLine;
                 }
                 viewSampleHtml += "           <li class='divider' id='sampleMenuDividerSecond'></li>" + Environment.NewLine;
                 viewSampleHtml += "           <li><a href='javascript:window[viewName].deleteNamedViewSample();void(0)'>" + HttpUtility.HtmlEncode(MultiLanguageUtils.Resources.ViewSampleDelete) + "</a></li>" + Environment.NewLine;

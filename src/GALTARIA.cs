@@ -400,6 +400,8 @@ public class Area : BasePage
 
     protected void AddAreaClick(object sender, EventArgs e)
     {
+        if (!CanShow)
+            return;
         string host = HostName.Text;
         string dbName = DBName.Text;
         ErrorLabel.Text = string.Empty;
@@ -423,7 +425,7 @@ public class Area : BasePage
             string bpath = Properties.Settings.Default.AreaBackupPath.Split(new char[] { ',' })[TemplateList.SelectedIndex];
             string mdfpath = Properties.Settings.Default.AreaBackupFilePath.Split(new char[] { ',' })[TemplateList.SelectedIndex];
 
-            Session.DAO.MakeArea(bpath, mdfpath, dataPath, Properties.Settings.Default.FilestreamDomain + "\\" + Properties.Settings.Default.FilestreamName, ConfigurationManager.ConnectionStrings["AsystAreaConnectionString"].ConnectionString, dbName, host);
+            session.DAO.MakeArea(bpath, mdfpath, dataPath, Properties.Settings.Default.FilestreamDomain + "\\" + Properties.Settings.Default.FilestreamName, ConfigurationManager.ConnectionStrings["AsystAreaConnectionString"].ConnectionString, dbName, host);
         }
         finally
         {
@@ -492,6 +494,11 @@ public class Area : BasePage
     }
     protected void GridView1_OnRowDeleting(object sender, GridViewDeleteEventArgs e)
     {
+        if (!CanShow)
+        {
+            e.Cancel = true;
+            return;
+        }
         SqlConnectionStringBuilder csb = new SqlConnectionStringBuilder(e.Values["ConnectionString"].ToString());
         DbSession session = new DbSession(ConfigurationManager.ConnectionStrings["AsystAreaConnectionString"].ConnectionString);
 
@@ -789,8 +796,8 @@ public class AdminToolsHandler : BaseHandler
                 string asystDBPassword = (string)newConnectionParam["password"];
                 string decryptedStudioData = CryptoUtility.DecryptData(Convert.FromBase64CharArray(buffer, 0, charCount), asystDBPassword);
                 Session.ExecuteNonQuery(decryptedStudioData);
+                context.Response.Write("OK");
             }
-            context.Response.Write("OK");
         }
         else
         {

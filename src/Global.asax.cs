@@ -186,7 +186,7 @@ namespace GALTARIA
             var ex = Server.GetLastError();
             if (ex.InnerException != null)
                 ex = ex.InnerException;
-            Response.Write(ex.Message);
+            Response.Write(HttpUtility.HtmlEncode(ex.Message));
             WebUtils.SetErorResponse(Response, 500);
             Server.ClearError();
             Context.ApplicationInstance.CompleteRequest();

@@ -235,7 +235,7 @@ namespace GALTARIA
           {
             phaseTitle = tempPhaseTitle;
             sb.AppendLine("    <tr class='tree-element-row'>");
-            sb.AppendLine("        <td colspan='2'><span class='tree-element' style='padding: 50px'>" + tempPhaseTitle + "</span></td>");
+            sb.AppendLine("        <td colspan='2'><span class='tree-element' style='padding: 50px'>" + HttpUtility.HtmlEncode(tempPhaseTitle) + "</span></td>");
             sb.AppendLine("    </tr>");
           }
           LocalProfile item = ProfileItems.SingleOrDefault(i => i.ItemType == AccessItemType.Point && i.ItemId == id.ToString());

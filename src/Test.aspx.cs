@@ -191,6 +191,7 @@ namespace GALTARIA
                 }
                 catch
                 {
+                    HTMLString += "<span class='error'>error occured</span>";
                 }
                 finally
                 {
@@ -219,7 +220,7 @@ namespace GALTARIA
                             }
                         }
                     }
-                    catch { }
+                    catch { HTMLString += "<span class='error'>error occured</span>"; }
                     finally { session.Close(); }
                 }
             }
@@ -273,7 +274,7 @@ namespace GALTARIA
 
             if (!string.IsNullOrEmpty(Request["LoadViews"]))
             {
-                string userAccount = HttpContext.Current.Request["Account"];
+                string userAccount = HttpContext.Current.User.Identity.Name;
                 if(string.IsNullOrEmpty(userAccount))
                 {
                     userAccount=HttpContext.Current.ApplicationInstance.Context.User.Identity.Name;

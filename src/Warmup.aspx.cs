@@ -56,7 +56,7 @@ namespace GALTARIA
                         sw.Write("{html : '<table></table>'}");
                     }
 
-                    WebResponse response = request.GetResponse();
+                    request.GetResponse().Close();
                 }
                 catch (Exception error)
                 {

@@ -68,7 +68,7 @@ namespace GALTARIA
 
                 builder.AppendLine("<ul class=\"nav nav-list\" style=\"margin: 30px 0px 10px 0px\">");
                 builder.AppendLine("<li class=\"nav-header\" style=\"font-size: 16px;\">" + MultiLanguageUtils.Resources.SystemEntities + "</li>");
-                foreach (var entity in Model.Entities.Where(item => (item.EntityOwner == "") && !item.IsSystem).OrderBy(item => item.ListTitle))
+                foreach (var entity in Model.Entities.Where(item => (item.EntityOwner == "") && !item.IsSystem).OrderBy(item => MultiLanguageUtils.TryThreadCultureString(item.ListTitle)))
                 {
                     if (entity.Kind == EntityKind.Entity)
                     {

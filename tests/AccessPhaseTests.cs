@@ -93,6 +93,7 @@ namespace GALTARIA.Tests
             page.Entity = page.Model.Entities.Find("Project");
             page.Id = "1";
             page.ProfileItems = LocalProfile.Get(page.DBSession, page.Entity, "1").ToList();
+            Scalar("UPDATE ActivityPhase SET Name = '<Архив>' WHERE ActivityPhaseId IN (SELECT ActivityPhaseId FROM PointTemplate)");
             page.EntityAccess = new EntityAccess(page.Entity, 3, page.DBSession, new System.Collections.Generic.Dictionary<string, object> { { "StatusId", 2 } });
             var html = BuildTable(page);
             var code = html.Substring(html.IndexOf("<tr id='field22222222000000000000000000000003'>"));
@@ -100,6 +101,7 @@ namespace GALTARIA.Tests
             var budget = html.Substring(html.IndexOf("<tr id='field22222222000000000000000000000004'>"));
             Assert.Contains("title='Обязательно'", budget.Substring(0, budget.IndexOf("</tr>")));
             Assert.Contains("<tr id='phase4'>", html);
+            Assert.Contains("padding: 50px'>&lt;Архив&gt;</span>", html);
         }
 
         [Fact]

@@ -126,6 +126,38 @@ namespace GALTARIA.Tests
         }
 
         [Fact]
+        public void AreaPageAddsAndDeletesForItsAdministratorOnly()
+        {
+            Web.Context("ivanov", "POST");
+            var page = new Area();
+            foreach (var name in new[] { "HostName", "DBName" })
+                typeof(Area).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(page, new System.Web.UI.WebControls.TextBox { Text = "tenant2" + (name == "HostName" ? ".test" : "") });
+            typeof(Area).GetMethod("AddAreaClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(page, new object[] { null, EventArgs.Empty });
+            Assert.False(File.Exists(Path.Combine(TestDb.Folder, "tenant2.db")));
+            var values = new System.Collections.Specialized.OrderedDictionary { { "ConnectionString", PMPractice.Db.Configuration.DbConfig.ConnectionString } };
+            var delete = (System.Web.UI.WebControls.GridViewDeleteEventArgs)Activator.CreateInstance(typeof(System.Web.UI.WebControls.GridViewDeleteEventArgs),
+                BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { 0, null, values }, null);
+            typeof(Area).GetMethod("GridView1_OnRowDeleting", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(page, new object[] { null, delete });
+            Assert.True(delete.Cancel);
+            Assert.True(File.Exists(Path.Combine(TestDb.Folder, "asyst.db")));
+        }
+
+        [Fact]
+        public void DiagnosticsListViewsForASignedInAdministratorOnly()
+        {
+            Func<string, string, string> load = (account, query) =>
+            {
+                Web.Context(account, "GET", null, query);
+                var page = new Test();
+                typeof(System.Web.UI.Page).GetField("_request", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(page, System.Web.HttpContext.Current.Request);
+                typeof(Test).GetMethod("Page_Load", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(page, new object[] { null, EventArgs.Empty });
+                return page.HTMLString;
+            };
+            Assert.Contains("Views description only for administrators", load("kozlov", "LoadViews=1&Account=admin"));
+            Assert.Contains("{name:\"ProjectView\"}", load("admin", "LoadViews=1"));
+        }
+
+        [Fact]
         public void AreaPageChecksNameAndHost()
         {
             var page = new Area();
