@@ -543,6 +543,11 @@ namespace PMPractice.Db
                 P("Id", guid), P("UserId", userId), P("Date", DateTime.Now));
         }
 
+        public void UpdateFileLink(long fileId, string name, string url)
+        {
+            Execute("UPDATE DocumentFile SET Name = @Name, Url = @Url WHERE FileId = @FileId AND IsLink = 1", P("Name", name), P("Url", url), P("FileId", fileId));
+        }
+
         public void UpdateDocumentFileUrl(long fileId, string url)
         {
             Execute("UPDATE DocumentFile SET Url = @Url WHERE FileId = @FileId", P("Url", url), P("FileId", fileId));

@@ -44,7 +44,7 @@ namespace GALTARIA
 			IntPtr[] hNewToken);
 
 		[DllImport("kernel32.dll", CharSet = CharSet.Auto)]
-		public static extern bool CloseHandle(IntPtr[] handle);
+		public static extern bool CloseHandle(IntPtr handle);
 
 		[DllImport("advapi32.dll", CharSet = CharSet.Auto, SetLastError = true)]
 		public static extern bool RevertToSelf();
@@ -81,18 +81,18 @@ namespace GALTARIA
 					if (impersonationContext != null)
 					{
 						if (!dupeTokenHandle[0].Equals(IntPtr.Zero))
-							CloseHandle(dupeTokenHandle);
+							CloseHandle(dupeTokenHandle[0]);
 						if (!token[0].Equals(IntPtr.Zero))
-							CloseHandle(token);
+							CloseHandle(token[0]);
 						return true;
 					}
 				}
 			}
 
 			if (!token[0].Equals(IntPtr.Zero))
-				CloseHandle(token);
+				CloseHandle(token[0]);
 			if (!dupeTokenHandle[0].Equals(IntPtr.Zero))
-				CloseHandle(dupeTokenHandle);
+				CloseHandle(dupeTokenHandle[0]);
 
 			return false;
 		}
@@ -266,6 +266,17 @@ namespace GALTARIA
 				else
 				{
 					fileId = DbUtility.DbToInt(context.Request["fileId"]);
+					using (var dtFileInfo = Session.DAO.GetFileInfo(fileId))
+					{
+						var fileAccess = dtFileInfo.Rows.Count == 0 ? null : GetDocumentAccessOfFile(Model.Entities.Items[DbUtility.DbToGuid(dtFileInfo.Rows[0]["EntityId"])],
+							DbUtility.DbToString(dtFileInfo.Rows[0]["DataId"]), DbUtility.DbToLong(dtFileInfo.Rows[0]["DocumentId"]));
+						if (fileAccess == null || !fileAccess.IsVisible || fileAccess.IsReadonly)
+						{
+							Session.NestedRollback();
+							WebUtils.SetErorResponse(context.Response, 403);
+							return;
+						}
+					}
 				}
 
 				using (var dtDocument = Session.DAO.GetDocumentAndExtInfo(documentId, Path.GetExtension(fileName).Replace(".", "")))
@@ -279,7 +290,7 @@ namespace GALTARIA
 
 				if (Model.IsSharepointFileStorage)
 				{
-					var bytes = new byte[context.Request.ContentLength];
+					var bytes = new byte[fileStream.Length];
 					using (BinaryReader reader = new BinaryReader(fileStream))
 					{
 						reader.Read(bytes, 0, bytes.Length);
@@ -292,7 +303,8 @@ namespace GALTARIA
 				}
 				else
 				{
-					if (context.Request.ContentLength != fileStream.Length)
+					// A file sent as the whole body must have arrived whole.
+					if (context.Request["qqfile"] != null && context.Request.ContentLength != fileStream.Length)
 					{
 						throw new EndOfStreamException(string.Format("Incorrect length stream: ContentLength:{0}, stream.Length: {1}", context.Request.ContentLength, fileStream.Length));
 					}
@@ -338,7 +350,7 @@ namespace GALTARIA
 					ex.TargetSite + "\n" +
 					ex.StackTrace);
 
-				context.Response.Write("{error:\"" + ex.Message + "\"}");
+				context.Response.Write("{error:\"" + HttpUtility.JavaScriptStringEncode(ex.Message) + "\"}");
 				throw;
 			}
 		}
@@ -370,6 +382,7 @@ namespace GALTARIA
 						documentId = DbUtility.DbToString(drFileInfo["DocumentId"]);
 						documentName = DbUtility.DbToString(drFileInfo["DocumentName"]);
 						url = DbUtility.DbToString(drFileInfo["Url"]);
+						fileName = DbUtility.DbToString(drFileInfo["Name"]);
 
 						if (!hasAccess)
 						{
@@ -455,6 +468,15 @@ namespace GALTARIA
 		{
 			var guid = DbUtility.DbToGuid(Data.ContainsKey("guid") ? Data["guid"] : Guid.Empty);
 			var fileId = DbUtility.DbToString(Data.ContainsKey("id") ? Data["id"] : null);
+			using (var dtFileInfo = Model.IsSharepointFileStorage || guid == Guid.Empty ? Session.DAO.GetFileInfo(DbUtility.DbToLong(fileId)) : Session.DAO.GetFileStorageLastModifiedInfo(guid))
+			{
+				if (dtFileInfo.Rows.Count > 0 && !GetDocumentAccessOfFile(Model.Entities.Items[DbUtility.DbToGuid(dtFileInfo.Rows[0]["EntityId"])],
+					DbUtility.DbToString(dtFileInfo.Rows[0]["DataId"]), DbUtility.DbToLong(dtFileInfo.Rows[0]["DocumentId"])).IsVisible)
+				{
+					WebUtils.SetErorResponse(context.Response, 403);
+					return;
+				}
+			}
 			List<Dictionary<string, object>> lst = new List<Dictionary<string, object>>();
 			if(Model.IsSharepointFileStorage)
 			{				
@@ -648,6 +670,10 @@ namespace GALTARIA
 			{
 				SendFileClassicalMode(context, guid, version);
 			}
+			finally
+			{
+				undoImpersonation();
+			}
 		}
 
 		private void SendFileIntegratedMode(HttpContext context, Guid guid, int version, DbSession FileSession)
@@ -729,13 +755,14 @@ namespace GALTARIA
 			activityPhaseId = activityPhaseId == 0 ? null : activityPhaseId;
 			long rowId;
 
-			if (string.IsNullOrEmpty(fileId) || fileId == "null" || fileId == "undefinded")
+			if (string.IsNullOrEmpty(fileId) || fileId == "null" || fileId == "undefined")
 			{
 				rowId = Session.DAO.InsertFileLink(User.Id, documentId, dataId, activityPhaseId, linkName, linkURL);
 			}
 			else
 			{
 				rowId = long.Parse(fileId);
+				Session.DAO.UpdateFileLink(rowId, linkName, linkURL);
 			}
 
 			using (var dtFilesInfo = Session.DAO.GetFileInfo(rowId))
@@ -750,7 +777,7 @@ namespace GALTARIA
 				changeInfo.NewDisplayValue = linkURL;
 				changeInfoList.Save(Session, entity, dataId, false, ZimbarUserContext);
 
-				var result = "{\"success\":true, \"id\":" + rowId + ", \"documentId\":" + documentId + ", \"dataId\":" + dataId + ", \"name\": \"" + HttpUtility.JavaScriptStringEncode(linkName) + "\", \"url\":\"" +
+				var result = "{\"success\":true, \"id\":" + rowId + ", \"documentId\":" + documentId + ", \"dataId\":\"" + HttpUtility.JavaScriptStringEncode(dataId) + "\", \"name\": \"" + HttpUtility.JavaScriptStringEncode(linkName) + "\", \"url\":\"" +
 					HttpUtility.JavaScriptStringEncode(linkURL) + "\", \"icon\": \"" + icon + "\"}";
 				context.Response.Write(result);
 			}

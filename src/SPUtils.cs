@@ -37,9 +37,8 @@ namespace GALTARIA
       {
         requestStream.Write(fileData, 0, fileData.Length);
       }
-      // GetResponse sends the request and throws on an error status; the response object is not
-      // disposed here.
-      request.GetResponse();
+      // GetResponse sends the request and throws on an error status.
+      request.GetResponse().Close();
     }
 
     /// <summary>
@@ -79,7 +78,7 @@ namespace GALTARIA
         request.Headers.Add("X-RequestDigest", digest);
         request.Timeout = -1;
         request.Credentials = nfc;
-        string data = "{ '__metadata': { 'type': 'SP.Folder' }, 'ServerRelativeUrl': '" + url + "'}";
+        string data = "{ '__metadata': { 'type': 'SP.Folder' }, 'ServerRelativeUrl': '" + System.Web.HttpUtility.JavaScriptStringEncode(url) + "'}";
         // ContentLength is set from the UTF-8 byte count, which can differ from the character
         // count when there are non-ASCII folder names.
         request.ContentLength = Encoding.UTF8.GetByteCount(data);
@@ -88,7 +87,7 @@ namespace GALTARIA
         {
           sw.Write(data);
         }
-        request.GetResponse();
+        request.GetResponse().Close();
       }
     }
 
@@ -115,7 +114,7 @@ namespace GALTARIA
       request.Method = "DELETE";
       request.Timeout = -1;
       request.Credentials = nfc;
-      request.GetResponse();
+      request.GetResponse().Close();
     }
 
     private static string StringBetween(string str, string from, string to)

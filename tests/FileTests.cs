@@ -46,6 +46,11 @@ namespace GALTARIA.Tests
             Assert.Equal("первая версия", Get("admin", "/asyst/api/file/getVersion/" + guid + "/1/report.txt").Text);
             var versions = JArray.Parse(Web.Process(new NewFileHandler(), "admin", "POST", new { verb = "getFileInfo" }, "{\"guid\": \"" + guid + "\"}").Text);
             Assert.Equal(new[] { 2, 1 }, versions.Select(v => (int)v["Version"]));
+            // A form upload carries the file among the form's parts.
+            var form = new NameValueCollection { { "Content-Type", "multipart/form-data; boundary=b" } };
+            var part = "--b\r\nContent-Disposition: form-data; name=\"qqfile\"; filename=\"note.txt\"\r\nContent-Type: text/plain\r\n\r\nзаметка\r\n--b--\r\n";
+            var note = JObject.Parse(Web.Process(new NewFileHandler(), "admin", "POST", new { verb = "upload" }, part, "dataId=1&documentId=3", form).Text);
+            Assert.Equal("заметка", Get("admin", (string)note["url"]).Text);
         }
 
         [Fact]
@@ -70,6 +75,10 @@ namespace GALTARIA.Tests
             Assert.Equal(new[] { "Москва", "Казань" }, estimate["files"][0]["tags"].Select(t => (string)t));
             Assert.True((bool)estimate["readonly"]);
             Assert.Equal(new[] { "Планирование", "Исполнение" }, estimate["phases"].Select(p => (string)p["Name"]));
+            Assert.Equal(403, Web.Process(new NewFileHandler(), "kozlov", "POST", new { verb = "getFileInfo" }, "{\"guid\": \"" + url.Split('/')[5] + "\"}").Status);
+            // kozlov may change slot 1 of project 2, but not the read-only estimate he would overwrite.
+            Assert.Equal(403, Web.Process(new NewFileHandler(), "kozlov", "POST", new { verb = "upload" }, "чужое", "qqfile=smeta.txt&dataId=2&documentId=1&isOverwrite=true&fileId=2", Binary).Status);
+            Assert.Equal("Смета: бетон 100 м3", Get("admin", "/asyst/api/file/get/dddddddd-0000-0000-0000-000000000001/smeta.txt").Text);
         }
 
         [Fact]
@@ -78,6 +87,12 @@ namespace GALTARIA.Tests
             var link = JObject.Parse(Web.Process(new NewFileHandler(), "ivanov", "POST", new { verb = "saveLink" },
                 "{\"linkName\": \"Сайт\", \"linkURL\": \"http://example.test\", \"dataId\": \"1\", \"documentId\": 1, \"fileId\": null, \"activityPhaseId\": 0}").Text);
             Assert.Equal("icon-link", (string)link["icon"]);
+            Web.Process(new NewFileHandler(), "ivanov", "POST", new { verb = "saveLink" },
+                "{\"linkName\": \"Портал\", \"linkURL\": \"http://portal.test\", \"dataId\": \"1\", \"documentId\": 1, \"fileId\": \"" + (long)link["id"] + "\", \"activityPhaseId\": 0}");
+            Assert.Equal("Портал|http://portal.test", Scalar("SELECT Name || '|' || Url FROM DocumentFile WHERE FileId = " + (long)link["id"]));
+            var other = JObject.Parse(Web.Process(new NewFileHandler(), "ivanov", "POST", new { verb = "saveLink" },
+                "{\"linkName\": \"Почта\", \"linkURL\": \"http://mail.test\", \"dataId\": \"1\", \"documentId\": 1, \"fileId\": \"undefined\", \"activityPhaseId\": 0}").Text);
+            Web.Process(new NewFileHandler(), "admin", "POST", new { verb = "delete" }, "{\"fileId\": " + (long)other["id"] + ", \"fileName\": \"\"}");
             var contract = (long)Upload("admin", "contract.txt", "договор")["id"];
             var deleted = Web.Process(new NewFileHandler(), "kozlov", "POST", new { verb = "delete" }, "{\"fileId\": " + contract + ", \"fileName\": \"contract.txt\"}");
             Assert.Equal(403, deleted.Status);
@@ -133,8 +148,11 @@ namespace GALTARIA.Tests
             Assert.Equal("/Documents/Project/" + dataId + "/plan.txt", (string)uploaded["url"]);
             var file = Path.Combine(folder, "Documents", "Project", dataId, "plan.txt");
             Assert.Equal("план", File.ReadAllText(file));
-            Web.Process(new NewFileHandler(), "admin", "POST", new { verb = "delete" }, "{\"fileId\": " + (long)uploaded["id"] + ", \"fileName\": \"plan.txt\"}");
+            Upload("admin", "keep.txt", "оставить", "dataId=" + dataId + "&documentId=3");
+            // The file deleted is the one named by its id, whatever name the request gives.
+            Web.Process(new NewFileHandler(), "admin", "POST", new { verb = "delete" }, "{\"fileId\": " + (long)uploaded["id"] + ", \"fileName\": \"keep.txt\"}");
             Assert.False(File.Exists(file));
+            Assert.True(File.Exists(Path.Combine(folder, "Documents", "Project", dataId, "keep.txt")));
         }
 
         [Fact]
