@@ -37,6 +37,21 @@ namespace GALTARIA.Tests
             Assert.Equal(new[] { "Projects" }, status.DependentDataSets.Select(d => d.Name));
             Assert.True(report.DataSets.Single(d => d.Name == "Statuses").HasNoQueryParams);
             Assert.False(report.DataSets.Single(d => d.Name == "Projects").HasNoQueryParams);
+            Assert.True(new GALTARIA.Reporting.DataSet { NeedProcess = true, Query = new Query() }.CanProcess);
+        }
+
+        [Fact]
+        public void FailedDataSetQueryFailsTheReport()
+        {
+            Web.Context("admin");
+            var page = new ReportView();
+            typeof(ReportView).GetProperty("Report", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(page, LoadDemoReport());
+            var broken = new GALTARIA.Reporting.DataSet { Name = "Broken", Query = new Query { DataSourceName = "Main", CommandType = CommandType.Text, CommandText = "SELECT Nothing FROM Nowhere" } };
+            var main = Assert.Throws<TargetInvocationException>(() => typeof(ReportView).GetMethod("ProcessDataSet", BindingFlags.NonPublic | BindingFlags.Instance, null, new[] { typeof(GALTARIA.Reporting.DataSet) }, null).Invoke(page, new object[] { broken }));
+            Assert.IsType<System.Data.SqlClient.SqlException>(main.InnerException);
+            var sub = Assert.Throws<TargetInvocationException>(() => typeof(ReportView).GetMethod("ProcessDataSet", BindingFlags.NonPublic | BindingFlags.Instance, null, new[] { typeof(GALTARIA.Reporting.DataSet), typeof(Microsoft.Reporting.WebForms.ReportParameterInfoCollection), typeof(Report) }, null)
+                .Invoke(page, new object[] { broken, new Microsoft.Reporting.WebForms.ReportParameterInfoCollection(new Microsoft.Reporting.WebForms.ReportParameterInfo[0]), null }));
+            Assert.IsType<System.Data.SqlClient.SqlException>(sub.InnerException);
         }
 
         [Fact]
@@ -86,7 +101,9 @@ namespace GALTARIA.Tests
             good.SetSelectedValues("05.03.2026 10:30");
             var bad = new ReportParameter { Name = "To", Prompt = "По дату", DataType = DataTypeEnum.DateTime };
             bad.SetSelectedValues("2026-03-05");
-            var result = (ParameterValidationResult)validate.Invoke(new ReportView(), new object[] { new[] { good, bad } });
+            var blank = new ReportParameter { Name = "Until", Prompt = "До", DataType = DataTypeEnum.DateTime, Nullable = true };
+            blank.SetSelectedValues("");
+            var result = (ParameterValidationResult)validate.Invoke(new ReportView(), new object[] { new[] { good, bad, blank } });
             Assert.Equal(new[] { "To" }, result.Errors.Keys);
             Assert.Contains("По дату", result.Errors["To"]);
         }

@@ -125,11 +125,12 @@ namespace GALTARIA.Reporting
 
         /// <summary>
         /// A data set can run only when it is wanted and no parameter feeding its query still waits
-        /// for processing; query parameters without a report parameter never block it.
+        /// for processing; query parameters without a report parameter, or no query parameters at
+        /// all, never block it.
         /// </summary>
         public bool CanProcess { get { 
                 // all dependencies must have been resolved
-                return NeedProcess && this.Query.QueryParameters.All(p => p.ReportParameter == null || !p.ReportParameter.NeedProcess); 
+                return NeedProcess && (this.Query.QueryParameters == null || this.Query.QueryParameters.All(p => p.ReportParameter == null || !p.ReportParameter.NeedProcess)); 
             } 
         }
 

@@ -334,6 +334,8 @@ namespace GALTARIA.Reporting
                         break;
                     case DataTypeEnum.DateTime:
                         var dateTime = new DateTime();
+                        if (requiredParam.Nullable && string.IsNullOrEmpty((string)requiredParam.Value))
+                            break;
 
                         if (!DateTime.TryParseExact((string)requiredParam.Value, "dd.MM.yyyy", new CultureInfo("ru-RU"), DateTimeStyles.None,out dateTime)
                             && !DateTime.TryParseExact((string)requiredParam.Value, "dd.MM.yyyy HH:mm", new CultureInfo("ru-RU"), DateTimeStyles.None,out dateTime)
@@ -484,7 +486,7 @@ namespace GALTARIA.Reporting
             command.CommandType = dataSet.Query.CommandType;
             command.CommandTimeout = Math.Max(command.CommandTimeout, timeout);
 
-            foreach (var parameter in dataSet.Query.QueryParameters)
+            foreach (var parameter in dataSet.Query.QueryParameters ?? new List<QueryParameter>())
             {
                 object val = DBNull.Value;
 
@@ -554,6 +556,7 @@ namespace GALTARIA.Reporting
                     var builder2 = new StringBuilder();
                     builder2.AppendLine(dataSet.Name).AppendLine(dataSet.Query.CommandText).AppendLine(exc.ToString());
                     DbLog.WriteError(Session,User.Account, "Reporting", builder2.ToString());
+                    throw;
                 }
             }
             finally 
@@ -595,7 +598,7 @@ namespace GALTARIA.Reporting
             var command = new SqlCommand(dataSet.Query.CommandText, connection) {CommandType = dataSet.Query.CommandType};
             command.CommandTimeout = Math.Max(command.CommandTimeout, timeout);
 
-            foreach (var parameter in dataSet.Query.QueryParameters)
+            foreach (var parameter in dataSet.Query.QueryParameters ?? new List<QueryParameter>())
             {
                 object val = DBNull.Value;
 
@@ -658,7 +661,8 @@ namespace GALTARIA.Reporting
                 {
                     var builder2 = new StringBuilder();
                     builder2.AppendLine(dataSet.Name).AppendLine(dataSet.Query.CommandText).AppendLine(exc.ToString());
-                    DbLog.WriteError(Session,User.Account, "Reporting", builder2.ToString());                    
+                    DbLog.WriteError(Session,User.Account, "Reporting", builder2.ToString());
+                    throw;
                 }
             }   
             finally
