@@ -16,7 +16,7 @@
       <DeleteParameters><asp:Parameter Name="AreaId" /></DeleteParameters>
     </asp:SqlDataSource>
     <asp:GridView ID="GridView1" runat="server" DataSourceID="areaSDS" DataKeyNames="AreaId" AutoGenerateColumns="false"
-      OnRowDeleting="GridView1_OnRowDeleting" OnRowDeleted="GridView1_OnRowDeleted" OnRowEditing="GridView1_OnRowEditing" OnRowUpdated="GridView1_OnRowUpdated">
+      OnRowDeleting="GridView1_OnRowDeleting" OnRowDeleted="GridView1_OnRowDeleted" OnRowEditing="GridView1_OnRowEditing" OnRowUpdating="GridView1_OnRowUpdating" OnRowUpdated="GridView1_OnRowUpdated">
       <Columns>
         <asp:BoundField DataField="name" HeaderText="Имя" />
         <asp:BoundField DataField="host" HeaderText="Адрес" />

@@ -532,6 +532,11 @@ public class Area : BasePage
         GridView1.Columns[4].Visible = false;
     }
 
+    protected void GridView1_OnRowUpdating(object sender, GridViewUpdateEventArgs e)
+    {
+        e.Cancel = !CanShow;
+    }
+
     protected void GridView1_OnRowUpdated(object sender, GridViewUpdatedEventArgs e)
     {
         GridView1.Columns[3].Visible = false;

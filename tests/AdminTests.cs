@@ -139,6 +139,9 @@ namespace GALTARIA.Tests
                 BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { 0, null, values }, null);
             typeof(Area).GetMethod("GridView1_OnRowDeleting", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(page, new object[] { null, delete });
             Assert.True(delete.Cancel);
+            var update = new System.Web.UI.WebControls.GridViewUpdateEventArgs(0);
+            typeof(Area).GetMethod("GridView1_OnRowUpdating", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(page, new object[] { null, update });
+            Assert.True(update.Cancel);
             Assert.True(File.Exists(Path.Combine(TestDb.Folder, "asyst.db")));
         }
 
