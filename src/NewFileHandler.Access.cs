@@ -27,6 +27,12 @@ namespace GALTARIA
 			return userAccess.GetDocumentAccess(documentId) ?? new ElementAccess("document") { IsVisible = true, IsReadonly = !userAccess.HasRoles };
 		}
 
+		/// <summary>The user's access to the document slot of a file row (EntityId, DataId, DocumentId).</summary>
+		private ElementAccess GetDocumentAccessOfFile(DataRow file)
+		{
+			return GetDocumentAccessOfFile(Model.Entities.Items[DbUtility.DbToGuid(file["EntityId"])], DbUtility.DbToString(file["DataId"]), DbUtility.DbToLong(file["DocumentId"]));
+		}
+
 		/// <summary>Verb 'access': the user's access to a file (fileId) as JSON; 404 for an unknown file.</summary>
 		private void AccessFile(HttpContext context)
 		{
@@ -37,9 +43,7 @@ namespace GALTARIA
 					WebUtils.SetErorResponse(context.Response, 404);
 					return;
 				}
-				DataRow drFileInfo = dtFileInfo.Rows[0];
-				var entity = Model.Entities.Items[DbUtility.DbToGuid(drFileInfo["EntityId"])];
-				var access = GetDocumentAccessOfFile(entity, DbUtility.DbToString(drFileInfo["DataId"]), DbUtility.DbToLong(drFileInfo["DocumentId"]));
+				var access = GetDocumentAccessOfFile(dtFileInfo.Rows[0]);
 				context.Response.ContentType = "application/json";
 				context.Response.Write(JsonHelper.Serialize(access));
 			}
@@ -71,7 +75,7 @@ namespace GALTARIA
 				DataRow source = dtFileInfo.Rows[0];
 				var entity = Model.Entities.Items[DbUtility.DbToGuid(dtDocument.Rows[0]["EntityId"])];
 				var docName = DbUtility.DbToString(dtDocument.Rows[0]["Name"]);
-				var sourceAccess = GetDocumentAccessOfFile(Model.Entities.Items[DbUtility.DbToGuid(source["EntityId"])], DbUtility.DbToString(source["DataId"]), DbUtility.DbToLong(source["DocumentId"]));
+				var sourceAccess = GetDocumentAccessOfFile(source);
 				var access = GetDocumentAccessOfFile(entity, dataId, documentId);
 				if (!sourceAccess.IsVisible || !access.IsVisible || access.IsReadonly)
 				{

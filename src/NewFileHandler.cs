@@ -268,8 +268,7 @@ namespace GALTARIA
 					fileId = DbUtility.DbToInt(context.Request["fileId"]);
 					using (var dtFileInfo = Session.DAO.GetFileInfo(fileId))
 					{
-						var fileAccess = dtFileInfo.Rows.Count == 0 ? null : GetDocumentAccessOfFile(Model.Entities.Items[DbUtility.DbToGuid(dtFileInfo.Rows[0]["EntityId"])],
-							DbUtility.DbToString(dtFileInfo.Rows[0]["DataId"]), DbUtility.DbToLong(dtFileInfo.Rows[0]["DocumentId"]));
+						var fileAccess = dtFileInfo.Rows.Count == 0 ? null : GetDocumentAccessOfFile(dtFileInfo.Rows[0]);
 						if (fileAccess == null || !fileAccess.IsVisible || fileAccess.IsReadonly)
 						{
 							Session.NestedRollback();
@@ -470,8 +469,7 @@ namespace GALTARIA
 			var fileId = DbUtility.DbToString(Data.ContainsKey("id") ? Data["id"] : null);
 			using (var dtFileInfo = Model.IsSharepointFileStorage || guid == Guid.Empty ? Session.DAO.GetFileInfo(DbUtility.DbToLong(fileId)) : Session.DAO.GetFileStorageLastModifiedInfo(guid))
 			{
-				if (dtFileInfo.Rows.Count > 0 && !GetDocumentAccessOfFile(Model.Entities.Items[DbUtility.DbToGuid(dtFileInfo.Rows[0]["EntityId"])],
-					DbUtility.DbToString(dtFileInfo.Rows[0]["DataId"]), DbUtility.DbToLong(dtFileInfo.Rows[0]["DocumentId"])).IsVisible)
+				if (dtFileInfo.Rows.Count > 0 && !GetDocumentAccessOfFile(dtFileInfo.Rows[0]).IsVisible)
 				{
 					WebUtils.SetErorResponse(context.Response, 403);
 					return;

@@ -275,10 +275,6 @@ namespace GALTARIA
             if (!string.IsNullOrEmpty(Request["LoadViews"]))
             {
                 string userAccount = HttpContext.Current.User.Identity.Name;
-                if(string.IsNullOrEmpty(userAccount))
-                {
-                    userAccount=HttpContext.Current.ApplicationInstance.Context.User.Identity.Name;
-                }
                 session.Open();
                 try
                 {

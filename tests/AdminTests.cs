@@ -130,17 +130,18 @@ namespace GALTARIA.Tests
         {
             Web.Context("ivanov", "POST");
             var page = new Area();
+            Action<string, EventArgs> raise = (handler, e) => typeof(Area).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(page, new object[] { null, e });
             foreach (var name in new[] { "HostName", "DBName" })
                 typeof(Area).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(page, new System.Web.UI.WebControls.TextBox { Text = "tenant2" + (name == "HostName" ? ".test" : "") });
-            typeof(Area).GetMethod("AddAreaClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(page, new object[] { null, EventArgs.Empty });
+            raise("AddAreaClick", EventArgs.Empty);
             Assert.False(File.Exists(Path.Combine(TestDb.Folder, "tenant2.db")));
             var values = new System.Collections.Specialized.OrderedDictionary { { "ConnectionString", PMPractice.Db.Configuration.DbConfig.ConnectionString } };
             var delete = (System.Web.UI.WebControls.GridViewDeleteEventArgs)Activator.CreateInstance(typeof(System.Web.UI.WebControls.GridViewDeleteEventArgs),
                 BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { 0, null, values }, null);
-            typeof(Area).GetMethod("GridView1_OnRowDeleting", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(page, new object[] { null, delete });
+            raise("GridView1_OnRowDeleting", delete);
             Assert.True(delete.Cancel);
             var update = new System.Web.UI.WebControls.GridViewUpdateEventArgs(0);
-            typeof(Area).GetMethod("GridView1_OnRowUpdating", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(page, new object[] { null, update });
+            raise("GridView1_OnRowUpdating", update);
             Assert.True(update.Cancel);
             Assert.True(File.Exists(Path.Combine(TestDb.Folder, "asyst.db")));
         }
