@@ -439,7 +439,7 @@ namespace GALTARIA
 
 		private void AddRow(StringBuilder sb, string itemType, string id, AccessItem item, string title)
 		{
-			String functionName = "";
+			String functionName;
 			sb.AppendLine("    <tr id='" + itemType + id + "'>");
 			sb.AppendLine("        <td><span class='tree-item'>" + HttpUtility.HtmlEncode(title) + "</span></td>");
 			if (item == null)

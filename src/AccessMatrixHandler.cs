@@ -47,15 +47,13 @@ namespace GALTARIA
             // otherwise POST creates a new item.
             if (this.Data.ContainsKey("Id"))
                 id = DbUtility.DbToLong(this.Data["Id"], 0);
-            var type = AccessItemType.NotSet;
-            type = AccessUtils.FromString(this.Data["ItemType"].ToString());
+            var type = AccessUtils.FromString(this.Data["ItemType"].ToString());
             var access = new EntityAccess(entity, phaseId, ruleId);
             var list = access.DefaultItems;
             if (ruleId != 0)
             { list = access.RuleItems; }
-            AccessItem item = null;
             // SingleOrDefault throws if more than one item in the list has this Id.
-            item = list.SingleOrDefault(i => i.Id == id);
+            AccessItem item = list.SingleOrDefault(i => i.Id == id);
             if (context.Request.RequestType == "POST")
             {
                 // ItemType and ItemId are used only when creating an item, so a later POST cannot
@@ -194,9 +192,9 @@ namespace GALTARIA
                     json += ", \"ParentEntityName\": \"" + HttpUtility.JavaScriptStringEncode(entity.Name) + "\"";
                     json += ", \"ParentEntityTitle\": \"" + HttpUtility.JavaScriptStringEncode(entity.CultureTitle) + "\"";
                 }
-                json += ", \"IsVisible\": " + ((AccessItemRole)role).IsVisible.ToString().ToLower();
-                json += ", \"IsReadonly\": " + ((AccessItemRole)role).IsReadonly.ToString().ToLower();
-                json += ", \"ReviewCycleId\": " + ((AccessItemRole)role).ReviewCycleId.ToString();
+                json += ", \"IsVisible\": " + role.IsVisible.ToString().ToLower();
+                json += ", \"IsReadonly\": " + role.IsReadonly.ToString().ToLower();
+                json += ", \"ReviewCycleId\": " + role.ReviewCycleId.ToString();
                 json += "}";
                 first = false;
             }

@@ -65,7 +65,6 @@ namespace GALTARIA
                 Entity viewEntity = null;
                 Body = "";
 
-                bool isViewFound = false;
                 bool autoViewCreated = false;
                 // The route value names the view, but a non-empty "view" query or form parameter
                 // overrides it; isViewParam then also stops the browser cookie from choosing
@@ -185,8 +184,6 @@ namespace GALTARIA
                 // A title of the form "Group\Name" yields "Group" as the header label and "Name"
                 // as the menu text.
                 string viewTitle = getMenuTitle(view.CultureTitle, out group);
-
-                string srcPath = ConfigurationManager.AppSettings["SitePath"];
 
                 Body += "<script type='text/javascript'>" + Environment.NewLine;
                 Body += "    var views = {};" + Environment.NewLine;
@@ -381,8 +378,7 @@ namespace GALTARIA
         }
 
         private string getMenuTitle(string text) {
-            string label;
-            return getMenuTitle(text, out label);
+            return getMenuTitle(text, out _);
         }
 
         /// <summary>
@@ -412,8 +408,6 @@ namespace GALTARIA
         /// </summary>
         private string ViewToJS(View view, bool isEditable)
         {
-            string jsString = String.Empty;
-
             var viewOptions = new Dictionary<string, object>
             {
                 {"title", getMenuTitle(view.CultureTitle)},

@@ -27,7 +27,7 @@ namespace GALTARIA
             Entity entity = Model.Entities.Find(entityName);
             if(context.Request.HttpMethod=="POST")
             {
-                string content = string.Empty;
+                string content;
                 if(Data.ContainsKey("content"))
                 {
                     content = DbUtility.DbToString(Data["content"]);

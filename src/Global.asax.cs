@@ -32,7 +32,6 @@ namespace GALTARIA
         /// <param name="e"></param>
         protected void Application_Start(object sender, EventArgs e)
         {
-            var sitePath = Settings.Default.SitePath;
             var defaultRoute = @"[
             { 'type':'type', 'path':'accessmatrix', 'name':'GALTARIA.AccessMatrixHandler'},
             { 'type':'type', 'path':'localprofile', 'name':'GALTARIA.LocalProfileHandler'},

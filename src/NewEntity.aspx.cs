@@ -75,9 +75,9 @@ namespace GALTARIA
                         }
                         else
                         {
-                            foreach (object row in dataSource.Rows)
+                            foreach (System.Data.DataRow row in dataSource.Rows)
                             {
-                                if (DbUtility.DbToGuid(((System.Data.DataRow)row)["ModifiedEntityId"]) == entity.Id)
+                                if (DbUtility.DbToGuid(row["ModifiedEntityId"]) == entity.Id)
                                 {
                                     resultText = string.Format(resultTemplate, form != null ? form.Name : entity.Name, titleLiteral, dataLiteral);
                                     break;

@@ -238,8 +238,6 @@ namespace GALTARIA
 				fileStream = context.Request.InputStream;
 			}
 
-			var isImage = DbUtility.DbToBoolean(context.Request["IsChangeRequest"]);
-
 			long fileId;
 			string fileUrl;
 			string dataId = context.Request["dataId"];
@@ -284,7 +282,6 @@ namespace GALTARIA
 					dataEntity = Model.Entities.Items[DbUtility.DbToGuid(drDocument["EntityId"])];
 					docName = DbUtility.DbToString(drDocument["Name"]);
 					icon = DbUtility.DbToString(drDocument["Icon"]);
-					var mime = DbUtility.DbToString(drDocument["MIME"]);
 				}
 
 				if (Model.IsSharepointFileStorage)
@@ -574,8 +571,7 @@ namespace GALTARIA
 			DateTime lastModified = default(DateTime);
 			if (!hasAccess)
 			{
-				DataTable metaAndDataIdDataTable;
-				metaAndDataIdDataTable = Session.DAO.GetFileStorageLastModifiedInfo(guid);
+				DataTable metaAndDataIdDataTable = Session.DAO.GetFileStorageLastModifiedInfo(guid);
 
 				try
 				{
@@ -783,8 +779,6 @@ namespace GALTARIA
 
 		private void GetFilesInfo(HttpContext context)
 		{
-			EntityUserAccess dataAccess = null;
-
 			long activityPhaseId = 0;
 			if (Data.ContainsKey("ActivityPhaseId"))
 			{
@@ -793,7 +787,7 @@ namespace GALTARIA
 			}
 
 			var dataEntity = Model.Entities.Find(DbUtility.DbToString(Data["classname"]));
-			dataAccess = new EntityAccess(dataEntity, activityPhaseId, Session, Data).GetUserAccess(Session, User, Data["id"]);
+			EntityUserAccess dataAccess = new EntityAccess(dataEntity, activityPhaseId, Session, Data).GetUserAccess(Session, User, Data["id"]);
 
 			var documents = new List<object>();
 			using (var dtDocuments = Session.DAO.GetDocumentsByEntity(dataEntity.Id))

@@ -26,8 +26,7 @@ namespace GALTARIA
                     WebUtils.SetErorResponse(context.Response, 404);
                     return;
                 }
-                string pageContent=String.Empty;
-                pageContent = new PageBuilder(page, Session, User).Render();
+                string pageContent = new PageBuilder(page, Session, User).Render();
                 context.Response.Write(pageContent);
                 return;
             }

@@ -168,7 +168,7 @@ namespace GALTARIA
                     List<string> withoutIdFields = new List<string>();
                     session.Open();
                     Model mm = new Model(session);
-                    foreach (Entity entity in (Collection<Entity>)mm.Entities)
+                    foreach (Entity entity in mm.Entities)
                     {
                         if ((string.IsNullOrEmpty(entity.EntityIdFieldName) && (entity.Kind != EntityKind.ManyToManyRef)))
                         {

@@ -21,7 +21,6 @@ namespace GALTARIA
 		/// </summary>
 		public override void Process(HttpContext context)
 		{
-			var time = DateTime.Now;
 			context.Response.ContentType = "application/json";
 			string name = Convert.ToString(RouteData.Values["name"]);
 			// A view name takes precedence; an entity of the same name is only used when no view

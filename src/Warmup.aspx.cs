@@ -77,7 +77,7 @@ namespace GALTARIA
                 {
                     try
                     {
-                        MailSender.ProcessMail(Model, Properties.Settings.Default.SmtpServer, Properties.Settings.Default.SmtpPort, Properties.Settings.Default.SmtpEmail, Properties.Settings.Default.SmtpPassword, Convert.ToInt32(Properties.Settings.Default.MailRetryLimit));
+                        MailSender.ProcessMail(Model, Properties.Settings.Default.SmtpServer, Properties.Settings.Default.SmtpPort, Properties.Settings.Default.SmtpEmail, Properties.Settings.Default.SmtpPassword, Properties.Settings.Default.MailRetryLimit);
                     }
                     catch (Exception err)
                     {

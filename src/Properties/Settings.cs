@@ -46,7 +46,6 @@ namespace GALTARIA.Properties
         public string SPDocumentsSiteUrl { get; set; } = Text("SPDocumentsSiteUrl");
         public string SendFileMode { get; set; } = Text("SendFileMode", "Classic");
         public bool SharedModelMode { get; set; } = Flag("SharedModelMode", false);
-        public string SitePath { get; set; } = Text("SitePath");
         public string SmtpEmail { get; set; } = Text("SmtpEmail");
         public string SmtpPassword { get; set; } = Text("SmtpPassword");
         public int SmtpPort { get; set; } = Number("SmtpPort", 25);

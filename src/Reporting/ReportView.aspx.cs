@@ -465,7 +465,7 @@ namespace GALTARIA.Reporting
 
         private ReportDataSource ProcessDataSet(DataSet dataSet, ReportParameterInfoCollection parameters, Report subreport)
         {
-            var timeout = Convert.ToInt32(Settings.Default.ReportingQueryTimeout);
+            var timeout = Settings.Default.ReportingQueryTimeout;
 
             var connectionString = Session.ConnectionString;
 
@@ -569,7 +569,7 @@ namespace GALTARIA.Reporting
         
         private void ProcessDataSet(DataSet dataSet)
         {
-            var timeout = Convert.ToInt32(Settings.Default.ReportingQueryTimeout);
+            var timeout = Settings.Default.ReportingQueryTimeout;
 
             dataSet.NeedProcess = false;
             dataSet.MarkParametersToProcess();
@@ -858,11 +858,11 @@ namespace GALTARIA.Reporting
                         var identifier = (string) row["Identifier"];
                         if (identifier == "ReportingMainFile")
                         {
-                            reportMain = (byte[]) (row["Body"] as byte[]);
+                            reportMain = row["Body"] as byte[];
                         }
                         else if (identifier == "ReporingSubreports")
                         {
-                            subreports.Add((string) row["Name"], (byte[]) (row["Body"] as byte[]));
+                            subreports.Add((string) row["Name"], row["Body"] as byte[]);
                         }
                         else if (identifier == "ReportingJs")
                         {
