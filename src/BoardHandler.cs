@@ -52,11 +52,11 @@ namespace GALTARIA
                     return;
                 }
 
-                long videCount = 100;
+                long pageSize = 100;
                 long pageNo = 1;
                 long maxPostId = 0;
                 List<Post> posts = new List<Post>();
-                using (DataTable board = Session.DAO.GetBoard(LastId, videCount, pageNo))
+                using (DataTable board = Session.DAO.GetBoard(LastId, pageSize, pageNo))
                 {
                     foreach (DataRow row in board.Rows)
                     {

@@ -57,35 +57,35 @@ namespace GALTARIA
           var access = new Dictionary<string, ElementAccess>();
           foreach (var column in entity.GetColumns(true))
           {
-            ElementAccess vba = new ElementAccess(AccessItemType.Field.ToJSString());
+            ElementAccess elementAccess = new ElementAccess(AccessItemType.Field.ToJSString());
             // Every field and role stays visible; only functional administrators get them as
             // editable.
             if (User.IsFunctionalAdministrator)
             {
-              vba.IsVisible = true;
-              vba.IsReadonly = false;
+              elementAccess.IsVisible = true;
+              elementAccess.IsReadonly = false;
             }
             else
             {
-              vba.IsVisible = true;
-              vba.IsReadonly = true;
+              elementAccess.IsVisible = true;
+              elementAccess.IsReadonly = true;
             }
-            access[column.PropertyName] = vba;
+            access[column.PropertyName] = elementAccess;
           }
           foreach (var role in entity.GetRoles(true))
           {
-            ElementAccess vba = new ElementAccess(AccessItemType.Role.ToJSString());
+            ElementAccess elementAccess = new ElementAccess(AccessItemType.Role.ToJSString());
             if (User.IsFunctionalAdministrator)
             {
-              vba.IsVisible = true;
-              vba.IsReadonly = false;
+              elementAccess.IsVisible = true;
+              elementAccess.IsReadonly = false;
             }
             else
             {
-              vba.IsVisible = true;
-              vba.IsReadonly = true;
+              elementAccess.IsVisible = true;
+              elementAccess.IsReadonly = true;
             }
-            access[role.Identifier] = vba;
+            access[role.Identifier] = elementAccess;
           }
           dataAsDictionary["__access__"] = access;
         }

@@ -51,14 +51,14 @@ namespace GALTARIA
             object id = null;
             if (value != null && !String.Equals(value.ToString(), "new"))
             {
-                long id1;
-                if (long.TryParse(value.ToString(), out id1))
-                    id = id1;
+                long longId;
+                if (long.TryParse(value.ToString(), out longId))
+                    id = longId;
                 else
                 {
-                    Guid id2;
-                    if (Guid.TryParse(value.ToString(), out id2))
-                        id = id2;
+                    Guid guidId;
+                    if (Guid.TryParse(value.ToString(), out guidId))
+                        id = guidId;
                 }
             }
             return id;

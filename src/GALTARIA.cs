@@ -41,7 +41,7 @@ public class BasePage : System.Web.UI.Page, IHttpHandlerRouted //Page - стра
     private DbSession _session;
     private Model _model;
     private User _user;
-    private int i;
+    private int traceId;
     private DateTime startDt;
 
     protected static volatile Cache StaticCache = null;
@@ -82,16 +82,16 @@ public class BasePage : System.Web.UI.Page, IHttpHandlerRouted //Page - стра
     #region Events
     protected void Page_Init(object sender, EventArgs e)
     {
-        i = new Random().Next();
+        traceId = new Random().Next();
         if (Properties.Settings.Default.RequestTrace)
-            DbLog.WriteInformation(Session, WebUtils.GetRequestTraceUserName(Context), this.GetType().Name + "[" + i + "]", "Enter. " + Request.Url);
+            DbLog.WriteInformation(Session, WebUtils.GetRequestTraceUserName(Context), this.GetType().Name + "[" + traceId + "]", "Enter. " + Request.Url);
         startDt = DateTime.Now;
     }
 
     protected void Page_Unload(object sender, EventArgs e)
     {
         if (Properties.Settings.Default.RequestTrace)
-            DbLog.WriteInformation(Session, UserName, this.GetType().Name + "[" + i + "]", "Leave");
+            DbLog.WriteInformation(Session, UserName, this.GetType().Name + "[" + traceId + "]", "Leave");
 
         if (SpeedtestUtility.Filter(this))
         {

@@ -580,9 +580,9 @@ namespace GALTARIA
 						var drMetaAndDataId = metaAndDataIdDataTable.Rows[0];
 						var dataId = drMetaAndDataId["DataId"].ToString();
 
-						var metaF = Model.Entities.FirstOrDefault(i => i.Id == DbUtility.DbToGuid(drMetaAndDataId["EntityId"]));
+						var dataEntity = Model.Entities.FirstOrDefault(i => i.Id == DbUtility.DbToGuid(drMetaAndDataId["EntityId"]));
 
-						var dataEntityData = EntityHelper.GetEntityData(Session, metaF, dataId, false);
+						var dataEntityData = EntityHelper.GetEntityData(Session, dataEntity, dataId, false);
 						AddAccountAndLangData(dataEntityData);
 
 						long activityPhaseId = 0;
@@ -591,7 +591,7 @@ namespace GALTARIA
 							activityPhaseId = DbUtility.DbToLong(dataEntityData["ActivityPhaseId"]);
 						}
 
-						var dataAccess = new EntityAccess(metaF, activityPhaseId, Session, dataEntityData).GetUserAccess(Session, User, dataId);
+						var dataAccess = new EntityAccess(dataEntity, activityPhaseId, Session, dataEntityData).GetUserAccess(Session, User, dataId);
 						var documentAccess = dataAccess.GetDocumentAccess(DbUtility.DbToInt(drMetaAndDataId["DocumentId"]));
 						lastModified = DbUtility.DbToDateTime(drMetaAndDataId["LastModified"]);
 
@@ -670,12 +670,12 @@ namespace GALTARIA
 			}
 		}
 
-		private void SendFileIntegratedMode(HttpContext context, Guid guid, int version, DbSession FileSession)
+		private void SendFileIntegratedMode(HttpContext context, Guid guid, int version, DbSession fileSession)
 		{
-			FileSession.NestedBeginTransaction();
+			fileSession.NestedBeginTransaction();
 			try
 			{
-				using (var fileContent = FileSession.DAO.GetFileStorageContentFSMode(guid, version))
+				using (var fileContent = fileSession.DAO.GetFileStorageContentFSMode(guid, version))
 				{
 					if (fileContent.Rows.Count > 0)
 					{
@@ -692,7 +692,7 @@ namespace GALTARIA
 			}
 			finally
 			{
-				FileSession.NestedCommit();
+				fileSession.NestedCommit();
 			}
 		}
 

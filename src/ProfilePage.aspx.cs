@@ -111,16 +111,16 @@ namespace GALTARIA
       AccessItem defaultItem = EntityAccess.DefaultItems.FirstOrDefault(i => i.ItemType.ToJSString() == itemType && i.ItemId == id);
       // A rule item for this element takes priority, and the default item is used only when no
       // rule matches. With neither, the item counts as recommended.
-      AccessItem item1 = EntityAccess.RuleItems.FirstOrDefault(i => i.ItemType.ToJSString() == itemType && i.ItemId == id) ?? defaultItem;
-      if (item1 == null)
+      AccessItem accessItem = EntityAccess.RuleItems.FirstOrDefault(i => i.ItemType.ToJSString() == itemType && i.ItemId == id) ?? defaultItem;
+      if (accessItem == null)
       {
         defaultProfileValue = MultiLanguageUtils.Resources.LocalProfileRecommended;
       }
-      else if (item1.IsRequired)
+      else if (accessItem.IsRequired)
       {
         defaultProfileValue = MultiLanguageUtils.Resources.LocalProfileRequired;
       }
-      else if (item1.Roles.All(i => !i.IsVisible) && !item1.RoleDefaultIsVisible && !item1.DefaultIsVisible)
+      else if (accessItem.Roles.All(i => !i.IsVisible) && !accessItem.RoleDefaultIsVisible && !accessItem.DefaultIsVisible)
       {
         defaultProfileValue = MultiLanguageUtils.Resources.LocalProfileHidden;
       }
@@ -132,11 +132,11 @@ namespace GALTARIA
       sb.AppendLine("        <td><span class='tree-item'>" + HttpUtility.HtmlEncode(title) + "</span></td>");
       // A stored profile entry ticks the checkbox and shows the mode selector; without one, the
       // inherited default text is shown instead.
-      var fc = item == null ? string.Empty : " checked ";
+      var checkedAttribute = item == null ? string.Empty : " checked ";
       // Users who are not functional administrators get the controls disabled, so they can see the
       // profile but not change it.
       string disabledAdmin = User.IsFunctionalAdministrator ? string.Empty : " disabled ";
-      sb.AppendLine("        <td><input id='chk" + itemType + id + "' type='checkbox' " + fc + disabledAdmin + " onclick='processItem(\"" + itemType + "\", \"" + id + "\")' rel='tooltip' title='" + defaultProfileValue + "'>&nbsp;&nbsp;" +
+      sb.AppendLine("        <td><input id='chk" + itemType + id + "' type='checkbox' " + checkedAttribute + disabledAdmin + " onclick='processItem(\"" + itemType + "\", \"" + id + "\")' rel='tooltip' title='" + defaultProfileValue + "'>&nbsp;&nbsp;" +
                       "<span class='access-rights'>" +
                       (item == null ? defaultProfileValue : string.Empty) + 
                       "</span>");

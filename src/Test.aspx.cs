@@ -167,8 +167,8 @@ namespace GALTARIA
                     List<string> withoutNameFields = new List<string>();
                     List<string> withoutIdFields = new List<string>();
                     session.Open();
-                    Model mm = new Model(session);
-                    foreach (Entity entity in mm.Entities)
+                    Model model = new Model(session);
+                    foreach (Entity entity in model.Entities)
                     {
                         if ((string.IsNullOrEmpty(entity.EntityIdFieldName) && (entity.Kind != EntityKind.ManyToManyRef)))
                         {
@@ -208,8 +208,8 @@ namespace GALTARIA
                     {
                         List<string> diffList = new List<string>();
                         session.Open();
-                        Model mm = new Model(session);
-                        foreach (Entity entity in mm.Entities)
+                        Model model = new Model(session);
+                        foreach (Entity entity in model.Entities)
                         {
                             foreach (Column column in entity.Columns)
                             {
@@ -257,8 +257,8 @@ namespace GALTARIA
                     try
                     {
                         session.Open();
-                        Model mm = new Model(session);
-                        HTMLString += "<span id='database-version'>Database Version: " + mm.Version + "</span><br/>";
+                        Model model = new Model(session);
+                        HTMLString += "<span id='database-version'>Database Version: " + model.Version + "</span><br/>";
                     }
                     catch (Exception)
                     {
@@ -285,10 +285,10 @@ namespace GALTARIA
                     }
                     else
                     {
-                        Model mm = new Model(session);
+                        Model model = new Model(session);
                         HTMLString += "<script type='text/javascript'>";
                         HTMLString += " var viewsDescription = [";
-                        foreach (View view in mm.Views)
+                        foreach (View view in model.Views)
                         {
                             HTMLString += String.Format("{{name:\"{0}\"}},", view.Name);
                         }

@@ -378,43 +378,43 @@ namespace GALTARIA.Reporting
                                       HttpUtility.HtmlEncode(item.Label).Replace("\"", "").Replace("'","").Trim());
 
 
-            var buildner = new StringBuilder();
+            var builder = new StringBuilder();
             if (parameter.ValidValues != null && parameter.Values != null)
             {
-                buildner.Append("<select width='95%' ")
+                builder.Append("<select width='95%' ")
                     .AppendFormat("class='parameter {1}' name='{0}' id='{0}'", parameter.Name, parameter.MultiValue ? "multiple" : "single");
 
 
 
                 if (parameter.MultiValue)
                 {
-                    buildner.Append(@"Multiple ");
+                    builder.Append(@"Multiple ");
                 }
 
                 if (!parameter.Nullable && !parameter.AllowBlank)
                 {
-                    buildner.Append("required ");
+                    builder.Append("required ");
                 }
 
                 if (parameter.SelectedValues == null)
                 {
-                    buildner.Append("empty ");
+                    builder.Append("empty ");
                 }
 
                 if (parameter.DependentDataSets.Any() && !parameter.MultiValue && parameter.UsedInQuery != UsedInQueryEnum.False ||
                     !parameter.MultiValue && parameter.UsedInQuery == UsedInQueryEnum.True)
                 {
-                    buildner.Append(@"data-autoupdate ");
+                    builder.Append(@"data-autoupdate ");
                 }
                 else if (parameter.DependentDataSets.Any() && parameter.MultiValue && parameter.UsedInQuery != UsedInQueryEnum.False)
                 {
-                    buildner.Append(@"handupdate ");
+                    builder.Append(@"handupdate ");
                 }
 
 
 
                 
-                buildner.AppendLine(@"/>");
+                builder.AppendLine(@"/>");
 
 
                 foreach (var group in parameter.ToListItems().GroupBy(p=>p.Group))
@@ -423,44 +423,44 @@ namespace GALTARIA.Reporting
                     {
                         foreach (var item in group)
                         {
-                            buildner.Append(renderOption(item));
+                            builder.Append(renderOption(item));
                         }
                     }
                     else
                     {
-                        buildner.AppendFormat("<optgroup label='{0}'>\r\n",HttpUtility.HtmlAttributeEncode(group.Key));
+                        builder.AppendFormat("<optgroup label='{0}'>\r\n",HttpUtility.HtmlAttributeEncode(group.Key));
                         foreach (var item in group)
                         {
-                            buildner.Append(renderOption(item));
+                            builder.Append(renderOption(item));
                         }
 
-                        buildner.AppendLine(@"</optgroup>");
+                        builder.AppendLine(@"</optgroup>");
 
                     }
                 }
-                buildner.Append(@"</select>");
+                builder.Append(@"</select>");
 
 
             }
             else if (parameter.DataType == DataTypeEnum.Boolean)
             {
-                buildner.AppendFormat("<input type='checkbox' name='{0}' id={0} {1} {2} />\r\n",
+                builder.AppendFormat("<input type='checkbox' name='{0}' id={0} {1} {2} />\r\n",
                     parameter.Name,
                     parameter.GetIsChecked() ? "checked" : "",
                     parameter.DependentDataSets.Count>0 ? "data-autoupdate" : "");
             }
             else
             {
-                buildner.Append(@"<input type='text' ").AppendFormat(@"name='{0}' id='{0}' ", parameter.Name).AppendFormat(@"value='{0}' ", HttpUtility.HtmlAttributeEncode(Convert.ToString(parameter.GetValue()))).AppendFormat("data-type='{0}'",parameter.DataType.ToString());
-                buildner.AppendLine(@"/>");
+                builder.Append(@"<input type='text' ").AppendFormat(@"name='{0}' id='{0}' ", parameter.Name).AppendFormat(@"value='{0}' ", HttpUtility.HtmlAttributeEncode(Convert.ToString(parameter.GetValue()))).AppendFormat("data-type='{0}'",parameter.DataType.ToString());
+                builder.AppendLine(@"/>");
             }
 
             if (!parameter.Nullable && !parameter.AllowBlank)
             {
-                buildner.AppendLine("<span class='required-input'></span>");
+                builder.AppendLine("<span class='required-input'></span>");
             }
 
-            return buildner.ToString();
+            return builder.ToString();
         }
 
         private ReportDataSource ProcessDataSet(DataSet dataSet, ReportParameterInfoCollection parameters, Report subreport)
@@ -526,14 +526,14 @@ namespace GALTARIA.Reporting
 
             if (IsDebug)
             {
-                var builer = new StringBuilder(command.CommandText);
-                builer.AppendLine();
+                var commandText = new StringBuilder(command.CommandText);
+                commandText.AppendLine();
                 foreach (SqlParameter parameter in command.Parameters)
                 {
-                    builer.AppendFormat("\t{0}={1}\r\n", parameter.ParameterName, parameter.Value == DBNull.Value ? "NULL" : parameter.Value.ToString());
+                    commandText.AppendFormat("\t{0}={1}\r\n", parameter.ParameterName, parameter.Value == DBNull.Value ? "NULL" : parameter.Value.ToString());
                                              
                 }
-                DbLog.WriteDebug(Session, User.Account, "Reporting", builer.ToString());
+                DbLog.WriteDebug(Session, User.Account, "Reporting", commandText.ToString());
             }
             var table = new DataTable();
             
@@ -553,9 +553,9 @@ namespace GALTARIA.Reporting
                 }
                 catch (Exception exc)
                 {
-                    var builder2 = new StringBuilder();
-                    builder2.AppendLine(dataSet.Name).AppendLine(dataSet.Query.CommandText).AppendLine(exc.ToString());
-                    DbLog.WriteError(Session,User.Account, "Reporting", builder2.ToString());
+                    var errorText = new StringBuilder();
+                    errorText.AppendLine(dataSet.Name).AppendLine(dataSet.Query.CommandText).AppendLine(exc.ToString());
+                    DbLog.WriteError(Session,User.Account, "Reporting", errorText.ToString());
                     throw;
                 }
             }
@@ -631,14 +631,14 @@ namespace GALTARIA.Reporting
 
             if (IsDebug)
             {
-                var builer = new StringBuilder(command.CommandText);
-                builer.AppendLine();
+                var commandText = new StringBuilder(command.CommandText);
+                commandText.AppendLine();
                 foreach (SqlParameter parameter in command.Parameters)
                 {
-                    builer.AppendFormat("\t{0}={1}\r\n", parameter.ParameterName, parameter.Value == DBNull.Value ? "NULL" : parameter.Value.ToString());
+                    commandText.AppendFormat("\t{0}={1}\r\n", parameter.ParameterName, parameter.Value == DBNull.Value ? "NULL" : parameter.Value.ToString());
                                              
                 }
-                DbLog.WriteDebug(Session, User.Account, "Reporting", builer.ToString());
+                DbLog.WriteDebug(Session, User.Account, "Reporting", commandText.ToString());
             }
             var table = new DataTable();
 
@@ -659,9 +659,9 @@ namespace GALTARIA.Reporting
                 }
                 catch (Exception exc)
                 {
-                    var builder2 = new StringBuilder();
-                    builder2.AppendLine(dataSet.Name).AppendLine(dataSet.Query.CommandText).AppendLine(exc.ToString());
-                    DbLog.WriteError(Session,User.Account, "Reporting", builder2.ToString());
+                    var errorText = new StringBuilder();
+                    errorText.AppendLine(dataSet.Name).AppendLine(dataSet.Query.CommandText).AppendLine(exc.ToString());
+                    DbLog.WriteError(Session,User.Account, "Reporting", errorText.ToString());
                     throw;
                 }
             }   
