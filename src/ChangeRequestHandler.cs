@@ -82,7 +82,7 @@ namespace GALTARIA {
                 if (changerequest != null)
                     crBeforeData = EntityHelper.GetEntityData(Session, changerequest, changeRequestId, fileContentNeeded: true);
 
-                if (Session.DAO.UpdateChangeRequestReviewAndReturnState(changeRequestId, changeRequestReviewId, state, comment) == 2)
+                if (Session.DAO.UpdateChangeRequestReviewAndReturnState(changeRequestId, changeRequestReviewId, state, comment) == state)
                 {
                     //Only apply after agree by all reviewers
                     Apply(changeRequestId, id);

@@ -396,7 +396,7 @@ namespace GALTARIA
                 }
             }
 
-            // A required point template whose unclosed-point count comes back 0 adds an error.
+            // A required point template whose finished-point count comes back 0 adds an error.
             // sourcePointId goes along with the call.
             foreach (AccessItem item in items)
             {

@@ -2,12 +2,13 @@ using System;
 using System.Text;
 using System.Net;
 using System.IO;
+using System.Threading;
 
 namespace GALTARIA
 {
   public class SPUtils
   {
-    private static NetworkCredential nfc = new NetworkCredential(Properties.Settings.Default.FilestreamName,
+    private static NetworkCredential credentials = new NetworkCredential(Properties.Settings.Default.FilestreamName,
                                                                  Properties.Settings.Default.FilestreamPassword,
                                                                  Properties.Settings.Default.FilestreamDomain);
     
@@ -30,9 +31,8 @@ namespace GALTARIA
       request.Headers.Add("Overwrite", "F");
       request.Headers["X-FORMS_BASED_AUTH_ACCEPTED"] = "f";
       request.UserAgent = "Mozilla/4.0 (compatible; MSIE 6.0; Windows NT 5.1)";
-      // A timeout of -1 means the request waits without limit.
-      request.Timeout = -1;
-      request.Credentials = nfc;
+      request.Timeout = Timeout.Infinite;
+      request.Credentials = credentials;
       using (Stream requestStream = request.GetRequestStream())
       {
         requestStream.Write(fileData, 0, fileData.Length);
@@ -52,7 +52,7 @@ namespace GALTARIA
       request.Method = "POST";
       request.Headers["X-FORMS_BASED_AUTH_ACCEPTED"] = "f";
       request.UserAgent = "Mozilla/4.0 (compatible; MSIE 6.0; Windows NT 5.1)";
-      request.Credentials = nfc;
+      request.Credentials = credentials;
       request.ContentLength = 0;
 
       using (StreamReader sr = new StreamReader(request.GetResponse().GetResponseStream()))
@@ -76,8 +76,8 @@ namespace GALTARIA
         request.Headers["X-FORMS_BASED_AUTH_ACCEPTED"] = "f";
         request.UserAgent = "Mozilla/4.0 (compatible; MSIE 6.0; Windows NT 5.1)";
         request.Headers.Add("X-RequestDigest", digest);
-        request.Timeout = -1;
-        request.Credentials = nfc;
+        request.Timeout = Timeout.Infinite;
+        request.Credentials = credentials;
         string data = "{ '__metadata': { 'type': 'SP.Folder' }, 'ServerRelativeUrl': '" + System.Web.HttpUtility.JavaScriptStringEncode(url) + "'}";
         // ContentLength is set from the UTF-8 byte count, which can differ from the character
         // count when there are non-ASCII folder names.
@@ -96,7 +96,7 @@ namespace GALTARIA
     /// </summary>
     public static byte[] ReadFile(string portalPath, string fileUrl)
     {
-      using (var client = new WebClient { Credentials = nfc })
+      using (var client = new WebClient { Credentials = credentials })
       {
         client.Headers["X-FORMS_BASED_AUTH_ACCEPTED"] = "f";
         return client.DownloadData(CombineUrl(portalPath, fileUrl));
@@ -112,8 +112,8 @@ namespace GALTARIA
       request.Headers["X-FORMS_BASED_AUTH_ACCEPTED"] = "f";
       request.UserAgent = "Mozilla/4.0 (compatible; MSIE 6.0; Windows NT 5.1)";
       request.Method = "DELETE";
-      request.Timeout = -1;
-      request.Credentials = nfc;
+      request.Timeout = Timeout.Infinite;
+      request.Credentials = credentials;
       request.GetResponse().Close();
     }
 
