@@ -273,12 +273,12 @@ namespace GALTARIA
                             if (!string.IsNullOrEmpty(colPropertyName))
                                 if (colPropertyName.EndsWith("Id", StringComparison.OrdinalIgnoreCase))
                                     colPropertyName = colPropertyName.Substring(0, colPropertyName.Length - 2);
-                            long ChangeRequestId = PMPractice.Db.DbUtility.DbToLong(row[1]);
+                            long changeRequestId = PMPractice.Db.DbUtility.DbToLong(row[1]);
 
                             if (access.ContainsKey(colPropertyName))
                             {
                                 access[colPropertyName].IsReadonly = true;
-                                access[colPropertyName].ChangeRequestId = ChangeRequestId;
+                                access[colPropertyName].ChangeRequestId = changeRequestId;
                             }
                             else
                             {
@@ -287,7 +287,7 @@ namespace GALTARIA
                                 var elementAccess = new ElementAccess("formElement");
                                 elementAccess.IsVisible = true;
                                 elementAccess.IsReadonly = true;
-                                elementAccess.ChangeRequestId = ChangeRequestId;
+                                elementAccess.ChangeRequestId = changeRequestId;
                                 access.Add(colPropertyName, elementAccess);
                             }
                         }

@@ -259,9 +259,7 @@ public class _adminka : BasePage
                 return;
             }
 
-            StringBuilder sb = new StringBuilder();
-
-            Body = sb.ToString();
+            Body = string.Empty;
             ViewCSS = Model.ViewCSSAsHTML();
             ViewJS = Model.ViewJSAsHTML();
         }

@@ -14,11 +14,11 @@ namespace GALTARIA
             context.Response.ContentType = "application/json";
             // забираем данные из параметров запроса для вызова обработчика
             // тип правила
-            string RuleType = Convert.ToString(RouteData.Values["type"]);
+            string ruleTypeName = Convert.ToString(RouteData.Values["type"]);
             // идентификатор правила
-            string RuleName = Convert.ToString(RouteData.Values["name"]);
+            string ruleName = Convert.ToString(RouteData.Values["name"]);
             // поиск правила в модели
-            bool result = Model.RuleTypes[RuleType].Rules.Find(RuleName).Check(Session, Data);
+            bool result = Model.RuleTypes[ruleTypeName].Rules.Find(ruleName).Check(Session, Data);
             // передача результата в клиентский код
             context.Response.Write(JsonHelper.Serialize(result));
         }
